@@ -1,0 +1,16 @@
+using Newtonsoft.Json;
+
+namespace DeliveryMobile
+{
+    /// <summary>
+    /// Дополнительные телефоны
+    /// </summary>
+    public class AdditionalPhones
+    {
+        /// <summary>
+        /// Номер
+        /// </summary>
+        [JsonProperty(PropertyName = "phone")]
+        public string Phone { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace DeliveryMobile
+{
+    public class OrderLoayality
+    {
+        public OrderRequest Request;
+        public ApiDeliveryWorker.CheckinAndCheckCreateOrderResult Response;
+    }
+}
