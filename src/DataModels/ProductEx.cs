@@ -28,7 +28,7 @@ namespace DeliveryMobile
 
         public ItemType Kind { get; set; }
 
-        public ProductEx(Product product, Bitmap picture)
+        public ProductEx(Product product, Bitmap picture = null)
         {
             Product = product;
             Picture = picture;

@@ -15,7 +15,7 @@ namespace DeliveryMobile
 	using ZXing.Mobile;
 	using ZXing.Rendering;
 
-	using ApiDeliveryWorker;
+	using static DeliveryMobile.ApiDeliveryWorker;
 
 	using static DeliveryMobile.Extension;
 	using static DeliveryMobile.AppConfig;

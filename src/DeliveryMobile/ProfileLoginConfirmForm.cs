@@ -1,4 +1,4 @@
-using ApiDeliveryWorker;
+using static DeliveryMobile.ApiDeliveryWorker;
 using Android.App;
 using Android.Content;
 using Android.Content.PM;
@@ -11,7 +11,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using static ApiDeliveryWorker.Bonus;
+using static DeliveryMobile.ApiDeliveryWorker.Bonus;
+using ErrorCode = DeliveryMobile.ApiDeliveryWorker.Bonus.ErrorCode;
 
 namespace DeliveryMobile
 {
@@ -457,7 +458,7 @@ namespace DeliveryMobile
             lastDT = DateTime.Now;
             try
             {
-              checkCodeResponse = await Bonus.CheckCode(userPhone, activationType: activationType, cancellationToken: ctsCallbackTimeout.Token);
+              checkCodeResponse = await Bonus.CheckCode(userPhone, null, null, activationType: activationType, timeoutOuter: ctsCallbackTimeout.Token);
             }
             catch
             {

@@ -14,7 +14,6 @@ using Android.Views.InputMethods;
 using Newtonsoft.Json;
 using Xamarin.Essentials;
 
-using ApiDeliveryWorker = DeliveryMobile.ApiDeliveryClient.ApiDeliveryWorker;
 
 namespace DeliveryMobile
 {

@@ -12,7 +12,6 @@ using Android.OS;
 using Android.Util;
 using Android.Views;
 using Android.Widget;
-using ApiDeliveryWorker;
 using Newtonsoft.Json;
 
 namespace DeliveryMobile
@@ -173,7 +172,7 @@ namespace DeliveryMobile
 				{
 					var intent = new Intent(context, typeof(ProfileLoginConfirmForm));
 					intent.PutExtra("paramUserPhone", AppSettings.OwnerPhoneFull);
-					intent.PutExtra("paramActivationType", (int)ProfileLoginConfirmForm.ActivationType.LoginCustomer);
+					intent.PutExtra("paramActivationType", (int)ApiDeliveryWorker.Bonus.ActivationType.Push);
 					context.StartActivity(intent, ActivityOptions.MakeCustomAnimation(context, Resource.Animation.righttoleft, Resource.Animation.lefttoright).ToBundle());
 					OverridePendingTransition(Resource.Animation.righttoleft, 0);
 				}
@@ -189,7 +188,7 @@ namespace DeliveryMobile
 				{
 					var intent = new Intent(context, typeof(ProfileLoginConfirmForm));
 					intent.PutExtra("paramUserPhone", AppSettings.OwnerPhoneFull);
-					intent.PutExtra("paramActivationType", (int)ProfileLoginConfirmForm.ActivationType.LoginCustomer);
+					intent.PutExtra("paramActivationType", (int)ApiDeliveryWorker.Bonus.ActivationType.Push);
 					context.StartActivity(intent, ActivityOptions.MakeCustomAnimation(context, Resource.Animation.righttoleft, Resource.Animation.lefttoright).ToBundle());
 					OverridePendingTransition(Resource.Animation.righttoleft, 0);
 				}

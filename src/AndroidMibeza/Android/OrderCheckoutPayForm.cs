@@ -23,7 +23,7 @@ using ZXing;
 using ZXing.Mobile;
 using ZXing.QrCode;
 
-using ApiDeliveryWorker.Bonus;
+using static DeliveryMobile.ApiDeliveryWorker.Bonus;
 
 using Java.IO;
 using Uri = Android.Net.Uri;

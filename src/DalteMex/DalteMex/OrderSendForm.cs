@@ -14,8 +14,7 @@ using Android.Webkit;
 
 using Newtonsoft.Json;
 using System.Threading.Tasks;
-using ApiDeliveryWorker.Bonus;
-using ApiDeliveryWorker.Interfaces;
+using static DeliveryMobile.ApiDeliveryWorker.Bonus;
 using Android.Content.PM;
 using ModernHttpClient;
 using Android.Text.Method;

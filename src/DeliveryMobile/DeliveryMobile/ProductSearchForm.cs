@@ -139,7 +139,7 @@ namespace DeliveryMobile
                 photoHeight = (int)(photoWidth / AppConfig.ListItemPhotoAspect);
             }
 
-            lvProduct.Adapter = new ProductListAdapter(this, searchList, AppConfig.AppType == "befit", isSaleListProduct: false, false, photoWidth, photoHeight);
+            lvProduct.Adapter = new ProductListAdapter(this, searchList, AppConfig.AppType == "befit", false, false, photoWidth, photoHeight);
             ((ProductListAdapter)lvProduct.Adapter).OnBasketClick += AddBasket;
 
             ListAnalise();
@@ -149,7 +149,7 @@ namespace DeliveryMobile
 
 		async void LoadProductListAsync()
 		{
-			StartProgressBar(pbRefresh);
+			pbRefresh.StartProgressBar();
 
 			lblEmptyList.Visibility = ViewStates.Gone;
 			lvProduct.Visibility = ViewStates.Gone;
@@ -197,7 +197,7 @@ namespace DeliveryMobile
 			lvProduct.ItemClick -= listView_ItemClick;
 			lvProduct.ItemClick += listView_ItemClick;
 
-			StopProgressBar(pbRefresh);
+			pbRefresh.StopProgressBar();
 
 			eSearch.RequestFocus();
 			Util.ShowKeyboard(this);
@@ -430,7 +430,7 @@ namespace DeliveryMobile
 
 			Util.ToastShow($"{product.Name} добавлен в корзину", ToastLength.Short, this);
 			
-			RaiseEventChangeBasket(this, basketList);
+			this.RaiseEventChangeBasket(basketList);
 		}
 
 		private void ShowProductForm(Product product, int position)

@@ -401,7 +401,7 @@ namespace DeliveryMobile
                     return;
                 }
 
-                this.ChangeRegion();
+                ChangeRegion();
 
                 async void ChangeRegion()
                 {
@@ -1939,7 +1939,7 @@ namespace DeliveryMobile
                 return;
             }
 
-            RaiseEventChangeBasket();
+            this.RaiseEventChangeBasket();
 
             if (AppConfig.AppType != "befit")
                 Util.ToastShow(string.Format("{0} добавлен в корзину", product.Name), ToastLength.Short, this);

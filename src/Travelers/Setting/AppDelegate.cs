@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using static ApiDeliveryWorker;
+using static DeliveryMobile.ApiDeliveryWorker;
 
 
 namespace DeliveryMobile
@@ -867,7 +867,7 @@ namespace DeliveryMobile
 
             if (orderRequest.Order.Items.Any())
             {
-                orderRequest.Discount = checkinResultResponse != null ? checkinResultResponse.DiscountSum ?? 0 : 0;
+                orderRequest.Discount = checkinResultResponse != null ? checkinResultResponse.DiscountSum : 0;
 
                 checkCreateOrderResult = await ApiDeliveryWorker.CheckCreateOrderAsync(orderRequest, ct);
             }

@@ -6,7 +6,6 @@ using Android.Graphics.Drawables;
 using Android.OS;
 using Android.Views;
 using Android.Widget;
-using UtilXam;
 
 namespace DeliveryMobile
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
-using static ApiDeliveryWorker.Bonus;
-using UtilNet;
+using static DeliveryMobile.ApiDeliveryWorker.Bonus;
 using static Android.Widget.CompoundButton;
 using Android.App;
 using Android.Content.PM;
@@ -10,9 +9,7 @@ using Android.Widget;
 using Android.OS;
 using static Android.Views.View;
 using Android.Content;
-using UtilXam;
 using Android.Graphics.Drawables;
-using UtilNetShared;
 using System.Threading.Tasks;
 using Android.Graphics;
 

@@ -11,7 +11,7 @@ using Android.Widget;
 using Newtonsoft.Json;
 using Square.Picasso;
 using File = Java.IO.File;
-using Group = DeliveryMobile.ApiDeliveryWorker.Department;
+using Group = DeliveryMobile.Group;
 
 namespace DeliveryMobile
 {

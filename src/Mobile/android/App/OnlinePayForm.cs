@@ -147,7 +147,7 @@ namespace DeliveryMobile
         }
         PaymentDataRequest CreatePaymentDataRequest()
         {
-            var total = orderRequest.Order.Items.Sum(x => (x.Sum - x.Discount) + (x.Modifiers?.Sum(m => m.Sum) ?? 0) * x.Amount) - (orderRequest.Bonus ?? 0);
+            var total = orderRequest.Order.Items.Sum(x => (x.Sum - x.Discount) + (x.Modifiers?.Sum(m => m.Sum) ?? 0) * x.Amount) - orderRequest.Bonus;
             if (total <= 0)
                 return null;
 

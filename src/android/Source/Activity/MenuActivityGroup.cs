@@ -150,7 +150,7 @@ namespace DeliveryMobile
 
         #region Form Navigate
 
-        public void ShowHistoryList(Message message)
+        public void ShowHistoryList(Message message = null)
         {
             FinishChildActivity();
 

@@ -192,7 +192,7 @@ namespace DeliveryMobile
                 {
                     Intent = new Intent(this, typeof(ProfileLoginConfirmForm));
                     Intent.PutExtra("paramUserPhone", AppSettings.OwnerPhoneFull);
-                    Intent.PutExtra("paramActivationType", (int)ProfileLoginConfirmForm.ActivationType.OrderSend);
+                    Intent.PutExtra("paramActivationType", (int)ApiDeliveryWorker.Bonus.ActivationType.Push);
                     Intent.PutExtra("paramIsActivationSend", true);
                     StartActivity(Intent, Android.App.ActivityOptions.MakeCustomAnimation(this, Resource.Animation.slide_in_right, Resource.Animation.slide_in_left_a).ToBundle());
                     OverridePendingTransition(Resource.Animation.slide_in_right, 0);

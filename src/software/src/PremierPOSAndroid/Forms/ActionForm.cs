@@ -6,7 +6,6 @@ using Android.Views;
 using Android.Widget;
 using AndroidX.ViewPager.Widget;
 using Java.Lang;
-using MobilePOS.Helpers;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

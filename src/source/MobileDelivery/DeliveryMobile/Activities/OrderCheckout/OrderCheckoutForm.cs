@@ -14,12 +14,7 @@ using Android.Provider;
 using Android.Runtime;
 using Android.Views;
 using Android.Widget;
-using ApiDeliveryWorker;
-using DeliveryMobile.Util;
-using DeliveryMobileBase;
-using DeliveryMobileCommon.Enums;
-using DeliveryMobileCommon.Extensions;
-using Integration;
+using static DeliveryMobile.ApiDeliveryWorker;
 using Newtonsoft.Json;
 
 namespace DeliveryMobile
@@ -196,7 +191,7 @@ namespace DeliveryMobile
             LinearLayout svMainContent = FindViewById<LinearLayout>(Resource.Id.svMainContent);
             llMain.Click += (sender, e) =>
             {
-                Util.Util.HideKeyboard(this);
+                Util.HideKeyboard(this);
                 svMainContent.FindFocus()?.ClearFocus();
             };
 
@@ -213,7 +208,7 @@ namespace DeliveryMobile
             ePhone.TextChanged += (sender, e) =>
             {
                 if ((sender as EditText).Text.Length == Convert.ToInt16("10"))
-                    Util.Util.HideKeyboard(this);
+                    Util.HideKeyboard(this);
             };
             vCustomCheckFirst = FindViewById<LinearLayout>(Resource.Id.vCustomCheckFirst);
             lblCustomCheckFirst = FindViewById<TextView>(Resource.Id.lblCustomCheckFirst);
@@ -384,7 +379,7 @@ namespace DeliveryMobile
         //Запрос доступности Google Pay
         async Task<bool> IsReadyToGooglePay()
         {
-            if (!Util.Util.isGooglePlayServiceAvailability(this, ConnectionResult.Unknown))
+            if (!Util.isGooglePlayServiceAvailability(this, ConnectionResult.Unknown))
                 return false;
 
             var walletOptions = new global::Android.Gms.Wallet.WalletClass.WalletOptions.Builder().SetEnvironment(WalletConstants.EnvironmentTest).Build();
@@ -461,7 +456,7 @@ namespace DeliveryMobile
             if (!btnDelivery.IsVisible()) return;
 
             btnDelivery.Checked = isSelected;
-            Util.Util.SetTextFont(isSelected, btnDelivery);
+            Util.SetTextFont(isSelected, btnDelivery);
             if (isSelected)
             {
                 btnSelfServiceSelected(false);
@@ -473,7 +468,7 @@ namespace DeliveryMobile
             if (!btnSelfService.IsVisible()) return;
 
             btnSelfService.Checked = isSelected;
-            Util.Util.SetTextFont(isSelected, btnSelfService);
+            Util.SetTextFont(isSelected, btnSelfService);
             if (isSelected)
             {
                 btnDeliverySelected(false);
@@ -485,7 +480,7 @@ namespace DeliveryMobile
             if (!btnSelfInside.IsVisible()) return;
 
             btnSelfInside.Checked = isSelected;
-            Util.Util.SetTextFont(isSelected, btnSelfInside);
+            Util.SetTextFont(isSelected, btnSelfInside);
             if (isSelected)
             {
                 btnDeliverySelected(false);
@@ -499,8 +494,8 @@ namespace DeliveryMobile
 
             btnTimeNow.Checked = isSelected;
             if (isSelected) btnTimeManualSelected(false);
-            Util.Util.SetTextFont(isSelected, btnTimeNow);
-            Util.Util.SetTextFont(!isSelected, btnTimeManual);
+            Util.SetTextFont(isSelected, btnTimeNow);
+            Util.SetTextFont(!isSelected, btnTimeManual);
             Extension.SetEnabled(btnTime, false);
             Extension.SetEnabled(btnDate, false);
             btnDate.Alpha = 1f;
@@ -515,8 +510,8 @@ namespace DeliveryMobile
 
             btnTimeManual.Checked = isSelected;
             if (isSelected) btnTimeNowSelected(false);
-            Util.Util.SetTextFont(isSelected, btnTimeManual);
-            Util.Util.SetTextFont(!isSelected, btnTimeNow);
+            Util.SetTextFont(isSelected, btnTimeManual);
+            Util.SetTextFont(!isSelected, btnTimeNow);
 
             Extension.SetEnabled(btnTime, true);
             Extension.SetEnabled(btnDate, orderDateIsChange);
@@ -631,7 +626,7 @@ namespace DeliveryMobile
             }
             catch
             {
-                Util.Util.ToastShow("Не удается открыть ссылку", ToastLength.Short, this);
+                Util.ToastShow("Не удается открыть ссылку", ToastLength.Short, this);
             }
         }
 
@@ -960,19 +955,19 @@ namespace DeliveryMobile
 
             Extension.SetText(btnUpdateLoyality, $"Обновить".ToUpper());
 
-            Util.Util.SetTextFont(AppConfig.FontSizeMedium, lblSumTitle, lblSumWithDiscount);
-            Util.Util.SetTextFont(AppConfig.FontSizeSmall, lblSumDeliveryTitle, lblSumDelivery);
-            Util.Util.SetTextFont(AppConfig.FontSizeListItemDesc, lblSumDiscountTitle, lblSumDiscount,
+            Util.SetTextFont(AppConfig.FontSizeMedium, lblSumTitle, lblSumWithDiscount);
+            Util.SetTextFont(AppConfig.FontSizeSmall, lblSumDeliveryTitle, lblSumDelivery);
+            Util.SetTextFont(AppConfig.FontSizeListItemDesc, lblSumDiscountTitle, lblSumDiscount,
                 lblSumDiscountPromocodeTitle, lblSumDiscountPromocode);
-            Util.Util.SetTextFont(AppConfig.FontSizeSmall, btnDeliveryInfo);
-            Util.Util.SetTextFontBold(AppConfig.FontSizeMedium, lblSumPayTitle, lblSumPay);
+            Util.SetTextFont(AppConfig.FontSizeSmall, btnDeliveryInfo);
+            Util.SetTextFontBold(AppConfig.FontSizeMedium, lblSumPayTitle, lblSumPay);
 
-            Util.Util.SetTextFont(AppConfig.FontSizeButtonListCell, btnUpdateLoyality, btnPromoCode);
+            Util.SetTextFont(AppConfig.FontSizeButtonListCell, btnUpdateLoyality, btnPromoCode);
 
-            Util.Util.SetTextColor(AppColor.FormText, lblSumTitle);
-            Util.Util.SetTextColor(AppColor.Discount, lblSumWithDiscount, lblSumDiscountTitle, lblSumDiscount);
-            Util.Util.SetTextColor(Util.Util.IsTransparent(AppColor.DiscountByPromocode) ? AppColor.Discount : AppColor.DiscountByPromocode, lblSumDiscountPromocodeTitle, lblSumDiscountPromocode);
-            Util.Util.SetTextColor(AppColor.FormText, lblSumDeliveryTitle, lblSumDelivery, lblSumPayTitle, lblSumPay);
+            Util.SetTextColor(AppColor.FormText, lblSumTitle);
+            Util.SetTextColor(AppColor.Discount, lblSumWithDiscount, lblSumDiscountTitle, lblSumDiscount);
+            Util.SetTextColor(Util.IsTransparent(AppColor.DiscountByPromocode) ? AppColor.Discount : AppColor.DiscountByPromocode, lblSumDiscountPromocodeTitle, lblSumDiscountPromocode);
+            Util.SetTextColor(AppColor.FormText, lblSumDeliveryTitle, lblSumDelivery, lblSumPayTitle, lblSumPay);
 
             Extension.SetHidden(lblSumDelivery, true);
 
@@ -986,7 +981,7 @@ namespace DeliveryMobile
             Extension.SetVisible(vNoCall, !configExternal.NoCallLayoutHidden);
             isNoCall = configExternal.NoCallLayoutDefault;
             if (vNoCall.IsVisible())
-                Extension.SetImage(imgNoCall, isNoCall ? Util.Util.ResourceCheckButtonOn : Util.Util.ResourceCheckButtonOff);
+                Extension.SetImage(imgNoCall, isNoCall ? Util.ResourceCheckButtonOn : Util.ResourceCheckButtonOff);
 
             orderDurationInMinutes = AppSettings.OrderTypeActive == OrderTypeEnum.None
                 ? AppSettings.DeliveryDurationInMinuteMax
@@ -1020,9 +1015,9 @@ namespace DeliveryMobile
             isCustomCheckSecond = configExternal.NeedCutleryDefault;
 
             if (vCustomCheckFirst.IsVisible())
-                Extension.SetImage(imgCustomCheckFirst, Util.Util.ResourceCheckButtonOff);
+                Extension.SetImage(imgCustomCheckFirst, Util.ResourceCheckButtonOff);
             if (vCustomCheckSecond.IsVisible())
-                Extension.SetImage(imgCustomCheckSecond, isCustomCheckSecond ? Util.Util.ResourceCheckButtonOn : Util.Util.ResourceCheckButtonOff);
+                Extension.SetImage(imgCustomCheckSecond, isCustomCheckSecond ? Util.ResourceCheckButtonOn : Util.ResourceCheckButtonOff);
 
             Extension.SetVisible(vContactless, orderTypeList.Any(x => x == OrderTypeEnum.Delivery) && !configExternal.ContactlessDeliveryHidden);
             Extension.SetHidden(eContactless);
@@ -1053,7 +1048,7 @@ namespace DeliveryMobile
                     isNeedUpdateOrderLoyality = true;
                 }
             }
-            Util.Util.SetTextColor(address == null ? AppColor.WarningText : AppColor.FormText, lblAddressName);
+            Util.SetTextColor(address == null ? AppColor.WarningText : AppColor.FormText, lblAddressName);
 
             if (configExternal.CheckoutOrderShowAlwaysDeliveryTerminal)
             {
@@ -1064,7 +1059,7 @@ namespace DeliveryMobile
                     Extension.SetText(lblTerminalName, $"Место приготовления не выбрано");
                     Extension.SetText(lblTerminalDetail, $"Нажмите для выбора места приготовления");
                 }
-                Util.Util.SetTextColor(terminal == null ? AppColor.WarningText : AppColor.FormText, lblTerminalName);
+                Util.SetTextColor(terminal == null ? AppColor.WarningText : AppColor.FormText, lblTerminalName);
             }
             else
             {
@@ -1189,7 +1184,7 @@ namespace DeliveryMobile
                 Extension.SetText(lblTerminalName, defTerminalName);
                 Extension.SetText(lblTerminalDetail, defTerminalDetail);
             }
-            Util.Util.SetTextColor(terminalSelfService == null ? AppColor.WarningText : AppColor.FormText, lblTerminalName);
+            Util.SetTextColor(terminalSelfService == null ? AppColor.WarningText : AppColor.FormText, lblTerminalName);
         }
 
         void btnTimeNow_Click(object sender, EventArgs e)
@@ -1220,7 +1215,7 @@ namespace DeliveryMobile
 
             address = addr;
             Extension.SetText(lblAddressName, address.Name);
-            Util.Util.SetTextColor(address == null ? AppColor.WarningText : AppColor.FormText, lblAddressName);
+            Util.SetTextColor(address == null ? AppColor.WarningText : AppColor.FormText, lblAddressName);
 
             Guid addressId = addr.LocalId != null ? new Guid(addr.LocalId.ToString()) : Guid.NewGuid();
             AppSettings.AddressId = addressId;
@@ -1253,7 +1248,7 @@ namespace DeliveryMobile
             }
 
             Extension.SetText(lblTerminalName, UtilShared.IsNull(term.Address) ? (term.Name ?? term.Name ?? string.Empty) : term.Address);
-            Util.Util.SetTextColor(term == null ? AppColor.WarningText : AppColor.FormText, lblTerminalName);
+            Util.SetTextColor(term == null ? AppColor.WarningText : AppColor.FormText, lblTerminalName);
 
             Extension.SetVisible(vBookTable, isSelfInside && (term?.IsSelfInsideBookTable ?? configExternal.SelfInsideBookTableVisible));
             if (isScroll) ScrollGoDown();
@@ -1342,17 +1337,17 @@ namespace DeliveryMobile
         {
             if (sender != null)
                 isCustomCheckFirst = !isCustomCheckFirst;
-            Extension.SetImage(imgCustomCheckFirst, isCustomCheckFirst ? Util.Util.ResourceCheckButtonOn : Util.Util.ResourceCheckButtonOff);
+            Extension.SetImage(imgCustomCheckFirst, isCustomCheckFirst ? Util.ResourceCheckButtonOn : Util.ResourceCheckButtonOff);
             Extension.SetVisible(eCustomCheckFirst, isCustomCheckFirst);
             Extension.SetVisible(btnShowContactList, eCustomCheckFirst.IsVisible());
             if (!isCustomCheckFirst)
-                Util.Util.HideKeyboard(this);
+                Util.HideKeyboard(this);
         }
         void chkCustomCheckSecond_Click(object sender, EventArgs e)
         {
             if (sender != null)
                 isCustomCheckSecond = !isCustomCheckSecond;
-            Extension.SetImage(imgCustomCheckSecond, isCustomCheckSecond ? Util.Util.ResourceCheckButtonOn : Util.Util.ResourceCheckButtonOff);
+            Extension.SetImage(imgCustomCheckSecond, isCustomCheckSecond ? Util.ResourceCheckButtonOn : Util.ResourceCheckButtonOff);
         }
 
         #region Бесконтактная доставка
@@ -1360,16 +1355,16 @@ namespace DeliveryMobile
         {
             if (sender != null)
                 isContactless = !isContactless;
-            Extension.SetImage(imgContactless, isContactless ? Util.Util.ResourceCheckButtonOn : Util.Util.ResourceCheckButtonOff);
+            Extension.SetImage(imgContactless, isContactless ? Util.ResourceCheckButtonOn : Util.ResourceCheckButtonOff);
             Extension.SetVisible(eContactless, isContactless);
             if (!isContactless)
-                Util.Util.HideKeyboard(this);
+                Util.HideKeyboard(this);
         }
 
         void vNoCall_Click(object sender, EventArgs e)
         {
             isNoCall = !isNoCall;
-            Extension.SetImage(imgNoCall, !isNoCall ? Util.Util.ResourceCheckButtonOff : Util.Util.ResourceCheckButtonOn);
+            Extension.SetImage(imgNoCall, !isNoCall ? Util.ResourceCheckButtonOff : Util.ResourceCheckButtonOn);
         }
 
         void btnUpdateLoyality_Click(object sender, EventArgs e)
@@ -1410,39 +1405,39 @@ namespace DeliveryMobile
             //Имя
             if (string.IsNullOrEmpty(eName.Text))
             {
-                Util.Util.ToastShow("Необходимо ввести имя получателя", ToastLength.Short, this);
+                Util.ToastShow("Необходимо ввести имя получателя", ToastLength.Short, this);
                 Extension.SetFocus(eName);
                 return false;
             }
             //Телефон
             if (string.IsNullOrEmpty(ePhone.Text))
             {
-                Util.Util.ToastShow("Необходимо ввести телефон получателя", ToastLength.Short, this);
+                Util.ToastShow("Необходимо ввести телефон получателя", ToastLength.Short, this);
                 Extension.SetFocus(ePhone);
                 return false;
             }
             //Проверка телефона
             if (ePhone.Text.Length < Convert.ToInt16("10") || ePhone.Text.Length > Convert.ToInt16("10"))
             {
-                Util.Util.ToastShow("Неверно введен номер телефона получателя", ToastLength.Short, this);
+                Util.ToastShow("Неверно введен номер телефона получателя", ToastLength.Short, this);
                 Extension.SetFocus(ePhone);
                 return false;
             }
             //Адрес
             if (!isSelfService && (address == null || address.CityId == null || address.CityId == Guid.Empty))
             {
-                Util.Util.ToastShow("Необходимо ввести адрес доставки", ToastLength.Short, this);
+                Util.ToastShow("Необходимо ввести адрес доставки", ToastLength.Short, this);
                 return false;
             }
             //Терминал
             if (isSelfService ? terminalSelfService == null : (configExternal.CheckoutOrderShowAlwaysDeliveryTerminal && terminal == null))
             {
-                Util.Util.ToastShow(isSelfService ? "Необходимо выбрать точку для самовывоза" : "Необходимо выбрать место приготовления", ToastLength.Short, this);
+                Util.ToastShow(isSelfService ? "Необходимо выбрать точку для самовывоза" : "Необходимо выбрать место приготовления", ToastLength.Short, this);
                 return false;
             }
             if (vBookTable.IsVisible() && UtilShared.IsNull(Extension.GetText(eBookTable)))
             {
-                Util.Util.ToastShow("Необходимо указать № стола", ToastLength.Short, this);
+                Util.ToastShow("Необходимо указать № стола", ToastLength.Short, this);
                 return false;
             }
 
@@ -1450,7 +1445,7 @@ namespace DeliveryMobile
             paymentTypeList ??= DatabaseHelper.GetPaymentTypeList();
             if (paymentTypeList == null || paymentTypeList.Count == 0)
             {
-                Util.Util.ToastShow("Отсутствуют доступные типы оплаты. Выберите другой тип заказа", ToastLength.Short,
+                Util.ToastShow("Отсутствуют доступные типы оплаты. Выберите другой тип заказа", ToastLength.Short,
                     this);
                 return false;
             }
@@ -1477,7 +1472,7 @@ namespace DeliveryMobile
 
             if (!isPaymentAvailable)
             {
-                Util.Util.ToastShow("Отсутствуют доступные типы оплаты. Выберите другой тип заказа", ToastLength.Short,
+                Util.ToastShow("Отсутствуют доступные типы оплаты. Выберите другой тип заказа", ToastLength.Short,
                     this);
                 return false;
             }
@@ -1498,7 +1493,7 @@ namespace DeliveryMobile
                 var maxOrderDay = DateTime.Now.Date.AddDays(configExternal.PreorderDeliveryMaxDay);
                 if (customOrderTime > maxOrderDay.AddDays(1))
                 {
-                    Util.Util.ToastShow($"Заказ можно оформить максимум за {configExternal.PreorderDeliveryMaxDay} дн от текущей даты", ToastLength.Short, this);
+                    Util.ToastShow($"Заказ можно оформить максимум за {configExternal.PreorderDeliveryMaxDay} дн от текущей даты", ToastLength.Short, this);
                     return false;
                 }
             }
@@ -1513,7 +1508,7 @@ namespace DeliveryMobile
                 {
                     if (openHour.Closed)
                     {
-                        Util.Util.ToastShow("К сожалению в указанное время заведение не работает", ToastLength.Short, this);
+                        Util.ToastShow("К сожалению в указанное время заведение не работает", ToastLength.Short, this);
                         return false;
                     }
 
@@ -1527,7 +1522,7 @@ namespace DeliveryMobile
                         {
                             if (!(orderMinute + 1440 >= fromTime && orderMinute + 1440 <= toTime))
                             {
-                                Util.Util.ToastShow("К сожалению в указанное время заведение не работает", ToastLength.Short, this);
+                                Util.ToastShow("К сожалению в указанное время заведение не работает", ToastLength.Short, this);
                                 return false;
                             }
                         }
@@ -1537,7 +1532,7 @@ namespace DeliveryMobile
             //Проверка телефона друга
             if (isCustomCheckFirst && UtilShared.IsNull(eCustomCheckFirst.Text))
             {
-                Util.Util.ToastShow("Необходимо заполнить номер телефона друга, порекомендовавшего Вам Nordbite", ToastLength.Short, this);
+                Util.ToastShow("Необходимо заполнить номер телефона друга, порекомендовавшего Вам Nordbite", ToastLength.Short, this);
                 Extension.SetFocus(eCustomCheckFirst);
                 return false;
             }
@@ -1634,9 +1629,9 @@ namespace DeliveryMobile
 
         async void btnNext_Click(object sender, EventArgs e)
         {
-            if (!Util.Util.IsOnline(this))
+            if (!Util.IsOnline(this))
             {
-                Util.Util.ToastShow("Отсутствует подключение", ToastLength.Short, this);
+                Util.ToastShow("Отсутствует подключение", ToastLength.Short, this);
                 return;
             }
             if (!await CheckForm()) return;
@@ -1814,7 +1809,7 @@ namespace DeliveryMobile
                         //Что-то изменилось (скидка, бонус или стоимость доставки)
                         lblSumWithDiscount.SetVisible(discount > decimal.Zero || lblSumDiscountPromocodeTitle.IsVisible() || (deliveryServiceProduct != null && deliveryServiceProduct.ProductSum > decimal.Zero));
                         lblSumWithDiscount.SetText(UtilShared.ToCurrencyStr(sum));
-                        Util.Util.SetTextColor(AppColor.Gray, lblSumTitle, lblSumWithDiscount);
+                        Util.SetTextColor(AppColor.Gray, lblSumTitle, lblSumWithDiscount);
                         lblSumTitle.SetVisible(lblSumWithDiscount.IsVisible());
 
                         lblSum.SetHidden();
