@@ -560,6 +560,6 @@ namespace DeliveryMobile
             return res;
         }
 
-        public enum HistoryKind { Order, Footer }
+        public enum HistoryKind { Order, Footer, HeaderAndFooter = Order }
     }
 }

@@ -4,10 +4,9 @@ using Android.OS;
 using Android.Runtime;
 using Android.Views;
 using Android.Widget;
-using ApiDeliveryWorker.Bonus;
+using static DeliveryMobile.ApiDeliveryWorker.Bonus;
 using System;
 using System.Collections.Generic;
-using static ApiDeliveryWorker.Bonus.UtilBonus;
 
 namespace DeliveryMobile
 {
@@ -125,7 +124,7 @@ namespace DeliveryMobile
         /// </summary>
         public enum DepositKindType
         {
-            None = 0,
+            None = 0, Default = None,
             Rub500 = 500,
             Rub1000 = 1000,
             Rub5000 = 5000
@@ -157,7 +156,7 @@ namespace DeliveryMobile
 
         public enum HowTimesPeriodTypeEnum
         {
-            None = 0,
+            None = 0, Default = None, FirstFree = None, Undefined = None,
             Everyday = 1,
             EveryTwoDays = 2
         }

@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
-using ApiDeliveryWorker.Bonus;
 
 namespace DeliveryMobile
 {

@@ -9,7 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace LanviZa
+namespace DeliveryMobile
 {
     public static partial class ApiDeliveryWorker
     {
@@ -471,7 +471,7 @@ namespace LanviZa
             if(UtilShared.IsNull(token)) return null;
 
             String url = String.Format("{0}/api/{1}/bookTable?login={2}",
-                "https://api.orders.example", "1", "customer-login");
+                AppConfig.Delivery.ApiUrl, AppConfig.Delivery.ApiVersion, AppConfig.Delivery.Login);
 
             BookTableRequest post = new BookTableRequest
             {
@@ -557,7 +557,7 @@ namespace LanviZa
             if(UtilShared.IsNull(token)) return null;
 
             String url = String.Format("{0}/api/{1}/getAddressByLocation?login={2}",
-                "https://api.orders.example", "1", "customer-login");
+                AppConfig.Delivery.ApiUrl, AppConfig.Delivery.ApiVersion, AppConfig.Delivery.Login);
 
             GetAddressByLocationRequest post = new GetAddressByLocationRequest
             {

@@ -568,7 +568,8 @@ namespace DeliveryMobile
                 Error,
                 NotAuthorization,
                 AuthNeedUpdate,
-                AuthError = 9999
+                AuthError = 9999,
+                OK = Success, NoError = Success, NONE = Success
             }
 
             #endregion
@@ -579,7 +580,8 @@ namespace DeliveryMobile
         {
             Success,
             Error,
-            AuthError = 9999
+            AuthError = 9999,
+            Ok = Success
         }
 
         public enum State

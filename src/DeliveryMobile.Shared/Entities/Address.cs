@@ -1,5 +1,5 @@
 using System;
-using ApiDeliveryWorker;
+using static DeliveryMobile.ApiDeliveryWorker;
 using Newtonsoft.Json;
 
 namespace DeliveryMobile

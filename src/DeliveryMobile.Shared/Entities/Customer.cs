@@ -167,7 +167,7 @@ namespace DeliveryMobile
 
         public enum SexType
         {
-            NotSpecified = 0,
+            NotSpecified = 0, Unknown = NotSpecified,
             Male,
             Women
         }

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ApiDeliveryWorker;
+using static DeliveryMobile.ApiDeliveryWorker;
 using Newtonsoft.Json;
 
 namespace DeliveryMobile

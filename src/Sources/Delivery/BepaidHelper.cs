@@ -9,7 +9,7 @@ using Android.Widget;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace LanviZa
+namespace DeliveryMobile
 {
     public static class ApiBepaidWorker
     {
@@ -115,9 +115,9 @@ namespace LanviZa
             }
 
             var url = string.Format("{0}/api/{1}/bepaid/register?login={2}",
-                "https://api.orders-platform.example",
-                "1",
-                "shopclient");
+                AppConfig.Delivery.ApiUrl,
+                AppConfig.Delivery.ApiVersion,
+                AppConfig.Delivery.Login);
 
             var tempObj = new
             {
@@ -221,7 +221,7 @@ namespace LanviZa
             }
 
             var url = string.Format("{0}/api/{1}/bepaid/orderStatus?login={2}",
-                "https://api.orders-platform.example", "1", "shopclient");
+                AppConfig.Delivery.ApiUrl, AppConfig.Delivery.ApiVersion, AppConfig.Delivery.Login);
 
             var tempObj = new
             {

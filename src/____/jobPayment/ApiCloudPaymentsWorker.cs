@@ -139,7 +139,7 @@ namespace DeliveryMobile
             {
                 return null;
             }
-            var url = "https://api.orders-platform.example/api/1/cloudpayments/register?login=alvavio";
+            var url = $"{AppConfig.Delivery.ApiUrl}/api/{AppConfig.Delivery.ApiVersion}/cloudpayments/register?login={AppConfig.Delivery.Login}";
             var param = new { phone, sum, obj = orderRequest };
             var body = JsonConvert.SerializeObject(param);
             var signed = UtilShared.SignString(UtilShared.ReverseString("SIGNING_SECRET_PLACEHOLDER"), body);
@@ -220,7 +220,7 @@ namespace DeliveryMobile
             {
                 return null;
             }
-            var url = "https://api.orders-platform.example/api/1/cloudpayments/finishAuthorize?login=alvavio";
+            var url = $"{AppConfig.Delivery.ApiUrl}/api/{AppConfig.Delivery.ApiVersion}/cloudpayments/finishAuthorize?login={AppConfig.Delivery.Login}";
             var param = new { encryptedPaymentData, sum, sourcePlatform = AppConstant.PlatformName.ToLower(), obj = orderRequest };
             var body = JsonConvert.SerializeObject(param);
             var signed = UtilShared.SignString(UtilShared.ReverseString("SIGNING_SECRET_PLACEHOLDER"), body);
@@ -307,7 +307,7 @@ namespace DeliveryMobile
             {
                 return null;
             }
-            var url = "https://api.orders-platform.example/api/1/cloudpayments/orderStatus?login=alvavio";
+            var url = $"{AppConfig.Delivery.ApiUrl}/api/{AppConfig.Delivery.ApiVersion}/cloudpayments/orderStatus?login={AppConfig.Delivery.Login}";
             var param = new { orderExId, isComplete, terminalId };
             var body = JsonConvert.SerializeObject(param);
             var signed = UtilShared.SignString(UtilShared.ReverseString("SIGNING_SECRET_PLACEHOLDER"), body);

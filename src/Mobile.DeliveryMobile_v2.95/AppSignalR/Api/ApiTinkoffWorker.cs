@@ -157,7 +157,7 @@ namespace DeliveryMobile
             if (UtilShared.IsNull(token))
                 return null;
 
-            var url = string.Format("{0}/api/{1}/tinkoff/register?login={2}", "https://api.deliveryservice.example", "1", "alvavio");
+            var url = string.Format("{0}/api/{1}/tinkoff/register?login={2}", AppConfig.Delivery.ApiUrl, AppConfig.Delivery.ApiVersion, AppConfig.Delivery.Login);
             var data = new
             {
                 phone,
@@ -240,7 +240,7 @@ namespace DeliveryMobile
             if (UtilShared.IsNull(token))
                 return null;
 
-            var url = string.Format("{0}/api/{1}/tinkoff/finishAuthorize?login={2}", "https://api.deliveryservice.example", "1", "alvavio");
+            var url = string.Format("{0}/api/{1}/tinkoff/finishAuthorize?login={2}", AppConfig.Delivery.ApiUrl, AppConfig.Delivery.ApiVersion, AppConfig.Delivery.Login);
             var data = new
             {
                 encryptedPaymentData,
@@ -323,7 +323,7 @@ namespace DeliveryMobile
             if (UtilShared.IsNull(token))
                 return null;
 
-            var url = string.Format("{0}/api/{1}/tinkoff/orderStatus?login={2}", "https://api.deliveryservice.example", "1", "alvavio");
+            var url = string.Format("{0}/api/{1}/tinkoff/orderStatus?login={2}", AppConfig.Delivery.ApiUrl, AppConfig.Delivery.ApiVersion, AppConfig.Delivery.Login);
             var data = new
             {
                 orderId,

@@ -24,7 +24,7 @@ namespace DeliveryMobile
             string token = await ApiDeliveryWorker.GetTokenAsync(true);
             if (UtilShared.IsNull(token)) { return null; }
 
-            string url = "https://api.shop-orders.example/api/1/yandexKassa/register?login=alvavio";
+            string url = $"{AppConfig.Delivery.ApiUrl}/api/{AppConfig.Delivery.ApiVersion}/yandexKassa/register?login={AppConfig.Delivery.Login}";
             string json = JsonConvert.SerializeObject(new
             {
                 clientPhone = phone,
@@ -110,7 +110,7 @@ namespace DeliveryMobile
             string token = await ApiDeliveryWorker.GetTokenAsync(true);
             if (UtilShared.IsNull(token)) { return null; }
 
-            string url = "https://api.shop-orders.example/api/1/yandexKassa/finishAuthorize?login=alvavio";
+            string url = $"{AppConfig.Delivery.ApiUrl}/api/{AppConfig.Delivery.ApiVersion}/yandexKassa/finishAuthorize?login={AppConfig.Delivery.Login}";
             string json = JsonConvert.SerializeObject(new
             {
                 encryptedPaymentData = encryptedPaymentData,
@@ -195,7 +195,7 @@ namespace DeliveryMobile
             string token = await ApiDeliveryWorker.GetTokenAsync(true);
             if (UtilShared.IsNull(token)) { return null; }
 
-            string url = "https://api.shop-orders.example/api/1/yandexKassa/orderStatus?login=alvavio";
+            string url = $"{AppConfig.Delivery.ApiUrl}/api/{AppConfig.Delivery.ApiVersion}/yandexKassa/orderStatus?login={AppConfig.Delivery.Login}";
             string json = JsonConvert.SerializeObject(new
             {
                 orderId = orderId,

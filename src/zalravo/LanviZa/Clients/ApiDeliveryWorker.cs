@@ -6,7 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace LanviZa
+namespace DeliveryMobile
 {
     public static partial class ApiDeliveryWorker
     {
@@ -18,7 +18,7 @@ namespace LanviZa
                 return null;
 
             //2. Подготовка запроса
-            var url = string.Format("{0}/api/{1}/getPaymentTypeList?login={2}", "https://api.lanviza.example", "1", "alvavio");
+            var url = string.Format("{0}/api/{1}/getPaymentTypeList?login={2}", AppConfig.Delivery.ApiUrl, AppConfig.Delivery.ApiVersion, AppConfig.Delivery.Login);
 
             var headers = string.Format("{0}\n{1}\n{2}", "GET", url.Replace("http://", "").Replace("https://", ""), SignatureVersion);
             var signature = UtilShared.SignRequest(headers);
@@ -94,7 +94,7 @@ namespace LanviZa
                 return null;
 
             //2. Подготовка запроса
-            var url = string.Format("{0}/api/{1}/getWorkBreakList?login={2}", "https://api.lanviza.example", "1", "alvavio");
+            var url = string.Format("{0}/api/{1}/getWorkBreakList?login={2}", AppConfig.Delivery.ApiUrl, AppConfig.Delivery.ApiVersion, AppConfig.Delivery.Login);
 
             var headers = string.Format("{0}\n{1}\n{2}", "GET", url.Replace("http://", "").Replace("https://", ""), SignatureVersion);
             var signature = UtilShared.SignRequest(headers);
@@ -170,7 +170,7 @@ namespace LanviZa
                 return null;
 
             //2. Подготовка запроса
-            var url = string.Format("{0}/api/{1}/getDeliveryIntervalList?login={2}", "https://api.lanviza.example", "1", "alvavio");
+            var url = string.Format("{0}/api/{1}/getDeliveryIntervalList?login={2}", AppConfig.Delivery.ApiUrl, AppConfig.Delivery.ApiVersion, AppConfig.Delivery.Login);
 
             var headers = string.Format("{0}\n{1}\n{2}", "GET", url.Replace("http://", "").Replace("https://", ""), SignatureVersion);
             var signature = UtilShared.SignRequest(headers);
@@ -246,7 +246,7 @@ namespace LanviZa
                 return null;
 
             //2. Подготовка запроса
-            var url = string.Format("{0}/api/{1}/checkAddress?login={2}", "https://api.lanviza.example", "1", "alvavio");
+            var url = string.Format("{0}/api/{1}/checkAddress?login={2}", AppConfig.Delivery.ApiUrl, AppConfig.Delivery.ApiVersion, AppConfig.Delivery.Login);
             
             address.Utstamp = UtilShared.GetUnixTimeStamp();
 
@@ -333,7 +333,7 @@ namespace LanviZa
                 return null;
 
             //2. Подготовка запроса
-            var url = string.Format("{0}/api/{1}/checkCreateOrder?login={2}", "https://api.lanviza.example", "1", "alvavio");
+            var url = string.Format("{0}/api/{1}/checkCreateOrder?login={2}", AppConfig.Delivery.ApiUrl, AppConfig.Delivery.ApiVersion, AppConfig.Delivery.Login);
 
             orderRequest.Utstamp = UtilShared.GetUnixTimeStamp();
 
@@ -430,7 +430,7 @@ namespace LanviZa
                 return null;
 
             //2. Подготовка запроса
-            var url = string.Format("{0}/api/{1}/createOrder?login={2}", "https://api.lanviza.example", "1", "alvavio");
+            var url = string.Format("{0}/api/{1}/createOrder?login={2}", AppConfig.Delivery.ApiUrl, AppConfig.Delivery.ApiVersion, AppConfig.Delivery.Login);
 
             orderRequest.Utstamp = UtilShared.GetUnixTimeStamp();
 
@@ -517,7 +517,7 @@ namespace LanviZa
                 return null;
 
             //2. Подготовка запроса
-            var url = string.Format("{0}/api/{1}/getOrderInfo?login={2}&orderId={3}", "https://api.lanviza.example", "1", "alvavio", orderId);
+            var url = string.Format("{0}/api/{1}/getOrderInfo?login={2}&orderId={3}", AppConfig.Delivery.ApiUrl, AppConfig.Delivery.ApiVersion, AppConfig.Delivery.Login, orderId);
 
             var headers = string.Format("{0}\n{1}\n{2}", "GET", url.Replace("http://", "").Replace("https://", ""), SignatureVersion);
             var signature = UtilShared.SignRequest(headers);
@@ -595,7 +595,7 @@ namespace LanviZa
                 return null;
 
             //2. Подготовка запроса
-            var url = string.Format("{0}/api/{1}/createOrder2?login={2}", "https://api.lanviza.example", "1", "alvavio");
+            var url = string.Format("{0}/api/{1}/createOrder2?login={2}", AppConfig.Delivery.ApiUrl, AppConfig.Delivery.ApiVersion, AppConfig.Delivery.Login);
 
             orderRequest.Utstamp = UtilShared.GetUnixTimeStamp();
 

@@ -6,7 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace LanviZa
+namespace DeliveryMobile
 {
     public static partial class ApiDeliveryWorker
     {
@@ -22,7 +22,7 @@ namespace LanviZa
                 if (UtilShared.IsNull(token)) return null;
 
                 string url =
-                    $"https://api.food-orders.example/api/1/bonus/checkCode?login=alvavio";
+                    $"{AppConfig.Delivery.ApiUrl}/api/{AppConfig.Delivery.ApiVersion}/bonus/checkCode?login={AppConfig.Delivery.Login}";
 
                 var post = new CheckCodeRequest
                 {
@@ -213,7 +213,7 @@ namespace LanviZa
                 if (customerId == Guid.Empty) customerId = null;
 
                 string url =
-                    $"https://api.food-orders.example/api/1/bonus/getCustomer?login=alvavio";
+                    $"{AppConfig.Delivery.ApiUrl}/api/{AppConfig.Delivery.ApiVersion}/bonus/getCustomer?login={AppConfig.Delivery.Login}";
 
                 var post = new GetCustomerRequest
                 {
@@ -362,7 +362,7 @@ namespace LanviZa
                 if (UtilShared.IsNull(token)) return null;
 
                 string url =
-                    $"https://api.food-orders.example/api/1/bonus/addCustomerCardNew?login=alvavio";
+                    $"{AppConfig.Delivery.ApiUrl}/api/{AppConfig.Delivery.ApiVersion}/bonus/addCustomerCardNew?login={AppConfig.Delivery.Login}";
 
                 var post = new AddCustomerCardRequest
                 {
@@ -494,7 +494,7 @@ namespace LanviZa
                 if (UtilShared.IsNull(token)) return null;
 
                 string url =
-                    $"https://api.food-orders.example/api/1/bonus/customerUpdate?login=alvavio";
+                    $"{AppConfig.Delivery.ApiUrl}/api/{AppConfig.Delivery.ApiVersion}/bonus/customerUpdate?login={AppConfig.Delivery.Login}";
 
                 var post = new CustomersUpdateRequest
                 {
@@ -639,7 +639,7 @@ namespace LanviZa
                 string token = await GetTokenAsync(true); // токен всегда проверяется
                 if (UtilShared.IsNull(token)) return null;
 
-                string url = $"https://api.food-orders.example/api/1/bonus/calculateCheckinResult?login=alvavio&{(isRecalculateWithDiscount ? "isRecalculateWithDiscount" : string.Empty)}";
+                string url = $"{AppConfig.Delivery.ApiUrl}/api/{AppConfig.Delivery.ApiVersion}/bonus/calculateCheckinResult?login={AppConfig.Delivery.Login}&{(isRecalculateWithDiscount ? "isRecalculateWithDiscount" : string.Empty)}";
 
                 orderRequest.Utstamp = UtilShared.GetUnixTimeStamp();
 
