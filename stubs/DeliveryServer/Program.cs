@@ -151,9 +151,43 @@ public class MailStore(ServerStore store) : MessageStore
 {
 	public override Task<SmtpServer.Protocol.SmtpResponse> SaveAsync(ISessionContext context, IMessageTransaction transaction, ReadOnlySequence<byte> buffer, CancellationToken ct)
 	{
-		var text = Encoding.UTF8.GetString(buffer.ToArray());
+		var text = Decode(Encoding.UTF8.GetString(buffer.ToArray()));
 		lock (store.Mails) store.Mails.Add(text);
-		Console.WriteLine($"Mail from {transaction.From?.User}@{transaction.From?.Host} to {string.Join(", ", transaction.To.Select(t => t.User + "@" + t.Host))}");
+		Console.WriteLine($"Mail from {transaction.From?.User}@{transaction.From?.Host} to {string.Join(", ", transaction.To.Select(t => t.User + "@" + t.Host))}: "
+			+ text.Split('\n').FirstOrDefault(l => l.StartsWith("Subject:", StringComparison.OrdinalIgnoreCase))?.Trim());
 		return Task.FromResult(SmtpServer.Protocol.SmtpResponse.Ok);
+	}
+
+	/// <summary>The message as readable text: headers with encoded words decoded, base64 / quoted-printable parts decoded</summary>
+	public static string Decode(string raw)
+	{
+		var words = new System.Text.RegularExpressions.Regex(@"=\?([^?]+)\?([BbQq])\?([^?]*)\?=");
+		string Word(System.Text.RegularExpressions.Match m) => m.Groups[2].Value.ToUpperInvariant() == "B"
+			? Encoding.UTF8.GetString(Convert.FromBase64String(m.Groups[3].Value)) : Qp(m.Groups[3].Value.Replace('_', ' '));
+		var sb = new StringBuilder();
+		foreach (var part in System.Text.RegularExpressions.Regex.Split(raw, @"\r?\n--[^\r\n]*\r?\n"))
+		{
+			var i = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+			var head = i < 0 ? part : part[..i];
+			var body = i < 0 ? "" : part[(i + 4)..];
+			var enc = head.ToLowerInvariant();
+			try
+			{
+				if (enc.Contains("content-transfer-encoding: base64")) body = Encoding.UTF8.GetString(Convert.FromBase64String(new string(body.Where(ch => !char.IsWhiteSpace(ch)).ToArray())));
+				else if (enc.Contains("content-transfer-encoding: quoted-printable")) body = Qp(body.Replace("=\r\n", ""));
+			}
+			catch { }
+			sb.Append(words.Replace(head, Word)).Append("\r\n\r\n").Append(body).Append("\r\n");
+		}
+		return sb.ToString();
+	}
+
+	static string Qp(string s)
+	{
+		var bytes = new List<byte>();
+		for (int i = 0; i < s.Length; i++)
+			if (s[i] == '=' && i + 2 < s.Length && Uri.IsHexDigit(s[i + 1]) && Uri.IsHexDigit(s[i + 2])) { bytes.Add(Convert.ToByte(s.Substring(i + 1, 2), 16)); i += 2; }
+			else bytes.AddRange(Encoding.UTF8.GetBytes(s[i].ToString()));
+		return Encoding.UTF8.GetString(bytes.ToArray());
 	}
 }

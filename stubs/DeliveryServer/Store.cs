@@ -70,7 +70,7 @@ public class ServerStore
 	static JsonObject Load(string name)
 	{
 		using var s = typeof(ServerStore).Assembly.GetManifestResourceStream("data/" + name);
-		return (JsonObject)JsonNode.Parse(s);
+		return (JsonObject)JsonNode.Parse(s, null, new System.Text.Json.JsonDocumentOptions { CommentHandling = System.Text.Json.JsonCommentHandling.Skip });
 	}
 
 	public static string Digits(string phone) => new string((phone ?? "").Where(char.IsDigit).ToArray());
