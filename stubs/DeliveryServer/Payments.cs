@@ -49,7 +49,8 @@ public static partial class Api
 		if (id == null || sum <= 0) return Fail("Не удалось зарегистрировать платёж");
 		var p = c.Store.Register(gateway, id, sum);
 		p.ExternalId = ext;
-		var url = $"{c.Base}/pay/{p.Id}";
+		// страница банка замены отвечает сразу: отказ, если тест заранее не оплатил платёж
+		var url = $"{c.Base}/pay/{p.Id}/{(p.Paid ? "success" : "fail")}";
 		return Ok(new JsonObject
 		{
 			["paymentId"] = p.Id, ["invoiceId"] = p.Id, ["uid"] = p.Id, ["token"] = p.Id,
