@@ -68,9 +68,10 @@ namespace DeliveryMobile
         /// <summary>
         /// Сумма без копеек
         /// </summary>
-        public static string ToCurrencyShortStr(this decimal value)
+        public static string ToCurrencyShortStr(this decimal value, bool withSymbol = true)
         {
-            return $"{decimal.Round(value).ToString("#,0", moneyFormat)} {Util.Currency}";
+            var str = decimal.Round(value).ToString("#,0", moneyFormat);
+            return withSymbol ? $"{str} {Util.Currency}" : str;
         }
 
         /// <summary>
