@@ -1,16 +1,6 @@
 // Stand-in for Mono.Android namespaces (and of Xamarin packages) that the app only imports: one internal type keeps each `using` valid.
 namespace Android { internal static class NamespacePlaceholder { } }
 namespace Android.Telephony { internal static class NamespacePlaceholder { } }
-namespace Android.Text.Method { internal static class NamespacePlaceholder { } }
-namespace Android.Views.InputMethods { internal static class NamespacePlaceholder { } }
-namespace Android.Provider { internal static class NamespacePlaceholder { } }
-namespace Android.Media { internal static class NamespacePlaceholder { } }
-namespace Android.Locations { internal static class NamespacePlaceholder { } }
-namespace Android.Webkit { internal static class NamespacePlaceholder { } }
-namespace Android.Views.Animations { internal static class NamespacePlaceholder { } }
-namespace Android.Text { internal static class NamespacePlaceholder { } }
-namespace Android.Views { internal static class NamespacePlaceholder { } }
-namespace Android.Widget { internal static class NamespacePlaceholder { } }
 namespace Org.Json { internal static class NamespacePlaceholder { } }
 namespace Xamarin.Essentials { internal static class NamespacePlaceholder { } }
 namespace ModernHttpClient { internal static class NamespacePlaceholder { } }

@@ -420,6 +420,11 @@ namespace Android.Content.Res
 		public class Theme : Java.Lang.Object
 		{
 		}
+
+		public class NotFoundException : Java.Lang.RuntimeException
+		{
+			public NotFoundException(string name) : base(name) { }
+		}
 	}
 
 	public class Configuration : Java.Lang.Object

@@ -250,6 +250,9 @@ namespace Android.Graphics
 		public static Typeface Create(Typeface family, TypefaceStyle style) => new Typeface();
 	}
 
+	public class Paint : Java.Lang.Object { }
+	public class Canvas : Java.Lang.Object { }
+
 	public enum TypefaceStyle { Normal = 0, Bold = 1, Italic = 2, BoldItalic = 3 }
 }
 

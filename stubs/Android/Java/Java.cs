@@ -195,3 +195,18 @@ namespace Java.Nio.Channels { internal static class NamespacePlaceholder { } }
 
 namespace Javax.Crypto { internal static class NamespacePlaceholder { } }
 namespace Javax.Crypto.Spec { internal static class NamespacePlaceholder { } }
+
+namespace Java.Lang
+{
+	public class IllegalStateException : RuntimeException
+	{
+		public IllegalStateException() { }
+		public IllegalStateException(string message) : base(message) { }
+	}
+
+	public class IllegalArgumentException : RuntimeException
+	{
+		public IllegalArgumentException() { }
+		public IllegalArgumentException(string message) : base(message) { }
+	}
+}
