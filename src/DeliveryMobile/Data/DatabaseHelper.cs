@@ -50,13 +50,10 @@ namespace DeliveryMobile
 				text = ReadText(name);
 			}
 
-			if (UtilShared.IsNull(text))
-				return default;
-
-			if (isCrypt && !text.StartsWith("[") && !text.StartsWith("{"))
+			if (isCrypt && UtilShared.IsNotNull(text) && !text.StartsWith("[") && !text.StartsWith("{"))
 				text = AesCrypt.DecryptString(text);
 
-			return JsonConvert.DeserializeObject<T>(text, jsonSettings);
+			return UtilShared.IsNull(text) ? default : JsonConvert.DeserializeObject<T>(text, jsonSettings);
 		}
 
 		private static string ReadText(string name)
@@ -590,7 +587,7 @@ namespace DeliveryMobile
 
 		public static Task<List<History>> GetHistoryListAsync() => Task.Run(() => GetHistoryList());
 
-		public static Task<History> GetHistoryAsync(Guid orderId) => Task.Run(() => GetHistoryList().Find(h => h.OrderId == orderId || h.LocalId == orderId));
+		public static Task<History> GetHistoryAsync(Guid orderId) => Task.Run(() => GetHistoryList().Find(h => h.OrderId == orderId));
 
 		public static void SaveHistoryList(List<History> list) => Save("history", (list ?? new List<History>()).Where(h => h.Kind == History.HistoryKind.Order).ToList(), true);
 
