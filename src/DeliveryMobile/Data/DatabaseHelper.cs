@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Android.App;
 using Android.Graphics;
 using Newtonsoft.Json;
 using Path = System.IO.Path;
@@ -21,8 +20,8 @@ namespace DeliveryMobile
 
 		private static readonly JsonSerializerSettings jsonSettings = new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore };
 
-		// Личная папка приложения (files)
-		private static string DataFolder => Application.Context.FilesDir.AbsolutePath;
+		// Личная папка приложения (на Android - files приложения)
+		private static string DataFolder => Environment.GetFolderPath(Environment.SpecialFolder.Personal);
 
 		private static string DatabaseFolder => Path.Combine(DataFolder, "database");
 
