@@ -865,14 +865,14 @@ namespace Android.App
 	[Flags]
 	public enum StartCommandFlags { Redelivery = 1, Retry = 2 }
 
-	public abstract class Service : ContextWrapper
+	public class Service : ContextWrapper
 	{
 		protected Service() { }
 		protected Service(IntPtr javaReference, JniHandleOwnership transfer) { }
 		public virtual void OnCreate() { }
 		public virtual StartCommandResult OnStartCommand(Intent intent, [GeneratedEnum] StartCommandFlags flags, int startId) => StartCommandResult.Sticky;
 		public virtual void OnDestroy() { }
-		public abstract IBinder OnBind(Intent intent);
+		public virtual IBinder OnBind(Intent intent) => null;
 		public void StopSelf() { }
 		public Application Application => AndroidHost.Current?.Application;
 	}

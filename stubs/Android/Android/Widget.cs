@@ -341,9 +341,11 @@ namespace Android.Widget
 	{
 		string textOn = "ON", textOff = "OFF";
 
-		public ToggleButton(Context context) : base(context) { }
-		public ToggleButton(Context context, Android.Util.IAttributeSet attrs) : base(context, attrs) { }
-		public ToggleButton(Context context, Android.Util.IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
+		public ToggleButton(Context context) : base(context) { Text = textOff; }
+		public ToggleButton(Context context, Android.Util.IAttributeSet attrs) : base(context, attrs) { Text = textOff; }
+		public ToggleButton(Context context, Android.Util.IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { Text = textOff; }
+
+		protected override void OnFinishInflate() => Text = Checked ? textOn : textOff;
 
 		public string TextOn { get => textOn; set => textOn = value; }
 		public string TextOff { get => textOff; set => textOff = value; }
