@@ -242,7 +242,7 @@ namespace Android.Gms.Maps.Model
 		public sealed class Builder : Java.Lang.Object
 		{
 			LatLng target = new LatLng(0, 0);
-			float zoom, tilt, bearing;
+			float zoom, tilt;
 
 			public Builder Target(LatLng location)
 			{
@@ -262,7 +262,7 @@ namespace Android.Gms.Maps.Model
 				return this;
 			}
 
-			public CameraPosition Build() => new CameraPosition(target, zoom, tilt, bearing);
+			public CameraPosition Build() => new CameraPosition(target, zoom, tilt, 0);
 		}
 	}
 
