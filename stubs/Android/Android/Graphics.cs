@@ -250,8 +250,85 @@ namespace Android.Graphics
 		public static Typeface Create(Typeface family, TypefaceStyle style) => new Typeface();
 	}
 
-	public class Paint : Java.Lang.Object { }
-	public class Canvas : Java.Lang.Object { }
+	/// <summary>Drawing does not draw: paints and canvases keep their settings only.</summary>
+	public class Paint : Java.Lang.Object
+	{
+		public Paint() { }
+		public Paint(PaintFlags flags) { AntiAlias = flags.HasFlag(PaintFlags.AntiAlias); }
+		public bool AntiAlias { get; set; }
+		public Color Color { get; set; }
+		public float StrokeWidth { get; set; }
+		public float TextSize { get; set; }
+		public Style PaintStyle { get; set; }
+		public Shader Shader { get; private set; }
+		public ColorFilter ColorFilter { get; private set; }
+		public Shader SetShader(Shader shader) => Shader = shader;
+		public ColorFilter SetColorFilter(ColorFilter filter) => ColorFilter = filter;
+		public void SetStyle(Style style) => PaintStyle = style;
+
+		public enum Style { Fill = 0, Stroke = 1, FillAndStroke = 2 }
+	}
+
+	[Flags]
+	public enum PaintFlags { AntiAlias = 1, FilterBitmap = 2, Dither = 4, UnderlineText = 8, StrikeThruText = 16, FakeBoldText = 32 }
+
+	public class Canvas : Java.Lang.Object
+	{
+		public Canvas() { }
+		public Canvas(Bitmap bitmap) { Bitmap = bitmap; }
+		public Bitmap Bitmap { get; }
+		public void DrawRoundRect(RectF rect, float rx, float ry, Paint paint) { }
+		public void DrawRect(RectF rect, Paint paint) { }
+		public void DrawRect(Rect rect, Paint paint) { }
+		public void DrawCircle(float cx, float cy, float radius, Paint paint) { }
+		public void DrawBitmap(Bitmap bitmap, float left, float top, Paint paint) { }
+		public void DrawBitmap(Bitmap bitmap, Rect src, Rect dst, Paint paint) { }
+		public void DrawColor(Color color) { }
+		public void DrawText(string text, float x, float y, Paint paint) { }
+	}
+
+	public class RectF : Java.Lang.Object
+	{
+		public RectF() { }
+		public RectF(float left, float top, float right, float bottom) { Left = left; Top = top; Right = right; Bottom = bottom; }
+		public float Left { get; set; }
+		public float Top { get; set; }
+		public float Right { get; set; }
+		public float Bottom { get; set; }
+		public float Width() => Right - Left;
+		public float Height() => Bottom - Top;
+	}
+
+	public class Shader : Java.Lang.Object
+	{
+		public enum TileMode { Clamp = 0, Repeat = 1, Mirror = 2 }
+	}
+
+	public class BitmapShader : Shader
+	{
+		public BitmapShader(Bitmap bitmap, TileMode tileX, TileMode tileY) { Bitmap = bitmap; }
+		public Bitmap Bitmap { get; }
+	}
+
+	public class ColorFilter : Java.Lang.Object { }
+
+	public class ColorMatrix : Java.Lang.Object
+	{
+		public float Saturation { get; private set; } = 1;
+		public void SetSaturation(float sat) => Saturation = sat;
+	}
+
+	public class ColorMatrixColorFilter : ColorFilter
+	{
+		public ColorMatrixColorFilter(ColorMatrix matrix) { Matrix = matrix; }
+		public ColorMatrix Matrix { get; }
+	}
+
+	public class PorterDuffColorFilter : ColorFilter
+	{
+		public PorterDuffColorFilter(Color color, PorterDuff.Mode mode) { Color = color; }
+		public Color Color { get; }
+	}
 
 	public enum TypefaceStyle { Normal = 0, Bold = 1, Italic = 2, BoldItalic = 3 }
 }

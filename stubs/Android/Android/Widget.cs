@@ -234,9 +234,6 @@ namespace Android.Widget
 		}
 	}
 
-	[Flags]
-	public enum PaintFlags { AntiAlias = 1, UnderlineText = 8, StrikeThruText = 16, FakeBoldText = 32 }
-
 	public class EditText : TextView
 	{
 		public EditText(Context context) : base(context) { Init(); }
@@ -391,7 +388,10 @@ namespace Android.Widget
 		public void SetColorFilter(Color color) => ColorFilter = color;
 		public void SetColorFilter(Color color, PorterDuff.Mode mode) => ColorFilter = color;
 		public void SetColorFilter(int color, PorterDuff.Mode mode) => ColorFilter = new Color(color);
-		public void ClearColorFilter() => ColorFilter = null;
+		public void ClearColorFilter() { ColorFilter = null; Filter = null; }
+		/// <summary>A ColorFilter object set (e.g. a grey-scale ColorMatrixColorFilter), or null.</summary>
+		public ColorFilter Filter { get; private set; }
+		public void SetColorFilter(ColorFilter cf) => Filter = cf;
 		public void SetAdjustViewBounds(bool adjustViewBounds) { }
 		public void SetMaxHeight(int maxHeight) { }
 		public void SetMaxWidth(int maxWidth) { }
