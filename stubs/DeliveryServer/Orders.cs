@@ -20,7 +20,7 @@ public static partial class Api
 	static (decimal Sum, string Problem) ItemsSum(Call c, JsonArray items)
 	{
 		decimal sum = 0;
-		foreach (var item in items)
+		foreach (var item in items.Where(i => !B(i, "isDeliveryService")))   // услугу доставки замена не назначает
 		{
 			var product = c.Store.Product(G(item, "id"));
 			if (product == null || B(product, "isntIncludedInMenu")) return (0, $"Товар «{S(item, "name")}» не найден в меню");
