@@ -101,7 +101,7 @@ namespace DeliveryMobile
 			{
 				if (shortCodeIsCamera)
 					return;
-				btnClear.SetVisible(IsNotNull(e1.Text) || IsNotNull(e2.Text), false);
+				btnClear.SetVisible(UtilShared.IsNotNull(e1.Text) || UtilShared.IsNotNull(e2.Text), false);
 				if (e1.Text.Length == 4)
 				{
 					if (e2.Text.Length == 4)
@@ -120,7 +120,7 @@ namespace DeliveryMobile
 			{
 				if (shortCodeIsCamera)
 					return;
-				btnClear.SetVisible(IsNotNull(e1.Text) || IsNotNull(e2.Text), false);
+				btnClear.SetVisible(UtilShared.IsNotNull(e1.Text) || UtilShared.IsNotNull(e2.Text), false);
 				if (e2.Text.Length == 4)
 				{
 					if (e1.Text.Length == 4)
@@ -293,7 +293,7 @@ namespace DeliveryMobile
 			SetTextColor(AppColor.FormText, lblDescription);
 
 			var userCardNumber = AppSettings.BonusSystem.UserCardNumber;
-			lblDescription.SetVisible(IsNotNull(userCardNumber), false);
+			lblDescription.SetVisible(UtilShared.IsNotNull(userCardNumber), false);
 
 			configExternal = AppConfig.External;
 			imgBarCode = configExternal.BarCodeType == BarCodeTypeEnum.QR ? imgQR : imgCode128;
@@ -316,7 +316,7 @@ namespace DeliveryMobile
 
 			try
 			{
-				if (IsNotNull(userCardNumber))
+				if (UtilShared.IsNotNull(userCardNumber))
 				{
 					res = await ShowBarCode(imgBarCode, viewWidth, AppSettings.BonusSystem.UserCardTrack);
 					lblDescription.SetVisible(imgBarCode.IsVisible(), false);
@@ -370,7 +370,7 @@ namespace DeliveryMobile
 				{
 					if (addCardResponse.ErrorCode == Bonus.ErrorCode.Error)
 					{
-						if (IsNotNull(addCardResponse.Problem))
+						if (UtilShared.IsNotNull(addCardResponse.Problem))
 							ToastShow(addCardResponse.Problem, ToastLength.Short, context);
 					}
 					else
@@ -396,7 +396,7 @@ namespace DeliveryMobile
 		{
 			if (imageView.GetIdentity() == track)
 				return true;
-			if (IsNotNull(track))
+			if (UtilShared.IsNotNull(track))
 			{
 				var image = await GetBarcodeAsync(imageView, track, viewWidth);
 				if (image != null)
@@ -423,7 +423,7 @@ namespace DeliveryMobile
 			try
 			{
 				var shortCode = await GetCodeByCamera(this);
-				if (IsNull(shortCode))
+				if (UtilShared.IsNull(shortCode))
 					return;
 				if (shortCode.Length != 9 || shortCode.IndexOf('-') != 4)
 				{
@@ -434,7 +434,7 @@ namespace DeliveryMobile
 				e1.SetText(shortCode.Substring(0, 4));
 				e2.SetText(shortCode.Substring(5, 4));
 				shortCodeIsCamera = false;
-				btnClear.SetVisible(IsNotNull(e1.Text) || IsNotNull(e2.Text), false);
+				btnClear.SetVisible(UtilShared.IsNotNull(e1.Text) || UtilShared.IsNotNull(e2.Text), false);
 
 				btnCheckinOrder_Click(btnCheckinOrder, null);
 			}
@@ -472,7 +472,7 @@ namespace DeliveryMobile
 
 		public static async Task CheckinOrder(string shortCode, object context)
 		{
-			if (IsNull(shortCode) || shortCode.Length != 9 || shortCode.IndexOf('-') != 4)
+			if (UtilShared.IsNull(shortCode) || shortCode.Length != 9 || shortCode.IndexOf('-') != 4)
 			{
 				new PopupSimpleDialog("Заказ", "Ваш код неверный", "OK", null).Show(context);
 				return;
@@ -485,9 +485,9 @@ namespace DeliveryMobile
 			{
 				if (response.ErrorCode == Bonus.ErrorCode.NoError)
 				{
-					if (IsNotNull(response.Number))
+					if (UtilShared.IsNotNull(response.Number))
 						title += $" №{response.Number}";
-					message = IsNotNull(response.DisplayMessage) ? response.DisplayMessage : "Вы успешно авторизовались в заказе";
+					message = UtilShared.IsNotNull(response.DisplayMessage) ? response.DisplayMessage : "Вы успешно авторизовались в заказе";
 				}
 			}
 

@@ -245,7 +245,7 @@ namespace DeliveryMobile
                 if (ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.AccessFineLocation) != (int)ContentPermission.Granted ||
                     ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.AccessCoarseLocation) != (int)ContentPermission.Granted)
                 {
-                    Application.RequestPermissions(this, new String[]{
+                    ActivityCompat.RequestPermissions(this, new String[]{
                         Android.Manifest.Permission.AccessFineLocation,
                         Android.Manifest.Permission.AccessCoarseLocation
                     }, 1);

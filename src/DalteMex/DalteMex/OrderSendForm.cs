@@ -595,7 +595,7 @@ namespace DeliveryMobile
                 }
             }
             eCardMonth.SetCursorVisible(e.HasFocus);
-            if (eCardMonth.IsFocused() || eCardMonth.Text.Length == 0)
+            if (eCardMonth.IsFocused || eCardMonth.Text.Length == 0)
                 return;
             else
             {
@@ -651,7 +651,7 @@ namespace DeliveryMobile
                 }
             }
             eCardYear.SetCursorVisible(e.HasFocus);
-            if (eCardYear.IsFocused() || eCardYear.Text.Length == 0)
+            if (eCardYear.IsFocused || eCardYear.Text.Length == 0)
                 return;
             else
             {

@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.NetworkInformation;
 
 using Android.App;
 using Android.Content;
 using Android.Content.PM;
 using Android.Gms.Common;
 using Android.Graphics;
-using Android.Net;
 using Android.Util;
 using Android.Views;
 using Android.Views.InputMethods;
@@ -200,14 +200,18 @@ namespace DeliveryMobile
 
         #region Сеть и сервисы
         /// <summary>
-        /// Есть ли подключение к сети
+        /// Есть ли подключение к сети (включенный сетевой интерфейс; сервер может быть и на этом же устройстве)
         /// </summary>
         public static bool IsOnline(object context)
         {
-            var ctx = (context as Context) ?? UtilContext ?? Application.Context;
-            var connectivityManager = (ConnectivityManager)ctx?.GetSystemService(Context.ConnectivityService);
-            var networkInfo = connectivityManager?.ActiveNetworkInfo;
-            return networkInfo != null && networkInfo.IsConnected;
+            try
+            {
+                return NetworkInterface.GetAllNetworkInterfaces().Any(x => x.OperationalStatus == OperationalStatus.Up);
+            }
+            catch
+            {
+                return NetworkInterface.GetIsNetworkAvailable();
+            }
         }
 
         public static bool CheckGooglePlayServiceAvailability(Activity activity)

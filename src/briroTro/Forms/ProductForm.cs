@@ -11,7 +11,6 @@ using Newtonsoft.Json;
 using Square.Picasso;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using static DeliveryMobile.TabHostForm.UpdateImageProgress;

@@ -3,8 +3,7 @@ namespace DeliveryMobile
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using ApiDeliveryWorker;
-    using ApiDeliveryWorker.Bonus;
+    using static DeliveryMobile.ApiDeliveryWorker.Bonus;
 
     public static class CreateOrderHelper
     {
