@@ -330,7 +330,9 @@ namespace Android.StandIn
 			string[] newToasts;
 			lock (toasts) { newToasts = toasts.Skip(toastsShown).ToArray(); toastsShown = toasts.Count; }
 			foreach (var t in newToasts) sb.AppendLine("Toast: " + t);
-			lock (errors) foreach (var e in errors.Skip(errorsShown)) sb.AppendLine("Error: " + e.GetType().Name + ": " + e.Message);
+			lock (errors)
+				foreach (var e in errors.Skip(errorsShown))
+					sb.AppendLine("Error: " + e.GetType().Name + ": " + e.Message + " " + e.StackTrace?.Split('\n').FirstOrDefault()?.Trim());
 			lock (errors) errorsShown = errors.Count;
 			return sb.ToString();
 		});
