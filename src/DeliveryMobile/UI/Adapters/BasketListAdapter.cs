@@ -214,6 +214,8 @@ namespace DeliveryMobile
             }
 
             bool isProduct = item.ItemType == BasketItemType.Product;
+            // доступность блюда в выбранном заведении
+            bool isSale = product.IsSaleByTerminal;
 
             // заголовок перед первым подарком/рекомендацией
             if (!isProduct && (position == 0 || items[position - 1].ItemType != item.ItemType))
@@ -225,7 +227,7 @@ namespace DeliveryMobile
 
             holder.vCard.SetVisible(true);
             holder.vCard.SetIdentity(item.Id);
-            holder.vCard.Alpha = item.IsSaleByTerminal || !isProduct ? 1.0f : 0.5f;
+            holder.vCard.Alpha = isSale || !isProduct ? 1.0f : 0.5f;
 
             holder.lblName.SetText(AppConfig.ProductTextUpper ? product.Name?.ToUpper() : product.Name);
 
@@ -239,7 +241,7 @@ namespace DeliveryMobile
             holder.lblModifier.SetVisible(modifierText.IsNotNull(), true);
             holder.lblModifier.SetText(modifierText);
 
-            holder.lblUnavailable.SetVisible(isProduct && !item.IsSaleByTerminal, true);
+            holder.lblUnavailable.SetVisible(isProduct && !isSale, true);
             holder.lblUnavailable.SetText("Блюдо недоступно для заказа в текущем заведении");
 
             // фото и стикер
@@ -270,7 +272,7 @@ namespace DeliveryMobile
                 holder.lblCount.SetText(item.Count.ToString());
                 holder.btnMinus.Tag = item.Id.ToString();
                 holder.btnPlus.Tag = item.Id.ToString();
-                holder.vCount.SetVisible(item.IsSaleByTerminal, true);
+                holder.vCount.SetVisible(isSale, true);
                 holder.btnAddBasket.SetHidden(true);
             }
             else
