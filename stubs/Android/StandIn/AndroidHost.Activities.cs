@@ -23,8 +23,21 @@ namespace Android.StandIn
 
 		/// <summary>The top-level activities, bottom first (children of groups are not listed).</summary>
 		public IReadOnlyList<Activity> Activities { get { lock (stack) return stack.ToArray(); } }
-		/// <summary>The shown dialogs, the top one last.</summary>
-		public IReadOnlyList<Dialog> Dialogs { get { lock (dialogs) return dialogs.ToArray(); } }
+		/// <summary>The shown dialogs of the top activity (a dialog of an activity under it is hidden), the top one last.</summary>
+		public IReadOnlyList<Dialog> Dialogs
+		{
+			get
+			{
+				var top = Top;
+				lock (dialogs) return dialogs.Where(d => !(d.Context is Activity a) || RootOf(a) == top).ToArray();
+			}
+		}
+
+		static Activity RootOf(Activity a)
+		{
+			while (a.Parent != null) a = a.Parent;
+			return a;
+		}
 		/// <summary>Every toast text shown, in order.</summary>
 		public IReadOnlyList<string> Toasts { get { lock (toasts) return toasts.ToArray(); } }
 		/// <summary>Intents that no activity of the app handles (browser, dialer, maps, contact pick …), in order.</summary>
@@ -52,7 +65,9 @@ namespace Android.StandIn
 		}
 		internal void DismissDialogsOf(Activity a)
 		{
-			foreach (var d in Dialogs.Where(d => d.Context == a)) d.Dismiss();
+			Dialog[] all;
+			lock (dialogs) all = dialogs.Where(d => d.Context == a).ToArray();
+			foreach (var d in all) d.Dismiss();
 		}
 
 		internal void AddNotification(string tag, int id, Notification n)
