@@ -1,6 +1,5 @@
 // Stand-in for the person holding the phone: starts the app and drives its screens (tap, type, pick, back …) and describes what is shown.
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Stopwatch = System.Diagnostics.Stopwatch;
 using DiagnosticListener = System.Diagnostics.DiagnosticListener;
@@ -19,15 +18,6 @@ namespace Android.StandIn
 {
 	public sealed partial class AndroidHost
 	{
-		/// <summary>Delivers a Firebase message (its data) to the app; set by the Firebase Messaging stand-in.</summary>
-		public static Action<IDictionary<string, string>> PushHook { get; set; }
-
-		/// <summary>The Firebase token the app gets (FirebaseMessaging.GetToken).</summary>
-		public string PushToken { get; set; } = "standin-fcm-" + Guid.NewGuid().ToString("N").Substring(0, 16);
-
-		readonly ConcurrentQueue<string> scans = new ConcurrentQueue<string>();
-		readonly ConcurrentQueue<TaskCompletionSource<string>> scanWaiters = new ConcurrentQueue<TaskCompletionSource<string>>();
-
 		/// <summary>
 		/// Starts the app: creates its [Application] class (IntPtr, JniHandleOwnership constructor), calls OnCreate,
 		/// then starts its [Activity(MainLauncher = true)] class, and waits until the UI is idle.
@@ -262,29 +252,33 @@ namespace Android.StandIn
 			WaitIdle(idleTimeoutMs);
 		}
 
-		/// <summary>A Firebase message with this data arrives (through PushHook, set by the Firebase stand-in).</summary>
+		/// <summary>A Firebase message with this data arrives (Firebase Messaging stand-in, on a worker thread as in Firebase).</summary>
 		public void Push(IDictionary<string, string> data, int idleTimeoutMs = 20000)
 		{
-			var hook = PushHook ?? throw new InvalidOperationException("No Firebase messaging stand-in registered (AndroidHost.PushHook)");
-			Task.Run(() => hook(data)).Wait();
+			WaitIdle(idleTimeoutMs);
+			Task.Run(() => Firebase.Messaging.FirebaseStandIn.Deliver(data)).Wait();
 			WaitIdle(idleTimeoutMs);
 		}
 
-		/// <summary>The camera reads this text: the scanner waiting (or the next one) gets it.</summary>
+		/// <summary>The camera reads this text: the open scanner (or the next one) gets it (ZXing.Mobile stand-in).</summary>
 		public void Scan(string text, int idleTimeoutMs = 20000)
 		{
-			if (scanWaiters.TryDequeue(out var waiter)) waiter.TrySetResult(text);
-			else scans.Enqueue(text);
+			WaitIdle(idleTimeoutMs);
+			ZXing.Mobile.MobileBarcodeScanner.Supply(text);
 			WaitIdle(idleTimeoutMs);
 		}
 
-		/// <summary>For the scanner stand-in: the next text the host supplies (Scan).</summary>
-		public Task<string> NextScanAsync()
+		/// <summary>Waits (UI idle between checks) until the condition, evaluated on the calling thread, holds; false on timeout.</summary>
+		public bool WaitFor(Func<bool> condition, int timeoutMs = 20000)
 		{
-			if (scans.TryDequeue(out var text)) return Task.FromResult(text);
-			var tcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-			scanWaiters.Enqueue(tcs);
-			return tcs.Task;
+			var sw = Stopwatch.StartNew();
+			while (true)
+			{
+				WaitIdle(Math.Max(1, timeoutMs - (int)sw.ElapsedMilliseconds));
+				if (condition()) return true;
+				if (sw.ElapsedMilliseconds >= timeoutMs) return false;
+				Thread.Sleep(50);
+			}
 		}
 
 		/// <summary>The web view goes to the URL (a link or a redirect of the page): the client may override it, else it loads.</summary>
