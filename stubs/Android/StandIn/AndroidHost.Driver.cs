@@ -321,6 +321,8 @@ namespace Android.StandIn
 				sb.AppendLine("Dialog: " + (d.Fragment?.GetType().Name ?? d.GetType().Name));
 				Dump(d.Window.DecorView, 1, sb);
 			}
+			var posted = Notifications;
+			for (int i = 0; i < posted.Count; i++) sb.AppendLine($"Notification {i}: {posted[i].Title}: {posted[i].Text}");
 			string[] newToasts;
 			lock (toasts) { newToasts = toasts.Skip(toastsShown).ToArray(); toastsShown = toasts.Count; }
 			foreach (var t in newToasts) sb.AppendLine("Toast: " + t);
