@@ -122,6 +122,7 @@ namespace DeliveryMobile
         public async Task PaymentFinish(bool? isComletePayment = null)
         {
             isPaymentEnd = true;
+            isCheckRequired = false;
             ForceStateToProcess.Invoke();
             CancelTimerPaymentFlow();
             var data = new { orderId = orderExId, paymentId, isComplete = isComletePayment, terminalId = orderRequest.DeliveryTerminalId, isRecurrent };
