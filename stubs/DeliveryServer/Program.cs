@@ -36,6 +36,7 @@ public static class ServerApp
 	public static async Task Main(string[] args)
 	{
 		var h = await StartAsync(0, args);
+		h.Store.Verbose = true;
 		Console.WriteLine($"Delivery API stand-in on {h.BaseUrl}, SMTP on 127.0.0.1:{h.SmtpPort}");
 		await h.App.WaitForShutdownAsync();
 		h.SmtpStop.Cancel();
@@ -98,6 +99,7 @@ public static class ServerApp
 				store.Requests.Add(new ReceivedRequest(r.Method, r.Path + r.QueryString.Value, body, DateTime.Now));
 				reply = Handle(store, ctx, endpoint.Trim('/'), body);
 			}
+			if (store.Verbose) Console.WriteLine($"{r.Method} /api/1/{endpoint} -> {reply["errorCode"]} {reply["displayMessage"] ?? reply["errorMessage"]}");
 			var json = ToJson(reply).Replace("{base}", Base(r));
 			ctx.Response.Headers["Signature"] = SignRequest(requestHeaders, json);
 			ctx.Response.ContentType = "application/json; charset=utf-8";

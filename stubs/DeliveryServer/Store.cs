@@ -39,6 +39,8 @@ public class ServerStore
 	public readonly object Lock = new();
 	public JsonObject Config, Cities, Terminals, Nomenclature;
 	public int SmtpPort;
+	/// <summary>Print each call on the console (command-line start)</summary>
+	public bool Verbose;
 	public readonly Dictionary<string, int> Revisions = new();
 
 	readonly Dictionary<string, (string Phone, bool Confirm, DateTime Expires)> tokens = new();
