@@ -417,16 +417,11 @@ namespace Android.Views
 		public Android.Animation.LayoutTransition LayoutTransition { get; set; }
 
 		public virtual void AddView(View child) => AddView(child, -1);
-		public virtual void AddView(View child, int index)
-		{
-			if (child.LayoutParameters == null)
-				child.LayoutParameters = GenerateDefaultLayoutParams();
-			AddViewInner(child, index);
-		}
+		public virtual void AddView(View child, int index) => AddView(child, index, child.LayoutParameters);
 		public virtual void AddView(View child, LayoutParams @params) => AddView(child, -1, @params);
 		public virtual void AddView(View child, int index, LayoutParams @params)
 		{
-			child.LayoutParameters = @params;
+			child.LayoutParameters = @params == null ? GenerateDefaultLayoutParams() : ConvertLayoutParams(@params);
 			AddViewInner(child, index);
 		}
 		public virtual void AddView(View child, int width, int height) => AddView(child, -1, GenerateLayoutParams(width, height));
@@ -477,6 +472,8 @@ namespace Android.Views
 		public virtual void OnViewRemoved(View child) { }
 
 		protected virtual LayoutParams GenerateDefaultLayoutParams() => new LayoutParams(LayoutParams.WrapContent, LayoutParams.WrapContent);
+		/// <summary>Params of another kind are turned into this group's kind, as addView does (checkLayoutParams/generateLayoutParams).</summary>
+		internal virtual LayoutParams ConvertLayoutParams(LayoutParams p) => p;
 		/// <summary>Layout params of this group's kind for an inflated child.</summary>
 		internal virtual LayoutParams GenerateLayoutParams(int width, int height) => new MarginLayoutParams(width, height);
 

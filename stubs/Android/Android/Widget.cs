@@ -455,6 +455,7 @@ namespace Android.Widget
 
 		protected override ViewGroup.LayoutParams GenerateDefaultLayoutParams() => new LayoutParams(LayoutParams.WrapContent, LayoutParams.WrapContent);
 		internal override ViewGroup.LayoutParams GenerateLayoutParams(int width, int height) => new LayoutParams(width, height);
+		internal override ViewGroup.LayoutParams ConvertLayoutParams(ViewGroup.LayoutParams p) => p as LayoutParams ?? (p is MarginLayoutParams m ? new LayoutParams(m) : new LayoutParams(p));
 
 		public new class LayoutParams : MarginLayoutParams
 		{
@@ -487,6 +488,7 @@ namespace Android.Widget
 
 		protected override ViewGroup.LayoutParams GenerateDefaultLayoutParams() => new LayoutParams(LayoutParams.WrapContent, LayoutParams.WrapContent);
 		internal override ViewGroup.LayoutParams GenerateLayoutParams(int width, int height) => new LayoutParams(width, height);
+		internal override ViewGroup.LayoutParams ConvertLayoutParams(ViewGroup.LayoutParams p) => p as LayoutParams ?? (p is MarginLayoutParams m ? new LayoutParams(m) : new LayoutParams(p));
 
 		public new class LayoutParams : MarginLayoutParams
 		{
@@ -511,6 +513,7 @@ namespace Android.Widget
 		public Drawable Foreground { get; set; }
 		protected override ViewGroup.LayoutParams GenerateDefaultLayoutParams() => new LayoutParams(LayoutParams.MatchParent, LayoutParams.MatchParent);
 		internal override ViewGroup.LayoutParams GenerateLayoutParams(int width, int height) => new LayoutParams(width, height);
+		internal override ViewGroup.LayoutParams ConvertLayoutParams(ViewGroup.LayoutParams p) => p as LayoutParams ?? (p is MarginLayoutParams m ? new LayoutParams(m) : new LayoutParams(p));
 
 		public new class LayoutParams : MarginLayoutParams
 		{

@@ -37,6 +37,7 @@ namespace Android.StandIn
 				return root;
 			}
 			var view = Create(context, e, root);
+			if (root == null) view.LayoutParameters = null;
 			if (view is ViewGroup g) AddChildren(context, e, g);
 			view.FinishInflate();
 			if (root != null && attachToRoot)
