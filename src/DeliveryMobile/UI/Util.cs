@@ -24,8 +24,7 @@ namespace DeliveryMobile
 
         private const string packageTelegram = "org.telegram.messenger";
         private const string packagePayme = "uz.dida.payme";
-        private const string packageGooglePlay = "com.android.vending";
-        private const string packageAppGallery = "com.huawei.appmarket";
+        private const string packageHuaweiServices = "com.huawei.hwid";
 
         /// <summary>
         /// Текущая форма (назначается в OnCreate/OnResume форм)
@@ -230,16 +229,16 @@ namespace DeliveryMobile
         }
 
         /// <summary>
-        /// Магазин, из которого установлено приложение
+        /// Магазин приложений устройства: Google Play при сервисах Google, иначе AppGallery при сервисах Huawei
         /// </summary>
         public static AppStoreType GetAppStore(object context)
         {
             var ctx = (context as Context) ?? UtilContext;
             if (ctx == null)
                 return AppStoreType.None;
-            if (IsPackageInstalled(ctx, packageGooglePlay))
+            if (GoogleApiAvailability.Instance.IsGooglePlayServicesAvailable(ctx) == ConnectionResult.Success)
                 return AppStoreType.GooglePlay;
-            if (IsPackageInstalled(ctx, packageAppGallery))
+            if (IsPackageInstalled(ctx, packageHuaweiServices))
                 return AppStoreType.AppGallery;
             return AppStoreType.None;
         }
