@@ -212,7 +212,7 @@ namespace Android.StandIn
 				wasTop = stack.Last() == a;
 				stack.Remove(a);
 			}
-			if (wasTop) a.MoveTo(LifeState.Started);
+			if (wasTop && a.State == LifeState.Resumed) a.MoveTo(LifeState.Started);
 			var next = Top;
 			var to = a.ResultTo;
 			bool result = to != null && a.RequestCode >= 0 && !to.IsDestroyed;
