@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.NetworkInformation;
+using System.Net.Sockets;
 
 using Android.App;
 using Android.Content;
@@ -199,17 +199,21 @@ namespace DeliveryMobile
 
         #region Сеть и сервисы
         /// <summary>
-        /// Есть ли подключение к сети (включенный сетевой интерфейс; сервер может быть и на этом же устройстве)
+        /// Есть ли доступ к сети: открывается ли соединение с сервером доставки (проверка доступа, как у Android)
         /// </summary>
         public static bool IsOnline(object context)
         {
             try
             {
-                return NetworkInterface.GetAllNetworkInterfaces().Any(x => x.OperationalStatus == OperationalStatus.Up || x.NetworkInterfaceType == NetworkInterfaceType.Loopback);
+                var uri = new System.Uri(AppConfig.Delivery.ApiUrl);
+                using (var client = new TcpClient())
+                {
+                    return client.ConnectAsync(uri.Host, uri.Port).Wait(3000) && client.Connected;
+                }
             }
             catch
             {
-                return NetworkInterface.GetIsNetworkAvailable();
+                return false;
             }
         }
 
