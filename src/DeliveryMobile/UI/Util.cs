@@ -383,7 +383,7 @@ namespace DeliveryMobile
                 item.Measure(0, 0);
                 totalHeight += item.MeasuredHeight;
             }
-            var layoutParams = listView.LayoutParameters;
+            var layoutParams = listView.LayoutParameters ?? new ViewGroup.LayoutParams(ViewGroup.LayoutParams.MatchParent, 0);
             layoutParams.Height = totalHeight + listView.DividerHeight * Math.Max(adapter.Count - 1, 0);
             listView.LayoutParameters = layoutParams;
             listView.RequestLayout();
