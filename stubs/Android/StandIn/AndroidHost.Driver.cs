@@ -194,12 +194,8 @@ namespace Android.StandIn
 			v.Text = text;
 		}, idleTimeoutMs);
 
-		/// <summary>Taps a check box / toggle button (its checked state flips).</summary>
-		public void Check(string idName, int idleTimeoutMs = 20000) => Act(() =>
-		{
-			var v = Need(idName) as CompoundButton ?? throw new InvalidOperationException(idName + " is no checkable button");
-			TapView(v, false);
-		}, idleTimeoutMs);
+		/// <summary>Taps a check box / toggle button (its checked state flips) or a view the app uses as one (an image it swaps).</summary>
+		public void Check(string idName, int idleTimeoutMs = 20000) => Act(() => TapView(Need(idName), false), idleTimeoutMs);
 
 		/// <summary>Taps the row at the position (headers included) of the list / grid.</summary>
 		public void Item(string idName, int position, int idleTimeoutMs = 20000) => Act(() => ItemOnUi(idName, position, false), idleTimeoutMs);
