@@ -9,7 +9,7 @@ namespace DeliveryServer;
 public static partial class Api
 {
 	/// <summary>Gateway calls are signed with the gateways' own keys: not verified here</summary>
-	public static readonly string[] Gateways = ["tinkoff", "yandexkassa", "cloudpayments", "bepaid"];
+	public static readonly string[] Gateways = ["tinkoff", "yandexkassa", "cloudpayments", "bepaid", "sberbank", "paysera", "ecommpay"];
 
 	public static readonly Dictionary<string, Func<Call, JsonObject>> PaymentHandlers = new(StringComparer.OrdinalIgnoreCase)
 	{
