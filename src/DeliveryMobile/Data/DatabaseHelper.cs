@@ -513,15 +513,7 @@ namespace DeliveryMobile
 				.ToList());
 		}
 
-		/// <summary>
-		/// Улицы по городам: пришедшие города заменяют сохраненные
-		/// </summary>
-		public static bool SaveStreetList(List<CityStreet> list)
-		{
-			list ??= new List<CityStreet>();
-			var saved = LoadList<CityStreet>("street").Where(c => !list.Any(x => x.CityId == c.CityId));
-			return Save("street", saved.Concat(list).ToList());
-		}
+		public static bool SaveStreetList(List<CityStreet> list) => Save("street", list ?? new List<CityStreet>());
 
 		/// <summary>
 		/// Терминалы региона (по городам) и заведения
