@@ -298,7 +298,8 @@ namespace DeliveryMobile
             holder.vDiscountFooter.SetVisible(item.Discount > 0, true);
             holder.lblDiscountFooter.SetText("-" + UtilShared.ToCurrencyStr(item.Discount, true));
 
-            holder.vDiscountByPromoCodeFooter.SetVisible(item.DiscountByPromoCode != null, true);
+            // скидка по промокоду - если она есть или промокод введен
+            holder.vDiscountByPromoCodeFooter.SetVisible(item.DiscountByPromoCode > 0 || (item.DiscountByPromoCode != null && UtilShared.IsNotNull(AppSettings.PromoCode)), true);
             holder.lblDiscountByPromoCodeFooter.SetText("-" + UtilShared.ToCurrencyStr(item.DiscountByPromoCode ?? 0, true));
 
             holder.vDeliveryFooter.SetVisible(item.DeliverySum > 0, true);

@@ -140,6 +140,7 @@ namespace DeliveryMobile
             {
                 address = null;
             }
+            address = address?.Trim(' ', ',');
             holder.lblAddress.SetVisible(UtilShared.IsNotNull(address), true);
             holder.lblAddress.SetText(address);
 
