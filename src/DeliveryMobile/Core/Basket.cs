@@ -8,7 +8,7 @@ namespace DeliveryMobile
     /// </summary>
     public class Basket
     {
-        public Guid Id { get; set; }
+        public Guid Id { get; set; } = Guid.NewGuid();
         public Product Product { get; set; }
         public List<OrderItemModifier> ModifierList { get; set; }
         public int Count { get; set; }
@@ -25,7 +25,8 @@ namespace DeliveryMobile
         /// Добавлен автоматически (подарок по акции)
         /// </summary>
         public bool IsAutoAdd { get; set; }
-        public bool IsSaleByTerminal { get; set; }
+        [Newtonsoft.Json.JsonIgnore]
+        public bool IsSaleByTerminal { get { return Product?.IsSaleByTerminal ?? true; } }
         public decimal Discount { get; set; }
         public decimal? DiscountByPromoCode { get; set; }
         public decimal DeliverySum { get; set; }

@@ -688,6 +688,12 @@ namespace DeliveryMobile
             calculateOrderLoyalityStatus = status;
             OnChangeOrderLoyality?.Invoke(loyality);
         }
+        public void ClearOrderLoyality()
+        {
+            tokenOrderLoyality?.Cancel();
+            tokenOrderLoyality = null;
+            calculateOrderLoyalityStatus = AppProcessStatusType.None;
+        }
         public async void CalculateOrderLoyality(RequestSourceEnum requestSource = RequestSourceEnum.Basket, List<Basket> basketList = null,
             OrderTypeEnum orderType = OrderTypeEnum.None, Address address = null,
             Guid? terminalId = null, DateTime? orderTime = null, string deliveryGroupName = null)
