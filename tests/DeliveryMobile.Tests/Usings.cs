@@ -1,1 +1,4 @@
 global using Xunit;
+
+// Приложение и стенд Android - одно на процесс: тесты идут по очереди
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
