@@ -7,7 +7,6 @@ using DeliveryServer;
 namespace DeliveryMobile.Tests;
 
 // Локальная база приложения через код, который ее читает: корзина, меню, история заказов
-[Collection("app")]
 public class DatabaseTests
 {
 	static readonly Guid Margarita = new("a0000000-0000-4000-8000-000000000001");
@@ -18,16 +17,6 @@ public class DatabaseTests
 
 	static JsonObject Node(ServerStore store, string list, Guid id) =>
 		store.Nomenclature[list].AsArray().Cast<JsonObject>().First(x => (string)x["id"] == id.ToString());
-
-	// Приложение на сервере-заменителе; без папки данных - новая пустая папка
-	static AndroidHost StartApp(ServerHandle server, string dataDir = null)
-	{
-		Environment.SetEnvironmentVariable("DELIVERY_API_URL", server.BaseUrl);
-		var host = AndroidHost.Start(typeof(DatabaseHelper).Assembly, dataDir ?? Directory.CreateTempSubdirectory("dm-db-").FullName);
-		if (host.Find("btnAccept") != null)
-			host.Tap("btnAccept");
-		return host;
-	}
 
 	static OrderRequest PrepareOrder() =>
 		CreateOrderHelper.PrepareOrderRequest("9990001122", "Анна", true, false, null, null, 1, null, false, DateTime.Now,
@@ -47,7 +36,7 @@ public class DatabaseTests
 		// у пиццы по умолчанию выбран размер 30 см (+150)
 		Node(server.Store, "productList", Margarita)["groupModifiers"][0]["childModifiers"].AsArray()
 			.Cast<JsonObject>().First(m => (string)m["modifierId"] == Size30.ToString())["defaultAmount"] = 1;
-		var host = StartApp(server);
+		var host = TestApp.Start(server);
 		try
 		{
 			await BasketForm.AddBasketAsync(DatabaseHelper.GetProduct(Margarita));
@@ -75,12 +64,10 @@ public class DatabaseTests
 	public async Task GroupList_ShowsGroupsOfRegionAndOrderType()
 	{
 		await using var server = await ServerApp.StartAsync();
-		// пицца только в другом регионе, роллы - только для доставки (обе - группы блюд, не ссылки)
+		// пицца только в другом регионе, роллы - только для доставки
 		Node(server.Store, "groupList", PizzaGroup)["regionList"] = new JsonArray("Южная область");
 		Node(server.Store, "groupList", RollGroup)["orderTypeList"] = new JsonArray((int)OrderTypeEnum.Delivery);
-		Node(server.Store, "groupList", PizzaGroup).Remove("linkList");
-		Node(server.Store, "groupList", RollGroup).Remove("linkList");
-		var host = StartApp(server);
+		var host = TestApp.Start(server);
 		try
 		{
 			Assert.Equal(new[] { "Роллы" }, GroupNames(host));
@@ -106,7 +93,7 @@ public class DatabaseTests
 	{
 		await using var server = await ServerApp.StartAsync();
 		var dataDir = Directory.CreateTempSubdirectory("dm-db-").FullName;
-		var host = StartApp(server, dataDir);
+		var host = TestApp.Start(server, dataDir);
 		try
 		{
 			await BasketForm.AddBasketAsync(DatabaseHelper.GetProduct(Lemonade), 2);
@@ -123,7 +110,7 @@ public class DatabaseTests
 		// история хранится зашифрованной: телефона в файлах нет
 		Assert.DoesNotContain(Directory.GetFiles(dataDir, "*", SearchOption.AllDirectories), f => File.ReadAllText(f).Contains("9990001122"));
 
-		host = StartApp(server, dataDir);
+		host = TestApp.Start(server, dataDir);
 		try
 		{
 			host.Tab("MenuActivityGroup");
