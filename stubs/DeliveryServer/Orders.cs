@@ -73,10 +73,10 @@ public static partial class Api
 		else
 		{
 			var city = CityOf(c, order["address"]);
-			if (StreetOf(c, city, order["address"]) == null) return Refuse(ResultCustom, "Доставка по этому адресу не осуществляется");
+			if (StreetOf(c, city, order["address"]) == null) return Refuse(ResultCustom, "Доставка по данному адресу не осуществляется");
 			var serving = c.Store.TerminalList.Where(t => A(t, "cityIdList").Any(x => x.ToString() == S(city, "id")) && A(t, "orderTypeList").Any(x => x.ToString() == "delivery")).ToList();
 			terminal = serving.FirstOrDefault(t => G(t, "id") == G(request, "deliveryTerminalId")) ?? serving.FirstOrDefault();
-			if (terminal == null) return Refuse(ResultCustom, "Доставка по этому адресу не осуществляется");
+			if (terminal == null) return Refuse(ResultCustom, "Доставка по данному адресу не осуществляется");
 		}
 		if (B(terminal, "isOrderProhibited")) return Refuse(ResultCustom, "Ресторан сейчас не принимает заказы");
 
@@ -140,7 +140,7 @@ public static partial class Api
 		return Ok(r);
 	}
 
-	static OrderRecord FindOrder(Call c, string id) => Guid.TryParse(id, out var g) ? c.Store.Orders.FirstOrDefault(o => o.Id == g) : null;
+	static OrderRecord FindOrder(Call c, string id) => Guid.TryParse(id, out var g) ? c.Store.Orders.FirstOrDefault(o => o.Id == g || o.IdempotenceKey == g.ToString()) : null;
 
 	static JsonObject CreateOrder(Call c)
 	{

@@ -37,6 +37,10 @@ public static class ServerApp
 	{
 		var h = await StartAsync(0, args);
 		h.Store.Verbose = true;
+		// the brand's settings as its admin sets them: --config name=JSON value (e.g. orderTypeRequired=true)
+		for (int i = 0; i < args.Length - 1; i++)
+			if (args[i] == "--config" && args[i + 1].Split('=', 2) is [var name, var value])
+				h.Store.Config["config"][name] = JsonNode.Parse(value);
 		Console.WriteLine($"Delivery API stand-in on {h.BaseUrl}, SMTP on 127.0.0.1:{h.SmtpPort}");
 		await h.App.WaitForShutdownAsync();
 		h.SmtpStop.Cancel();

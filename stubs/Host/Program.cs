@@ -9,7 +9,7 @@ using Android.StandIn;
 
 static class Program
 {
-	const string Help = "commands: screen | tap ID | longtap ID | type ID TEXT | check ID | item ID N | longitem ID N | tab NAME | back | "
+	const string Help = "commands: screen | tap ID|\"TEXT\" | longtap ID | type ID TEXT | check ID | item ID N | longitem ID N | tab NAME | back | "
 		+ "wait MS | push key=value ... | location LAT LNG | scan TEXT | navigate ID URL | notification N | quit";
 
 	static int Main(string[] args)
@@ -40,8 +40,8 @@ static class Program
 						host.Stop();
 						return 0;
 					case "screen": break;
-					case "tap": host.Tap(Arg(1)); break;
-					case "longtap": host.LongTap(Arg(1)); break;
+					case "tap": host.Tap(Rest(1)); break;
+					case "longtap": host.LongTap(Rest(1)); break;
 					case "type": host.Type(Arg(1), parts.Length > 2 ? parts[2] : ""); break;
 					case "check": host.Check(Arg(1)); break;
 					case "item": host.Item(Arg(1), int.Parse(Arg(2))); break;

@@ -93,7 +93,7 @@ namespace Android.StandIn
 
 		/// <summary>
 		/// A shown view by its Resource.Id name ("btnOk", "android:tabhost"), looked for in the top dialog first, then the screen;
-		/// "name[2]" is the third shown view of that id (list rows repeat ids). Null when none is shown.
+		/// "name[2]" is the third shown view of that id (list rows repeat ids); "\"Да\"" is a shown view with that text. Null when none is shown.
 		/// </summary>
 		public View Find(string idName) => Ui.Invoke(() => FindOnUi(idName));
 
@@ -108,12 +108,14 @@ namespace Android.StandIn
 				index = int.Parse(idName.Substring(br + 1, idName.Length - br - 2));
 				idName = idName.Substring(0, br);
 			}
-			int id = ResourceId("id", idName);
-			if (id == 0) throw new ArgumentException("No id named " + idName + " in Resource.Id");
+			// "text" (in quotes) = a shown view by its text, for views made in code without an id
+			var text = idName.Length > 1 && idName.StartsWith("\"") && idName.EndsWith("\"") ? idName.Substring(1, idName.Length - 2) : null;
+			int id = text != null ? 0 : ResourceId("id", idName);
+			if (id == 0 && text == null) throw new ArgumentException("No id named " + idName + " in Resource.Id");
 			foreach (var root in Roots())
 			{
 				var found = new List<View>();
-				Collect(root, id, found);
+				if (text != null) CollectText(root, text, found); else Collect(root, id, found);
 				if (found.Count > index) return found[index];
 				index -= found.Count;
 			}
@@ -134,6 +136,14 @@ namespace Android.StandIn
 			if (v.Id == id) found.Add(v);
 			if (v is ViewGroup g)
 				foreach (var c in g.Children.ToList()) Collect(c, id, found);
+		}
+
+		static void CollectText(View v, string text, List<View> found)
+		{
+			if (v.Visibility != ViewStates.Visible) return;
+			if (v is TextView t && t.Text == text) found.Add(v);
+			if (v is ViewGroup g)
+				foreach (var c in g.Children.ToList()) CollectText(c, text, found);
 		}
 
 		View Need(string idName)
