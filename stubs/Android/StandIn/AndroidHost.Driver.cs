@@ -178,6 +178,7 @@ namespace Android.StandIn
 			}
 			for (var x = v; x != null; x = x.Parent as View)
 			{
+				x = CoverOf(x) ?? x;
 				if (longPress ? x.LongClickable : (x.Clickable || x.HasClickHandler))
 				{
 					if (!x.Enabled) return;
@@ -195,10 +196,22 @@ namespace Android.StandIn
 			}
 		}
 
-		/// <summary>Focuses the text field (FocusChange) and sets its text (TextChanged).</summary>
+		/// <summary>A clickable view laid over x in a RelativeLayout (added after it, placed by a rule naming x): a touch on x reaches it.</summary>
+		static View CoverOf(View x)
+		{
+			if (x.Id <= 0 || x.Parent is not RelativeLayout p) return null;
+			var kids = p.Children.ToList();
+			return kids.Skip(kids.IndexOf(x) + 1).FirstOrDefault(c => c.Visibility == ViewStates.Visible && (c.Clickable || c.HasClickHandler)
+				&& c.LayoutParameters is RelativeLayout.LayoutParams lp && lp.GetRules().Contains(x.Id));
+		}
+
+		/// <summary>Focuses the text field (FocusChange) and sets its text (TextChanged); turns a time picker to "HH:mm", a date picker to "yyyy-MM-dd".</summary>
 		public void Type(string idName, string text, int idleTimeoutMs = 20000) => Act(() =>
 		{
-			var v = Need(idName) as TextView ?? throw new InvalidOperationException(idName + " is no text field");
+			var picker = Need(idName);
+			if (picker is TimePicker tp) { var t = TimeSpan.Parse(text, System.Globalization.CultureInfo.InvariantCulture); tp.Hour = t.Hours; tp.Minute = t.Minutes; return; }
+			if (picker is DatePicker dp) { dp.DateTime = DateTime.Parse(text, System.Globalization.CultureInfo.InvariantCulture); return; }
+			var v = picker as TextView ?? throw new InvalidOperationException(idName + " is no text field");
 			if (!v.Enabled) throw new InvalidOperationException(idName + " is disabled");
 			v.RequestFocus();
 			v.Text = text;
