@@ -23,6 +23,7 @@ public sealed class ServerHandle : IAsyncDisposable
 
 	public async Task StopAsync()
 	{
+		if (SmtpStop.IsCancellationRequested) return;
 		SmtpStop.Cancel();
 		await App.StopAsync();
 		await App.DisposeAsync();
