@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
 using System.Threading.Tasks;
 using System.Globalization;
 using System.Web;
@@ -136,8 +138,47 @@ public static class ApiOtherWorker
 	
 	public static async Task<List<News>> GetNewsListAsync()
 	{
-		await Task.Delay(1);
-		return null;
+		var list = await GetListAsync<ClientNews>(AppConfig.External?.OtherAccountNewsPartUrl);
+		return list?.Select(x => new News
+		{
+			FullUrl = x.FullUrl,
+			Name = x.Name,
+			Date = x.Date,
+			Description = x.Description,
+			ImageId = x.ImageId,
+			ImageUrl = x.Picture?.Url
+		}).ToList();
+	}
+
+	// страница сайта: {OtherAccountApiUrl}{partUrl}, null если адрес не задан или страница недоступна
+	private static string GetPageUrl(string partUrl)
+	{
+		var apiUrl = AppConfig.External?.OtherAccountApiUrl;
+		if (UtilShared.IsNull(apiUrl) || UtilShared.IsNull(partUrl))
+			return null;
+		return apiUrl.TrimEnd('/') + "/" + partUrl.TrimStart('/');
+	}
+
+	// список элементов (JSON) со страницы сайта
+	private static async Task<List<T>> GetListAsync<T>(string partUrl)
+	{
+		var url = GetPageUrl(partUrl);
+		if (url == null)
+			return null;
+		try
+		{
+			using (var client = new HttpClientCustom(AppSettings.Delivery.RequestTimeout))
+			{
+				var httpResponse = await client.GetAsync(new Uri(url));
+				if (!httpResponse.IsSuccessStatusCode)
+					return null;
+				return JsonConvert.DeserializeObject<List<T>>(await httpResponse.Content.ReadAsStringAsync());
+			}
+		}
+		catch (System.Exception)
+		{
+			return null;
+		}
 	}
 
 	#region ClientNews
@@ -453,20 +494,64 @@ public static class ApiOtherWorker
 	
 	public static async Task<bool> SendReviewAsync(string name, string phone, int rate, string text)
 	{
-		await Task.Delay(1);
-		return false;
+		var url = GetPageUrl(AppConfig.External?.OtherAccountSendReviewPartUrl);
+		if (url == null)
+			return false;
+		try
+		{
+			using (var client = new HttpClientCustom(AppSettings.Delivery.RequestTimeout))
+			{
+				// форма отзыва: сначала sessid со страницы, затем отправка полей формы
+				var sessId = ParseSessId(await client.GetStringAsync(new Uri(url)));
+				if (UtilShared.IsNull(sessId))
+					return false;
+				var content = new FormUrlEncodedContent(new Dictionary<string, string>
+				{
+					{ "sessid", sessId },
+					{ "name", name ?? string.Empty },
+					{ "phone", phone ?? string.Empty },
+					{ "rate", rate.ToString() },
+					{ "text", text ?? string.Empty }
+				});
+				var httpResponse = await client.PostAsync(new Uri(url), content);
+				if (!httpResponse.IsSuccessStatusCode)
+					return false;
+				var result = JsonConvert.DeserializeAnonymousType(await httpResponse.Content.ReadAsStringAsync(), new { success = false });
+				return result != null && result.success;
+			}
+		}
+		catch (System.Exception)
+		{
+			return false;
+		}
 	}
 
 	public static async Task<List<Review>> GetReviewListAsync()
 	{
-		await Task.Delay(1);
-		return null;
+		var list = await GetListAsync<ClientReview>(AppConfig.External?.OtherAccountReviewPartUrl);
+		return list?.Select(x => new Review
+		{
+			Name = x.Name,
+			Date = x.Date,
+			Rate = x.Rate,
+			Text = x.Text
+		}).ToList();
 	}
 
 	public static async Task<List<Contact>> GetContactListAsync(Guid cityId)
 	{
-		await Task.Delay(1);
-		return null;
+		var list = await GetListAsync<ClientContact>(AppConfig.External?.OtherAccountContactPartUrl);
+		// контакты своего города и контакты без города
+		return list?.Select(x => new { Item = x, CityId = x.CityId })
+			.Where(x => cityId == Guid.Empty || x.CityId == null || x.CityId == cityId)
+			.Select(x => new Contact
+			{
+				Name = x.Item.Name,
+				Phone = x.Item.Phone,
+				Description = x.Item.Description,
+				MapSearch = x.Item.MapSearch,
+				CityId = x.CityId ?? Guid.Empty
+			}).ToList();
 	}
 }
 

@@ -104,7 +104,7 @@ public static class ServerApp
 				store.Requests.Add(new ReceivedRequest(r.Method, r.Path + r.QueryString.Value, body, DateTime.Now));
 				reply = Handle(store, ctx, endpoint.Trim('/'), body);
 			}
-			if (store.Verbose) Console.WriteLine($"{r.Method} /api/1/{endpoint} -> {reply["errorCode"]} {reply["displayMessage"] ?? reply["errorMessage"]}");
+			if (store.Verbose) Console.WriteLine($"{r.Method} /api/1/{endpoint} -> {reply["errorCode"]} {reply["displayMessage"] ?? reply["errorMessage"]} {reply["orderInfo"]?["orderId"]}");
 			var json = ToJson(reply).Replace("{base}", Base(r));
 			ctx.Response.Headers["Signature"] = SignRequest(requestHeaders, json);
 			ctx.Response.ContentType = "application/json; charset=utf-8";

@@ -320,7 +320,7 @@ namespace DeliveryMobile
             {
                 Intent intent = new Intent(parent, typeof(ProductListForm));
                 intent.PutExtra("paramIsMenuFormFrom", true);
-                parent.StartChildActivity(typeof(HistoryListForm).Name, intent);
+                parent.StartChildActivity(typeof(ProductListForm).Name, intent);
             };
             vReviewList.Click -= delegate
             {
@@ -333,6 +333,10 @@ namespace DeliveryMobile
                 Intent intentReviewList = new Intent(parent, typeof(ReviewListForm));
                 intentReviewList.AddFlags(ActivityFlags.ClearTop);
                 parent.StartChildActivity(typeof(ReviewListForm).Name, intentReviewList);
+            };
+            vNews.Click += delegate
+            {
+                parent.StartChildActivity(typeof(NewsListForm).Name, new Intent(parent, typeof(NewsListForm)));
             };
             vFeedback.Click -= delegate
             {

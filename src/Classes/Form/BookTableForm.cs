@@ -49,6 +49,57 @@ namespace DeliveryMobile
         private int person;
         private OrganizationInfo organization;
         private CancellationTokenSource tokenBookTable = null;
+
+        protected override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            SetContentView(Resource.Layout.BookTableForm);
+            self = this;
+
+            lblTitle = FindViewById<TextView>(Resource.Id.lblTitle);
+            lblPhonePrefix = FindViewById<TextView>(Resource.Id.lblPhonePrefix);
+            lblTerminalCaption = FindViewById<TextView>(Resource.Id.lblTerminalCaption);
+            lblTerminalName = FindViewById<TextView>(Resource.Id.lblTerminalName);
+            lblTerminalDetail = FindViewById<TextView>(Resource.Id.lblTerminalDetail);
+            lblDateTimeCaption = FindViewById<TextView>(Resource.Id.lblDateTimeCaption);
+            lblPersonCaption = FindViewById<TextView>(Resource.Id.lblPersonCaption);
+            lblPerson = FindViewById<TextView>(Resource.Id.lblPerson);
+            lblTableCaption = FindViewById<TextView>(Resource.Id.lblTableCaption);
+            lblCommentCaption = FindViewById<TextView>(Resource.Id.lblCommentCaption);
+            btnDate = FindViewById<Button>(Resource.Id.btnDate);
+            btnTime = FindViewById<Button>(Resource.Id.btnTime);
+            btnMinus = FindViewById<Button>(Resource.Id.btnMinus);
+            btnPlus = FindViewById<Button>(Resource.Id.btnPlus);
+            btnBook = FindViewById<Button>(Resource.Id.btnBook);
+            btnTerminal = FindViewById<RelativeLayout>(Resource.Id.btnTerminal);
+            btnClose = FindViewById<ImageButton>(Resource.Id.btnClose);
+            eName = FindViewById<EditText>(Resource.Id.eName);
+            ePhone = FindViewById<EditText>(Resource.Id.ePhone);
+            eTable = FindViewById<EditText>(Resource.Id.eTable);
+            eComment = FindViewById<EditText>(Resource.Id.eComment);
+            svMain = FindViewById<ScrollView>(Resource.Id.svMain);
+            vBusy = FindViewById<RelativeLayout>(Resource.Id.vBusy);
+            pbBusy = FindViewById<ImageView>(Resource.Id.pbBusy);
+            imgTerminalSelect = FindViewById<ImageView>(Resource.Id.imgTerminalSelect);
+
+            btnClose.Click += (sender, e) => CloseForm();
+            btnTerminal.Click += btnTerminal_Click;
+            btnDate.Click += btnDate_Click;
+            btnTime.Click += btnTime_Click;
+            btnMinus.Click += btnMinus_Click;
+            btnPlus.Click += btnPlus_Click;
+            btnBook.Click += btnBook_Click;
+
+            OnCreateView();
+        }
+        // выбор ресторана
+        private void btnTerminal_Click(object sender, EventArgs e)
+        {
+            var intent = new Intent(this, typeof(TerminalListForm));
+            intent.PutExtra("paramCaption", "Где");
+            intent.PutExtra("paramIsFromBookingForm", true);
+            StartActivityForResult(intent, REQUEST_CODE_TERMINALLISTFORM);
+        }
         // выбор даты
         private void btnDate_Click(object sender, EventArgs e)
         {
