@@ -807,7 +807,7 @@ namespace DeliveryMobile
             {
                 int maxCountInOrder = basketList[index].Product.MaxCountInOrder;
                 if (maxCountInOrder > 0 &&
-                    basketList?.Where(b => b.Product != null && b.Product.Id == basketList[index].Product.Id)?.Sum(b => b.Count) > maxCountInOrder) 
+                    basketList?.Where(b => b.Product != null && b.Product.Id == basketList[index].Product.Id)?.Sum(b => b.Count) >= maxCountInOrder) 
                 { 
                     throw new Exception(null, new Exception(UtilShared.ToFormat("Максимальное количество {0} шт", maxCountInOrder.ToString())));
                 }

@@ -106,6 +106,15 @@ public static partial class Api
 		var discount = ActionDiscount(c, items);
 		var action = c.Store.Config["actionList"]?[0];
 		var programs = new JsonArray();
+		// подарки по промокоду: блюда, у которых этот код в promoCodeList
+		var promo = S(c.Body, "promoCode")?.Trim();
+		var gifts = c.Store.Products.Where(p => promo is { Length: > 0 } && A(p, "promoCodeList").Any(x => string.Equals((string)x, promo, StringComparison.OrdinalIgnoreCase))).ToList();
+		if (gifts.Count > 0)
+			programs.Add(new JsonObject
+			{
+				["programId"] = null, ["name"] = $"Подарок по промокоду {promo}", ["discounts"] = new JsonArray(), ["upsales"] = new JsonArray(),
+				["freeProducts"] = new JsonArray(new JsonObject { ["sourceActionId"] = null, ["descriptionForUser"] = $"Подарок по промокоду {promo}", ["productCodes"] = new JsonArray(gifts.Select(p => (JsonNode)S(p, "code")).ToArray()) })
+			});
 		if (discount > 0)
 			programs.Add(new JsonObject
 			{

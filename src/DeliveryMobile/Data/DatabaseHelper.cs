@@ -309,7 +309,7 @@ namespace DeliveryMobile
 						.ToList();
 					product.IsPriceModifier = product.ModifierDefaultPriceList.Count > 0;
 					product.DefaultModifierStr = string.Join(", ", modifiers.Select(m => productById[m.ModifierId].Name));
-					product.WeightWithModifier = $"{(product.Weight + modifiers.Sum(m => productById[m.ModifierId].Weight * m.DefaultAmount.Value)) * product.WeightScale:0.###} г";
+					product.WeightWithModifier = $"{(product.Weight + modifiers.Sum(m => productById[m.ModifierId].Weight * m.DefaultAmount.Value)) * product.WeightScale * 1000:0} г";
 					product.WithModifierSwitcher = (product.GroupModifiers ?? new List<Modifer>())
 						.SelectMany(g => g.ChildModifiers ?? new List<Modifer>())
 						.Any(m => productById.TryGetValue(m.ModifierId, out var p) && p.IsModifierSwitcher);

@@ -829,7 +829,7 @@ namespace DeliveryMobile
             var groupId = modifierExWithGroup.First().GroupId;
             var groupName = modifierExWithGroup.First().GroupName;
             var minAmount = modifierExWithGroup.First().MinAmount;
-            foreach (var modifier in product.ModifierExList)
+            foreach (var modifier in modifierExWithGroup.Append(new ModifierEx()))
             {
                 if (modifier.GroupId != groupId)
                 {
@@ -849,6 +849,7 @@ namespace DeliveryMobile
                     groupId = modifier.GroupId;
                     groupName = modifier.GroupName;
                     minAmount = modifier.MinAmount;
+                    totalGroupCount = 0;
                 }
                 totalGroupCount += modifier.Count;
             }

@@ -88,6 +88,12 @@ namespace Android.Content
 		void Dismiss();
 	}
 
+	/// <summary>No app on the device handles the intent</summary>
+	public class ActivityNotFoundException : Java.Lang.RuntimeException
+	{
+		public ActivityNotFoundException(string message) : base(message) { }
+	}
+
 	public class Intent : Java.Lang.Object
 	{
 		public const string ActionView = "android.intent.action.VIEW";

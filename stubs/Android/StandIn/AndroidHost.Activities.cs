@@ -141,6 +141,9 @@ namespace Android.StandIn
 			var type = intent.ComponentType;
 			if (type == null || !typeof(Activity).IsAssignableFrom(type))
 			{
+				// the device's own apps: browser, dialer, mail, messages, maps, store; any other link has no app to open it
+				if (intent.Action == Intent.ActionView && intent.Data != null && !new[] { "http", "https", "tel", "mailto", "sms", "smsto", "geo", "market" }.Contains(intent.Data.Scheme?.ToLowerInvariant()))
+					throw new ActivityNotFoundException($"No Activity found to handle {intent.Action} {intent.DataString}");
 				RecordIntent(intent);
 				if (requestCode >= 0 && from is Activity a)
 					Ui.Post(() => a.DispatchActivityResult(requestCode, Result.Canceled, null));

@@ -48,6 +48,8 @@ namespace DeliveryMobile
 
 		private bool                    isActionList;
 		private List<ProductEx> productExList;
+		private List<ProductEx> productExListAll;
+		private List<ProductFilter> filterList;
 
 		protected override void OnCreate(Bundle savedInstanceState)
 		{
@@ -413,6 +415,21 @@ namespace DeliveryMobile
 		#region Обработчики событий
 		private void ShowFilterDialog(object sender, System.EventArgs e)
 		{
+			productExListAll ??= productExList;
+			filterList ??= productExListAll?.Select(p => p.Product?.Category).Where(c => UtilShared.IsNotNull(c)).Distinct().Select(c => new ProductFilter(c)).ToList();
+			var dialog = new PopupProductFilterDialog(filterList ?? new List<ProductFilter>());
+			dialog.OnOk += ApplyFilter;
+			dialog.OnClear += () => { filterList?.ForEach(f => f.IsChecked = false); ApplyFilter(); };
+			dialog.Show(context.FragmentManager, "dialog fragment");
+		}
+
+		// блюда отмеченных в фильтре категорий (ничего не отмечено - все)
+		private void ApplyFilter()
+		{
+			var names = filterList?.Where(f => f.IsChecked).Select(f => f.Name).ToList() ?? new List<string>();
+			productExList = productExListAll?.Where(p => names.Count == 0 || names.Contains(p.Product?.Category)).ToList();
+			SetAdapter();
+			HideBusy();
 		}
 
 		public static void DeterminedScrollTo(ListView listView, int index, int offset, int attempts = 0)
