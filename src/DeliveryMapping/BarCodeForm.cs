@@ -304,7 +304,7 @@ namespace DeliveryMobile
 
 			vBarcodeCard.SetVisible(configExternal.BarcodeCardAvailable, true);
 			vCheckinOrder.SetVisible(configExternal.CheckinOrderAvailable, true);
-			btnCamera.SetVisible(false, true);
+			btnCamera.SetVisible(!configExternal.CheckinOrderCameraHidden, true);
 
 			lblDivider.SetVisible(vBarcodeCard.IsVisible() && vCheckinOrder.IsVisible(), true);
 			e1.SetText(string.Empty);

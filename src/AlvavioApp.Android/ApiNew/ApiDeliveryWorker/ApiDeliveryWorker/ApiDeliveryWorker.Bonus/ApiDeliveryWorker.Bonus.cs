@@ -100,7 +100,7 @@ namespace DeliveryMobile
                         if (UtilShared.IsNotNull(successCheckCodeResponse.AccessToken))
                         {
                             AppSettings.Delivery.UpdateCashAccessToken(
-                                successCheckCodeResponse.AccessToken,
+                                successCheckCodeResponse.AccessToken, successCheckCodeResponse.RefreshToken,
                                 AccessTokenResponse.GetLife(successCheckCodeResponse.AccessToken)
                             );
                         }
@@ -189,7 +189,7 @@ namespace DeliveryMobile
                         {
                             AppSettings.Delivery.UpdateCashAccessToken(
                                 successCheckCodeResponse.AccessToken,
-                                null,
+                                successCheckCodeResponse.RefreshToken,
                                 AccessTokenResponse.GetLife(successCheckCodeResponse.AccessToken)
                             );
                         }
