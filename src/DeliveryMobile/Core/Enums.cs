@@ -115,12 +115,12 @@ namespace DeliveryMobile
     }
 
     /// <summary>
-    /// Коды запросов StartActivityForResult
+    /// Коды запросов StartActivityForResult (из формы типа заказа; их разбирает GroupListActivityGroup.OnActivityResult)
     /// </summary>
     public enum IntentRequestCodeEnum
     {
-        AddressForm = 1,
-        TerminalForm = 2
+        AddressForm = 3,
+        TerminalForm = 4
     }
 
     /// <summary>

@@ -93,7 +93,7 @@ namespace Android.StandIn
 
 		/// <summary>
 		/// A shown view by its Resource.Id name ("btnOk", "android:tabhost"), looked for in the top dialog first, then the screen;
-		/// "name[2]" is the third shown view of that id (list rows repeat ids); "\"Да\"" is a shown view with that text. Null when none is shown.
+		/// "name[2]" is the third shown view of that id (list rows repeat ids); "\"Да\"" is a shown view with that text; "img=NAME" a shown image of that drawable. Null when none is shown.
 		/// </summary>
 		public View Find(string idName) => Ui.Invoke(() => FindOnUi(idName));
 
@@ -110,12 +110,15 @@ namespace Android.StandIn
 			}
 			// "text" (in quotes) = a shown view by its text, for views made in code without an id
 			var text = idName.Length > 1 && idName.StartsWith("\"") && idName.EndsWith("\"") ? idName.Substring(1, idName.Length - 2) : null;
+			// img=NAME = a shown image showing that drawable, for images made in code without an id
+			var image = idName.StartsWith("img=") ? ResourceId("drawable", idName.Substring(4)) : 0;
+			if (image != 0) text = "";
 			int id = text != null ? 0 : ResourceId("id", idName);
 			if (id == 0 && text == null) throw new ArgumentException("No id named " + idName + " in Resource.Id");
 			foreach (var root in Roots())
 			{
 				var found = new List<View>();
-				if (text != null) CollectText(root, text, found); else Collect(root, id, found);
+				if (image != 0) CollectImage(root, image, found); else if (text != null) CollectText(root, text, found); else Collect(root, id, found);
 				if (found.Count > index) return found[index];
 				index -= found.Count;
 			}
@@ -144,6 +147,14 @@ namespace Android.StandIn
 			if (v is TextView t && t.Text == text) found.Add(v);
 			if (v is ViewGroup g)
 				foreach (var c in g.Children.ToList()) CollectText(c, text, found);
+		}
+
+		static void CollectImage(View v, int image, List<View> found)
+		{
+			if (v.Visibility != ViewStates.Visible) return;
+			if (v is ImageView i && i.ImageResourceId == image) found.Add(v);
+			if (v is ViewGroup g)
+				foreach (var c in g.Children.ToList()) CollectImage(c, image, found);
 		}
 
 		View Need(string idName)
@@ -362,6 +373,14 @@ namespace Android.StandIn
 			{
 				sb.Append(' ', depth * 2).AppendLine(line);
 				depth++;
+			}
+			// a map fragment's view: the map's centre and markers
+			if (v.Id > 0 && v.Context is Activity act && act.FragmentManager.FindFragmentById(v.Id) is Android.Gms.Maps.MapFragment { Map: { } map })
+			{
+				var c = map.CameraPosition.Target;
+				sb.Append(' ', depth * 2).AppendLine(FormattableString.Invariant($"centre {c.Latitude:0.####},{c.Longitude:0.####}"));
+				foreach (var m in map.Markers)
+					sb.Append(' ', depth * 2).AppendLine(FormattableString.Invariant($"marker \"{m.Title}\" {m.Position.Latitude:0.####},{m.Position.Longitude:0.####}") + (string.IsNullOrEmpty(m.Snippet) ? "" : $" \"{m.Snippet.Replace("\n", "\\n")}\""));
 			}
 			if (v is AdapterView list)
 			{
