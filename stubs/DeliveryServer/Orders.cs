@@ -16,8 +16,8 @@ public static partial class Api
 	static Check Refuse(int state, string problem) =>
 		new(new JsonObject { ["problem"] = problem, ["resultState"] = state }, state, 0, 0, null);
 
-	/// <summary>Sum of the items by the menu's prices; null + problem when an item or a required modifier is wrong</summary>
-	static (decimal Sum, string Problem) ItemsSum(Call c, JsonArray items)
+	/// <summary>Sum of the items by the menu's prices; null + problem when an item or (when creating) a required modifier is wrong</summary>
+	static (decimal Sum, string Problem) ItemsSum(Call c, JsonArray items, bool create = true)
 	{
 		decimal sum = 0;
 		foreach (var item in items.Where(i => !B(i, "isDeliveryService")))   // услугу доставки замена не назначает
@@ -34,7 +34,7 @@ public static partial class Api
 				if (mp == null) return (0, $"Модификатор «{S(m, "name")}» не найден");
 				price += D(mp, "price") * Math.Max(1, D(m, "amount"));
 			}
-			foreach (var gm in A(product, "groupModifiers"))
+			foreach (var gm in create ? A(product, "groupModifiers") : [])   // проверка заказа (и адреса пробным блюдом) модификаторы не требует
 			{
 				var children = A(gm, "childModifiers").Select(x => G(x, "modifierId")).ToHashSet();
 				var count = mods.Where(m => children.Contains(G(m, "id")) || G(m, "groupId") == G(gm, "modifierId")).Sum(m => Math.Max(1, D(m, "amount")));
@@ -55,12 +55,12 @@ public static partial class Api
 		return units.Count >= 2 ? Math.Round(units.Min() * ActionPercent / 100, 2) : 0;
 	}
 
-	public static Check CheckOrder(Call c, JsonObject request)
+	public static Check CheckOrder(Call c, JsonObject request, bool create = false)
 	{
 		var order = request?["order"];
 		var items = A(order, "items");
 		if (order == null || items.Count == 0) return Refuse(ResultCustom, "Корзина пуста");
-		var (sum, problem) = ItemsSum(c, items);
+		var (sum, problem) = ItemsSum(c, items, create);
 		if (problem != null) return Refuse(ResultCustom, problem);
 
 		var selfService = B(order, "isSelfService");
@@ -150,7 +150,7 @@ public static partial class Api
 		var same = c.Store.Orders.FirstOrDefault(o => (key != null && o.IdempotenceKey == key) || (id != Guid.Empty && o.Id == id));
 		if (same != null) return OrderReply(same);
 
-		var check = CheckOrder(c, c.Body);
+		var check = CheckOrder(c, c.Body, true);
 		if (check.State != ResultOk) return Fail(S(check.Result, "problem"));
 		var online = A(order, "paymentItems").Any(p => S(p["paymentType"], "code") == S(c.Store.Config["config"], "onlinePayTypeCode"));
 		if (online && c.Store.FindPayment(S(c.Body, "onlinePayOrderId"), id.ToString()) is not { Paid: true, Canceled: false })
@@ -174,7 +174,7 @@ public static partial class Api
 		info["orderId"] = o.Id.ToString();
 		info["customerId"] = customer?.Id.ToString();
 		info["customer"] = customer != null ? CustomerJson(customer) : Copy(c.Body["customer"]);
-		info["address"] = Copy(order["address"]);
+		info["address"] = B(order, "isSelfService") ? null : Copy(order["address"]);
 		info["organization"] = S(c.Store.Config["organizationInfo"], "id");
 		info["sum"] = o.Sum;
 		info["discount"] = check.Discount + bonus;
