@@ -149,6 +149,7 @@ public static partial class Api
 		var key = c.IdempotenceKey ?? S(order, "externalId");
 		var same = c.Store.Orders.FirstOrDefault(o => (key != null && o.IdempotenceKey == key) || (id != Guid.Empty && o.Id == id));
 		if (same != null) return OrderReply(same);
+		if (c.Store.RefuseOrders) return Envelope(ErrorError, "Касса ресторана не отвечает");
 
 		var check = CheckOrder(c, c.Body, true);
 		if (check.State != ResultOk) return Fail(S(check.Result, "problem"));

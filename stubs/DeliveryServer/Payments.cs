@@ -63,7 +63,7 @@ public static partial class Api
 	{
 		var p = c.Store.FindPayment(S(c.Body, "paymentId"), S(c.Body, "paytoken"), S(c.Body, "orderId"), S(c.Body, "orderExId"), S(c.Body, "trackingId"));
 		if (p == null) return Fail("Платёж не найден", new JsonObject { ["actionCode"] = 1 });
-		if (!p.Paid || p.Canceled) return Fail("Платёж отклонён", new JsonObject { ["actionCode"] = 1, ["paymentId"] = p.Id });
+		if (!p.Paid || p.Canceled) return Envelope(ErrorError, "Платёж отклонён", null, new JsonObject { ["actionCode"] = 1, ["paymentId"] = p.Id });
 		return Ok(new JsonObject
 		{
 			["paymentId"] = p.Id, ["transactionId"] = p.Id, ["uid"] = p.Id, ["rebillId"] = null, ["recurrentToken"] = null,
@@ -80,6 +80,7 @@ public static partial class Api
 		if (id == null || sum <= 0) return Fail("Не удалось зарегистрировать платёж");
 		var p = c.Store.Register("onlinePay", id, sum);
 		p.ExternalId = ext;
+		p.Request = (JsonObject)Copy(c.Body["orderRequest"]);
 		return Ok(new JsonObject { ["config"] = OnlinePayConfig });
 	}
 
@@ -87,8 +88,18 @@ public static partial class Api
 	{
 		var p = c.Store.FindPayment(c.Query.GetValueOrDefault("orderid"));
 		if (p == null) return Fail("Платёж не найден");
-		var state = p.Canceled ? (p.Paid ? "RefundSuccess" : "PaymentCanceled") : p.Paid ? "PaymentSuccess" : "PaymentFail";
-		return Envelope(0, null, p.Paid ? null : "Платёж отклонён", new JsonObject
+		// страница банка показывается (WebView) один раз; неоплаченный платёж банк замены затем отклоняет
+		var state = p.Canceled ? (p.Paid ? "RefundSuccess" : "PaymentCanceled") : p.Paid ? "PaymentSuccess" : p.Shown ? "PaymentFail" : "WebView";
+		p.Shown = true;
+		// оплаченный заказ сервер создаёт сам из заказа, переданного при регистрации платежа
+		if (state == "PaymentSuccess" && p.Request != null && FindOrder(c, p.ExternalId) == null)
+		{
+			var body = (JsonObject)Copy(p.Request);
+			body["onlinePayOrderId"] = p.Id;
+			body["isOnlinePayConfirmed"] = true;
+			CreateOrder(new Call { Store = c.Store, Body = body, Query = c.Query, Phone = c.Phone, Confirmed = c.Confirmed, Base = c.Base });
+		}
+		return Envelope(0, null, null, new JsonObject
 		{
 			["state"] = state, ["paymentId"] = p.Id, ["utstamp"] = p.Changed,
 			["info"] = new JsonObject { ["url"] = $"{c.Base}/pay/{p.Id}", ["postData"] = null, ["contentType"] = null, ["paymentKey"] = p.Paid ? p.Id : null, ["pan"] = p.Paid ? "430000******0777" : null },

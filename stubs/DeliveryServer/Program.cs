@@ -38,6 +38,7 @@ public static class ServerApp
 	{
 		var h = await StartAsync(0, args);
 		h.Store.Verbose = true;
+		h.Store.RefuseOrders = args.Contains("--refuse-orders");
 		// the brand's settings as its admin sets them: --config name=JSON value (e.g. orderTypeRequired=true)
 		for (int i = 0; i < args.Length - 1; i++)
 			if (args[i] == "--config" && args[i + 1].Split('=', 2) is [var name, var value])

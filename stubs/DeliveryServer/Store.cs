@@ -28,7 +28,8 @@ public class Payment
 {
 	public string Id, Gateway, OrderId, ExternalId;
 	public decimal Sum;
-	public bool Paid, Canceled;
+	public bool Paid, Canceled, Shown;
+	public JsonObject Request;
 	/// <summary>Unix ms of the last change (the app's tstamp)</summary>
 	public double Changed = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 }
@@ -54,6 +55,8 @@ public class ServerStore
 	public readonly List<ReceivedRequest> Requests = new();
 	public readonly List<string> Mails = new();
 	public string LastSmsPhone, LastSmsCode;
+	/// <summary>Test (or --refuse-orders): the restaurant's cash desk does not answer, createOrder is refused with no message for the person</summary>
+	public bool RefuseOrders;
 	public const int TokenLifeMinutes = 30;
 	public const decimal AccrualPercent = 5;
 	int orderNumber = 1000;
