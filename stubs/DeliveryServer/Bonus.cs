@@ -46,7 +46,7 @@ public static partial class Api
 
 	static JsonArray Wallets(Customer c) => new(new JsonObject
 	{
-		["programType"] = 0, ["code"] = "bonus", ["holdCode"] = null, ["name"] = "Бонусы", ["sum"] = c.Balance,
+		["programType"] = 0, ["code"] = "BONUS", ["holdCode"] = null, ["name"] = "Бонусы", ["sum"] = c.Balance,
 		["walletList"] = new JsonArray(new JsonObject { ["walletId"] = c.Id.ToString(), ["sum"] = c.Balance })
 	});
 
