@@ -44,6 +44,13 @@ public static class ServerApp
 			if (args[i] == "--config" && args[i + 1].Split('=', 2) is [var name, var value])
 				h.Store.Config["config"][name] = JsonNode.Parse(value);
 		Console.WriteLine($"Delivery API stand-in on {h.BaseUrl}, SMTP on 127.0.0.1:{h.SmtpPort}");
+		// the restaurant moves an order on, as the tests' SetOrderState does: type "state ORDER-ID new|cooking|onway|completed|canceled"
+		_ = Task.Run(() =>
+		{
+			for (string l; (l = Console.ReadLine()) != null;)
+				if (l.Trim().Split(' ') is ["state", var id, var state] && Guid.TryParse(id, out var g))
+					Console.WriteLine(h.Store.SetOrderState(g, state) ? $"order {g}: {state}" : "no such order");
+		});
 		await h.App.WaitForShutdownAsync();
 		h.SmtpStop.Cancel();
 	}

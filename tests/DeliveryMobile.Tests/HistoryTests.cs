@@ -76,7 +76,8 @@ public class HistoryTests
 			Assert.Equal("Пицца Пепперони (1 шт)", Text(host, "lblDescription"));
 
 			host.Tap("btnRepeat");
-			Assert.Equal("Пицца Пепперони", Assert.Single(DatabaseHelper.GetBasketList()).Product.Name);
+			var line = Assert.Single(DatabaseHelper.GetBasketList());
+			Assert.Equal(("Пицца Пепперони", 1, 520m), (line.Product.Name, line.Count, line.Sum));
 
 			host.Tab("MenuActivityGroup");
 			host.LongItem("lvHistory", 0);
