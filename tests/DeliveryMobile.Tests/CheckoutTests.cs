@@ -156,4 +156,201 @@ public class CheckoutTests
 			host.Stop();
 		}
 	}
+
+	[Fact]
+	public async Task Payment_ChangeSumAndBonusAmount()
+	{
+		await using var server = await ServerApp.StartAsync();
+		var host = TestApp.Start(server);
+		try
+		{
+			Login(server, host);
+			server.Store.CustomerByPhone("7" + Phone).Balance = 300;
+			OpenCheckout(host);
+			FillRecipient(host);
+			host.Tap("btnSendOrder");
+			Assert.Equal(new[] { "Наличными курьеру", "Картой курьеру", "Онлайн оплата картой" },
+				new[] { "lblCash", "lblCardCourier", "lblCard" }.Select(id => host.Find<TextView>(id).Text));
+
+			// сдача с "другой" суммы без суммы
+			host.Tap("chkDeposit");
+			host.Tap("btnDepositCustom");
+			host.Tap("btnSendOrder");
+			Assert.Equal("Сумма сдачи указана некорректно", host.Toasts.Last());
+			host.Type("eDepositCustom", "1000");
+
+			// бонусы: больше доступного нельзя, 120 - можно
+			host.Tap("\"Бонусы\"");
+			host.Tap("\"300 ₽\"");
+			host.Type("control_bonus_change_sum_eSum", "350");
+			host.Tap("control_bonus_change_sum_btnOk");
+			Assert.Equal("Максимально доступная сумма к списанию 300 ₽", host.Toasts.Last());
+			host.Type("control_bonus_change_sum_eSum", "120");
+			host.Tap("control_bonus_change_sum_btnOk");
+			Assert.Equal("400 ₽", host.Find<TextView>("lblSumPay").Text);
+			host.Tap("btnSendOrder");
+
+			Assert.True(host.WaitFor(() => host.Find("btnGoOrder") != null));
+			var order = Assert.Single(server.Store.Orders);
+			Assert.Equal(120, order.Bonus);
+			Assert.Equal(180, server.Store.CustomerByPhone("7" + Phone).Balance);
+			var cash = Assert.Single(order.Request["order"]["paymentItems"].AsArray());
+			Assert.Equal(400, (decimal)cash["sum"]);
+			Assert.EndsWith("Подготовить сдачу с 1000 ₽", (string)order.Request["order"]["comment"]);
+			Assert.Contains(server.Store.GetRequests(), r => r.PathAndQuery.Contains("checkCreateOrder") && r.Body.Contains("\"bonus\":120"));
+			// заказ в истории, корзина пуста
+			Assert.Single(DatabaseHelper.GetHistoryList());
+			Assert.Equal(0, DatabaseHelper.GetBasketCount());
+		}
+		finally
+		{
+			host.Stop();
+		}
+	}
+
+	[Fact]
+	public async Task SendOrder_Sync_MailWhenServerRefuses()
+	{
+		await using var server = await ServerApp.StartAsync();
+		server.Store.Config["config"]["sendOrderAsync"] = false;
+		server.Store.RefuseOrders = true;
+		var host = StartToPayment(server);
+		try
+		{
+			host.Tap("btnSendOrder");
+			Assert.IsType<OrderSendForm>(host.CurrentActivity);
+			Assert.True(host.WaitFor(() => host.Find("btnMain") != null));
+			Assert.Equal("ЗАКАЗ ОТПРАВЛЕН", host.Find<TextView>("lblCaption").Text);
+			Assert.Empty(server.Store.Orders);
+			Assert.Contains(server.Store.GetRequests(), r => r.PathAndQuery.Contains("/createOrder?"));
+			var mail = Assert.Single(server.Store.GetMails());
+			Assert.Contains("Пицца Пепперони x 1 = 520 ₽", mail);
+			Assert.Contains("Адрес: Заречный, Ленина, 10", mail);
+			Assert.Equal(0, DatabaseHelper.GetBasketCount());
+		}
+		finally
+		{
+			host.Stop();
+		}
+	}
+
+	[Fact]
+	public async Task OnlinePay_Declined_NoOrder()
+	{
+		await using var server = await ServerApp.StartAsync();
+		var host = StartToPayment(server);
+		try
+		{
+			host.Tap("vCard");
+			host.Tap("btnSendOrder");
+			Assert.True(host.WaitFor(() => Message(host) != null));
+			Assert.Equal("Не удалось отправить заказ. Платеж отклонен", Message(host));
+			var payment = Assert.Single(server.Store.Payments);
+			Assert.True(payment.Shown);
+			Assert.False(payment.Paid);
+			Assert.Empty(server.Store.Orders);
+			Assert.Equal(1, DatabaseHelper.GetBasketCount());
+		}
+		finally
+		{
+			host.Stop();
+		}
+	}
+
+	[Fact]
+	public async Task OnlinePay_PaidOnBankPage_OrderCompleted()
+	{
+		await using var server = await ServerApp.StartAsync();
+		var host = StartToPayment(server);
+		try
+		{
+			host.Tap("vCard");
+			host.Tap("btnSendOrder");
+			// страница банка открыта в приложении; платеж проходит
+			var payment = Assert.Single(server.Store.Payments);
+			Assert.Equal($"{server.BaseUrl}/pay/{payment.Id}", host.Ui.Invoke(() => PayPage(host)?.Url));
+			Assert.True(server.Store.MarkPaymentPaid(payment.Id));
+
+			Assert.True(host.WaitFor(() => host.Find("lblNumber") != null));
+			Assert.IsType<OrderSendNewForm>(host.CurrentActivity);
+			var order = Assert.Single(server.Store.Orders);
+			Assert.Equal(order.Number, host.Find<TextView>("lblNumber").Text);
+			Assert.Equal(payment.Id, (string)order.Request["onlinePayOrderId"]);
+			Assert.Equal("ONLINE", (string)order.Request["order"]["paymentItems"][0]["paymentType"]["code"]);
+			Assert.Equal(0, DatabaseHelper.GetBasketCount());
+		}
+		finally
+		{
+			host.Stop();
+		}
+	}
+
+	[Theory]
+	[InlineData("tinkoff")]
+	[InlineData("yandexkassa")]
+	[InlineData("cloudpayments")]
+	[InlineData("bepaid")]
+	[InlineData("sberbank")]
+	[InlineData("paysera")]
+	[InlineData("ecommpay")]
+	public async Task OnlinePay_SyncGateway_PaidOrderCreated(string gateway)
+	{
+		await using var server = await ServerApp.StartAsync();
+		server.Store.Config["config"]["sendOrderAsync"] = false;
+		server.Store.Config["config"]["onlinePayType"] = gateway;
+		var host = StartToPayment(server);
+		try
+		{
+			host.Tap("vCard");
+			server.Store.PayNextPayment();
+			host.Tap("btnSendOrder");
+			Assert.True(host.WaitFor(() => host.Find("btnMain") != null));
+			var payment = Assert.Single(server.Store.Payments);
+			Assert.Equal(gateway, payment.Gateway, ignoreCase: true);
+			Assert.Contains("/pay/" + payment.Id, host.Ui.Invoke(() => string.Join(" ", PayPage(host).History)));
+			var order = Assert.Single(server.Store.Orders).Request;
+			Assert.True((bool)order["isOnlinePayConfirmed"]);
+			Assert.Equal(520, (decimal)order["order"]["paymentItems"][0]["sum"]);
+		}
+		finally
+		{
+			host.Stop();
+		}
+	}
+
+	[Fact]
+	public async Task OrderRequest_SumsDiscountBonusAndDeliveryProduct()
+	{
+		await using var server = await ServerApp.StartAsync();
+		var host = TestApp.Start(server);
+		try
+		{
+			await BasketForm.AddBasketAsync(DatabaseHelper.GetProduct(Pepperoni), 2);
+			var line = DatabaseHelper.GetBasketList().Single();
+			var checkin = new ApiDeliveryWorker.Bonus.CheckinResultResponse
+			{
+				OrderItemList = new() { new OrderItem { OrderItemId = line.Id, Discount = 104.4m } }
+			};
+			var bonus = new List<ApiDeliveryWorker.Bonus.WalletCodeInfo> { new() { Code = "BONUS", Sum = 100 } };
+			var delivery = new DeliveryServiceProductInfo { ProductId = Guid.NewGuid(), ProductName = "Доставка", ProductSum = 99 };
+
+			var request = CreateOrderHelper.PrepareOrderRequest(Phone, "Анна", false, false, null, null, 1, null, false, DateTime.Now,
+				"CASH", "Наличные", false, false, null, null, delivery, checkin, bonus, default, null, 0, null, null, 0);
+
+			Assert.Equal(1040 + 99, request.Order.FullSum);
+			Assert.Equal(104, request.Discount);
+			Assert.Equal(104, request.Order.Items.Single(i => i.Id == Pepperoni).Discount);
+			Assert.Equal(100, request.Bonus);
+			Assert.True(request.IsBonus);
+			var deliveryItem = request.Order.Items.Single(i => i.IsDeliveryService == true);
+			Assert.Equal(99, deliveryItem.Sum);
+			var cash = Assert.Single(request.Order.PaymentItems);
+			Assert.Equal(1040 + 99 - 104 - 100, cash.Sum);
+			Assert.Equal("CASH", cash.PaymentType.Code);
+		}
+		finally
+		{
+			host.Stop();
+		}
+	}
 }
