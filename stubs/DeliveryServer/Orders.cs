@@ -162,9 +162,10 @@ public static partial class Api
 		var customer = c.Store.CustomerByPhone(phone);
 		var terminal = check.Terminal;
 		var duration = (int)D(check.Result["deliveryRestriction"], "deliveryDurationInMinutes");
+		// заказ без id от приложения получает его externalId: по нему приложение находит заказ в своей истории
 		var o = new OrderRecord
 		{
-			Id = id == Guid.Empty ? Guid.NewGuid() : id, Number = c.Store.NextOrderNumber(), IdempotenceKey = key, Phone = phone,
+			Id = id != Guid.Empty ? id : G(order, "externalId") ?? Guid.NewGuid(), Number = c.Store.NextOrderNumber(), IdempotenceKey = key, Phone = phone,
 			ShortCode = $"{Random.Shared.Next(1000, 10000)}-{Random.Shared.Next(1000, 10000)}", Request = (JsonObject)Copy(c.Body),
 			Sum = check.Sum - check.Discount, Bonus = bonus
 		};

@@ -198,9 +198,12 @@ public class CheckoutTests
 			Assert.Equal(400, (decimal)cash["sum"]);
 			Assert.EndsWith("Подготовить сдачу с 1000 ₽", (string)order.Request["order"]["comment"]);
 			Assert.Contains(server.Store.GetRequests(), r => r.PathAndQuery.Contains("checkCreateOrder") && r.Body.Contains("\"bonus\":120"));
-			// заказ в истории, корзина пуста
+			// заказ в истории, корзина пуста; "К заказу" открывает его
 			Assert.Single(DatabaseHelper.GetHistoryList());
 			Assert.Equal(0, DatabaseHelper.GetBasketCount());
+			host.Tap("btnGoOrder");
+			Assert.IsType<HistoryForm>(host.CurrentActivity);
+			Assert.Equal("№ " + order.Number, host.Find<TextView>("lblNumber").Text);
 		}
 		finally
 		{
