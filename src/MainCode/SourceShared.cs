@@ -150,7 +150,7 @@ public static class ApiOtherWorker
 		}).ToList();
 	}
 
-	// страница сайта: {OtherAccountApiUrl}{partUrl}, null если адрес не задан или страница недоступна
+	// адрес страницы сайта: {OtherAccountApiUrl}{partUrl}; null, если адрес не задан в настройках
 	private static string GetPageUrl(string partUrl)
 	{
 		var apiUrl = AppConfig.External?.OtherAccountApiUrl;
@@ -159,7 +159,7 @@ public static class ApiOtherWorker
 		return apiUrl.TrimEnd('/') + "/" + partUrl.TrimStart('/');
 	}
 
-	// список элементов (JSON) со страницы сайта
+	// список элементов (JSON) со страницы сайта; null, если страница недоступна
 	private static async Task<List<T>> GetListAsync<T>(string partUrl)
 	{
 		var url = GetPageUrl(partUrl);
