@@ -108,6 +108,7 @@ public static partial class Api
 			["deliveryRestriction"] = new JsonObject { ["deliveryTerminalId"] = S(terminal, "id"), ["minSum"] = minSum, ["deliveryDurationInMinutes"] = duration },
 			["customer"] = customer == null ? null : CustomerJson(customer),
 			["onlinePayTest"] = true,
+			["googlePayGateway"] = S(c.Store.Config["config"], "googlePayGateway"), ["googlePayMerchantId"] = S(c.Store.Config["config"], "googlePayMerchantId"),
 			["deliveryDateTimeAllow"] = now.AddMinutes(duration).ToString("yyyy-MM-dd HH:mm:ss")
 		}, ResultOk, sum, discount, terminal);
 	}

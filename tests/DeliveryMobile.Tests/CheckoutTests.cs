@@ -244,6 +244,8 @@ public class CheckoutTests
 		var host = StartToPayment(server);
 		try
 		{
+			// Google Pay сервер предлагает, но устройство отвечает "не готов": только карта
+			Assert.Null(host.Find("vGooglePay"));
 			host.Tap("vCard");
 			host.Tap("btnSendOrder");
 			Assert.True(host.WaitFor(() => Message(host) != null));
