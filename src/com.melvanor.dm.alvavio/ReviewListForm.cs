@@ -60,6 +60,7 @@ namespace DeliveryMobile
 
             btnRefresh.Click -= btnRefresh_Click;
             btnRefresh.Click += btnRefresh_Click;
+            btnWriteReview.Click += (sender, e) => StartActivity(new Intent(this, typeof(ReviewForm)));
             await DownloadReview();
             self = this;
         }

@@ -54,6 +54,8 @@ public class InfoTests
 			host.Tap("vReviewList");
 			Assert.Equal(["Анна", "Пётр"], new[] { Text(host, "itemName[0]"), Text(host, "itemName[1]") });
 			Assert.Equal("Долго ждали", Text(host, "itemDescription[1]"));
+			host.Tap("btnWriteReview");
+			Assert.IsType<ReviewForm>(host.CurrentActivity);
 		}
 		finally
 		{
