@@ -108,6 +108,7 @@ public static partial class Api
 		var programs = new JsonArray();
 		// подарки по промокоду: блюда, у которых этот код в promoCodeList
 		var promo = S(c.Body, "promoCode")?.Trim();
+		var promoDiscount = ActionDiscount(c, items, promo) - discount;
 		var gifts = c.Store.Products.Where(p => promo is { Length: > 0 } && A(p, "promoCodeList").Any(x => string.Equals((string)x, promo, StringComparison.OrdinalIgnoreCase))).ToList();
 		if (gifts.Count > 0)
 			programs.Add(new JsonObject
@@ -126,8 +127,8 @@ public static partial class Api
 		{
 			["availablePaymentList"] = customer == null ? new JsonArray() : Wallets(customer),
 			["loyatyResult"] = new JsonObject { ["programResults"] = programs },
-			["maxPaymentSum"] = customer == null ? 0 : Math.Min(customer.Balance, sum - discount),
-			["discountSum"] = discount, ["discountSumByPromoCode"] = 0,
+			["maxPaymentSum"] = customer == null ? 0 : Math.Min(customer.Balance, sum - discount - promoDiscount),
+			["discountSum"] = discount + promoDiscount, ["discountSumByPromoCode"] = promoDiscount,
 			["orderItemList"] = Copy(items), ["promoCode"] = S(c.Body, "promoCode"), ["hintList"] = new JsonArray()
 		});
 	}

@@ -47,12 +47,14 @@ public static partial class Api
 		return (sum, null);
 	}
 
-	/// <summary>Promotion of the seed: from two units of its products the cheapest one is ActionPercent cheaper</summary>
-	static decimal ActionDiscount(Call c, JsonArray items)
+	/// <summary>Promotion of the seed: from two units of its products the cheapest one is ActionPercent cheaper;
+	/// one unit of a product whose promoCodeList holds the order's promo code is a gift</summary>
+	static decimal ActionDiscount(Call c, JsonArray items, string promo = null)
 	{
 		var ids = A(c.Store.Config["actionList"]?[0], "productIdList").Select(x => Guid.Parse(x.ToString())).ToHashSet();
 		var units = items.Where(i => G(i, "id") is Guid g && ids.Contains(g)).SelectMany(i => Enumerable.Repeat(D(c.Store.Product(G(i, "id")), "price"), (int)D(i, "amount"))).ToList();
-		return units.Count >= 2 ? Math.Round(units.Min() * ActionPercent / 100, 2) : 0;
+		var gifts = items.Select(i => c.Store.Product(G(i, "id"))).Where(p => promo is { Length: > 0 } && A(p, "promoCodeList").Any(x => string.Equals((string)x, promo.Trim(), StringComparison.OrdinalIgnoreCase)));
+		return (units.Count >= 2 ? Math.Round(units.Min() * ActionPercent / 100, 2) : 0) + gifts.Sum(p => D(p, "price"));
 	}
 
 	public static Check CheckOrder(Call c, JsonObject request, bool create = false)
@@ -91,7 +93,7 @@ public static partial class Api
 				if (id is Guid g && c.Store.IsStopped(g, G(terminal, "id").Value))
 					return Refuse(ResultStopList, $"«{S(c.Store.Product(g), "name")}» сейчас нет в наличии");
 
-		var discount = ActionDiscount(c, items);
+		var discount = ActionDiscount(c, items, S(request, "promoCode"));
 		var minSum = D(hours, "minSum");
 		if (!selfService && sum - discount < minSum)
 			return Refuse(ResultMinSum, $"Минимальная сумма заказа для доставки {minSum:0} ₽");

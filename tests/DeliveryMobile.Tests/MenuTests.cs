@@ -297,6 +297,8 @@ public class MenuTests
 			host.Tap("btnOk");
 			Assert.Contains(server.Store.Requests, r => r.PathAndQuery.Contains("bonus/calculateCheckinResult") && r.Body.Contains("\"promoCode\":\"ПОДАРОК\""));
 			Assert.Equal(new[] { "Ролл Филадельфия", "Морс клюквенный" }, Names(host, "lvBasket"));
+			host.Tap("btnAddBasket");
+			Assert.Equal("390 ₽", Text(host, "lblPayFooter")); // подарок по промокоду бесплатен
 
 			host.Tab("MenuActivityGroup");
 			host.Tap("vFreeProduct");
