@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using Android.StandIn;
 using Android.Webkit;
 using Android.Widget;
@@ -25,10 +24,10 @@ public class CheckoutTests
 	}
 
 	// Получатель и новый адрес доставки (Заречный, Ленина, 10)
-	static void FillRecipient(AndroidHost host, string phone = Phone)
+	static void FillRecipient(AndroidHost host)
 	{
 		host.Type("eName", "Анна");
-		host.Type("ePhone", phone);
+		host.Type("ePhone", Phone);
 		host.Tap("btnAddress");
 		host.Tap("btnNew");
 		host.Tap("btnStreet");
@@ -50,7 +49,8 @@ public class CheckoutTests
 
 	static string Message(AndroidHost host) => host.Find<TextView>("txtMessage")?.Text;
 
-	static WebView PayPage(AndroidHost host) => host.Ui.Invoke(() => host.CurrentActivity?.FindViewById<WebView>(Resource.Id.wvPay));
+	// страница оплаты (вызывать в потоке интерфейса)
+	static WebView PayPage(AndroidHost host) => host.CurrentActivity?.FindViewById<WebView>(Resource.Id.wvPay);
 
 	// Вход по коду из SMS (профиль -> "Войти")
 	static void Login(ServerHandle server, AndroidHost host)
