@@ -186,7 +186,7 @@ namespace DeliveryMobile
                                 if (v != null)
                                 {
                                     string fileName = DatabaseHelper.GetPhotoFileName("news", newsList[i].ImageId.Value, AppSettings.ImageSizeFull);
-                                    ProductListAdapter.LoadImage(v.FindViewById<ImageView>(Resource.Id.imgNews), fileName, -1, -1);
+                                    ProductListAdapter.LoadImage(v.FindViewById<ImageView>(Resource.Id.imgPhoto), fileName, -1, -1);
                                 }
                             }
                         }

@@ -75,6 +75,7 @@ public class InfoTests
 			Assert.IsType<NewsListForm>(host.CurrentActivity);
 			Assert.Equal("Открылся ресторан в Озёрске", Text(host, "lblName[0]"));
 			Assert.Equal("Три новых ролла в разделе «Роллы».", Text(host, "lblDescription[1]"));
+			Assert.NotNull(host.Ui.Invoke(() => Square.Picasso.Picasso.SourceOf(host.Find<ImageView>("imgPhoto[0]")))); // картинка новости - без обновления списка
 			host.Item("lvNews", 1);
 			Assert.Equal(server.BaseUrl + "/site/news/2/", LastExternalUrl(host));
 		}
