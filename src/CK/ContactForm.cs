@@ -172,7 +172,7 @@ namespace DeliveryMobile
 			if (!string.IsNullOrEmpty(phone) || !string.IsNullOrEmpty(mapSearch))
 			{
 				var fragmentTransaction = FragmentManager.BeginTransaction();
-				var dialog = new PopupOpenContactDialog(name, "Открыть место на карте", "Осуществить вызов", "Отмена", phone, mapSearch);
+				var dialog = new PopupOpenContactDialog(name, "Открыть место на карте", "Осуществить вызов", "Отмена", mapSearch, phone);
 				dialog.OnMaps += () => 
 				{
 					try

@@ -80,9 +80,11 @@ public class CheckoutTests
 			host.Tap("btnTimeManual");
 			host.Tap("btnDate");
 			host.Type("DatePicker", tomorrow.ToString("yyyy-MM-dd"));
+			Assert.Equal("OK", host.Find<Button>("ButtonOk").Text);
 			host.Tap("ButtonOk");
 			host.Tap("btnTime");
 			host.Type("TimePicker", "12:30");
+			Assert.Equal("OK", host.Find<Button>("ButtonOk").Text);
 			host.Tap("ButtonOk");
 			Assert.Equal(tomorrow.ToString("dd.MM.yyyy"), host.Find<Button>("btnDate").Text);
 			Assert.Equal("12:30", host.Find<Button>("btnTime").Text);
@@ -183,6 +185,7 @@ public class CheckoutTests
 			host.Tap("\"Бонусы\"");
 			host.Tap("\"300 ₽\"");
 			host.Type("control_bonus_change_sum_eSum", "350");
+			Assert.Equal("OK", host.Find<Button>("control_bonus_change_sum_btnOk").Text);
 			host.Tap("control_bonus_change_sum_btnOk");
 			Assert.Equal("Максимально доступная сумма к списанию 300 ₽", host.Toasts.Last());
 			host.Type("control_bonus_change_sum_eSum", "120");

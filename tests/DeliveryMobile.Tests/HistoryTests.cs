@@ -247,6 +247,7 @@ public class HistoryTests
 			while (host.Find("vMessage") == null) host.Back();
 			host.Tap("vMessage");
 			host.Tap("btnNotification");
+			Assert.Equal(["Новости", "Сообщения"], new[] { Text(host, "btnNews"), Text(host, "btnNotification") });
 			Assert.Equal("Заказ готовится", Text(host, "lblBody"));
 			host.Item("lvMessage", 0);
 			Assert.Equal("№ " + order.Number, Text(host, "lblNumber"));

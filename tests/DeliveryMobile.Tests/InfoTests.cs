@@ -125,7 +125,7 @@ public class InfoTests
 		}
 	}
 
-	// Контакты города с сайта: вызов номера; без номера - сообщение; точки самовывоза из "О нас"
+	// Контакты города с сайта: вызов номера; без номера - только карта; точки самовывоза из "О нас"
 	[Fact]
 	public async Task Contacts_CallNumber_NoNumberMessage_TerminalList()
 	{
@@ -142,9 +142,11 @@ public class InfoTests
 			host.Tap("btnPhone");
 			Assert.Equal("tel:+70000000001", LastExternalUrl(host));
 
+			// без номера: вызов не предлагается, место на карте - да
 			host.Item("lvContact", 1);
-			host.Tap("btnPhone");
-			Assert.Contains("Не удается вызвать номер", host.Toasts);
+			Assert.Null(host.Find("btnPhone"));
+			host.Tap("btnMaps");
+			Assert.StartsWith("geo:0,0?q=", LastExternalUrl(host));
 
 			host.Back();
 			host.Tap("lblTerminal");

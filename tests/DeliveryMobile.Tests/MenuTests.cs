@@ -206,6 +206,13 @@ public class MenuTests
 			host.Item("lvFilter", 0);
 			host.Tap("btnOk");
 			Assert.Equal(new[] { "Ролл Филадельфия", "Ролл с угрём" }, Names(host, "lvProduct"));
+			// первое блюдо отфильтрованного списка - с подписью группы
+			host.Tap("btnFilter");
+			host.Item("lvFilter", 0);
+			host.Item("lvFilter", 1);
+			host.Tap("btnOk");
+			Assert.Equal(new[] { "Ролл Калифорния" }, Names(host, "lvProduct"));
+			Assert.Equal("Роллы", Text(host, "lblCategory[0]"));
 
 			host.Tap("btnFilter");
 			host.Tap("btnClear");

@@ -200,6 +200,7 @@ public class ProfileTests
 			host.Tap("btnLogout");
 			host.Tap("\"Да\"");
 			Assert.NotNull(host.Find("vNoProfile"));
+			Assert.Null(host.Find("btnLogout") ?? host.Find("btnDeleteAccount")); // гостю выходить неоткуда
 			Assert.Empty(DatabaseHelper.GetHistoryList());
 			Assert.NotNull(server.Store.CustomerByPhone("7" + Phone));
 

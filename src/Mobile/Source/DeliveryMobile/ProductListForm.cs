@@ -428,6 +428,8 @@ namespace DeliveryMobile
 		{
 			var names = filterList?.Where(f => f.IsChecked).Select(f => f.Name).ToList() ?? new List<string>();
 			productExList = productExListAll?.Where(p => names.Count == 0 || names.Contains(p.Product?.Category)).ToList();
+			for (int i = 0; i < (productExList?.Count ?? 0); i++)
+				productExList[i].IsFirstInGroup = i == 0 || productExList[i].Product?.ParentGroupName != productExList[i - 1].Product?.ParentGroupName;
 			SetAdapter();
 			HideBusy();
 		}
