@@ -4,13 +4,14 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Android.StandIn;
 
 static class Program
 {
 	const string Help = "commands: screen | tap ID|\"TEXT\" | longtap ID | type ID TEXT | check ID | item ID N | longitem ID N | tab NAME | back | "
-		+ "wait MS | push key=value ... | location LAT LNG | scan TEXT | navigate ID URL | notification N | quit";
+		+ "wait MS | push key=value|key=\"TEXT\" ... | location LAT LNG | scan TEXT | navigate ID URL | notification N | quit";
 
 	static int Main(string[] args)
 	{
@@ -53,8 +54,9 @@ static class Program
 						host.WaitIdle();
 						break;
 					case "push":
-						host.Push(Rest(1).Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split('=', 2))
-							.ToDictionary(kv => kv[0], kv => kv.Length > 1 ? kv[1] : ""));
+						// key=value or key="value of several words"
+						host.Push(Regex.Matches(line.Trim().Substring(parts[0].Length), "(\\S+?)=(?:\"([^\"]*)\"|(\\S*))")
+							.ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value + m.Groups[3].Value));
 						break;
 					case "location":
 						host.Location(double.Parse(Arg(1), CultureInfo.InvariantCulture), double.Parse(Arg(2), CultureInfo.InvariantCulture));

@@ -141,6 +141,7 @@ public class InfoTests
 			host.Item("lvContact", 0);
 			host.Tap("btnPhone");
 			Assert.Equal("tel:+70000000001", LastExternalUrl(host));
+			host.Back(); // из набора номера
 
 			host.Item("lvContact", 1);
 			host.Tap("btnPhone");

@@ -106,6 +106,28 @@ public class MenuTests
 		}
 	}
 
+	// Группа-ссылка открывает браузер поверх приложения; назад - меню снова открывает группы
+	[Fact]
+	public async Task GroupWithLink_OpensBrowser_BackReturnsToMenuThatOpensGroups()
+	{
+		await using var server = await ServerApp.StartAsync();
+		var url = server.BaseUrl + "/site/about/";
+		server.Store.Nomenclature["groupList"][1]["linkList"] = new JsonArray(url);
+		var host = TestApp.Start(server);
+		try
+		{
+			host.Tap("vCard[2]");
+			Assert.StartsWith($"Opened: android.intent.action.VIEW {url} ", host.Screen());
+			Assert.Null(host.Find("vCard[1]"));
+			host.Back();
+			OpenGroup(host, 1);
+		}
+		finally
+		{
+			host.Stop();
+		}
+	}
+
 	[Fact]
 	public async Task ProductPage_RequiredModifierAskedThenPizzaWithSizeAndCountInBasket()
 	{

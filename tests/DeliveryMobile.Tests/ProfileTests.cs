@@ -140,6 +140,7 @@ public class ProfileTests
 			Assert.Equal("Анна П.", host.Find<EditText>("eName").Text);
 			Assert.Equal("Женский", host.Find<EditText>("eSex").Text);
 			Assert.Equal("anna@mail.ru", host.Find<EditText>("eEmail").Text);
+			Assert.Equal("12 мая 1990", host.Find<EditText>("eBirthday").Text); // телефон - на русском
 			Assert.Null(host.Find("btnBirthdayChange")); // день рождения задается один раз
 		}
 		finally

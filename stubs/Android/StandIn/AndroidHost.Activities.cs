@@ -23,12 +23,12 @@ namespace Android.StandIn
 
 		/// <summary>The top-level activities, bottom first (children of groups are not listed).</summary>
 		public IReadOnlyList<Activity> Activities { get { lock (stack) return stack.ToArray(); } }
-		/// <summary>The shown dialogs of the top activity (a dialog of an activity under it is hidden), the top one last.</summary>
+		/// <summary>The shown dialogs of the top activity (a dialog of an activity under it or under an opened app is hidden), the top one last.</summary>
 		public IReadOnlyList<Dialog> Dialogs
 		{
 			get
 			{
-				var top = Top;
+				var top = Opened == null ? Top : null;
 				lock (dialogs) return dialogs.Where(d => !(d.Context is Activity a) || RootOf(a) == top).ToArray();
 			}
 		}
@@ -145,12 +145,33 @@ namespace Android.StandIn
 				if (intent.Action == Intent.ActionView && intent.Data != null && !new[] { "http", "https", "tel", "mailto", "sms", "smsto", "geo", "market" }.Contains(intent.Data.Scheme?.ToLowerInvariant()))
 					throw new ActivityNotFoundException($"No Activity found to handle {intent.Action} {intent.DataString}");
 				RecordIntent(intent);
-				if (requestCode >= 0 && from is Activity a)
-					Ui.Post(() => a.DispatchActivityResult(requestCode, Result.Canceled, null));
+				Ui.Post(() => OpenExternal(intent, from as Activity, requestCode));
 				return;
 			}
 			var copy = new Intent(intent);
 			Ui.Post(() => Launch(copy, from as Activity, requestCode));
+		}
+
+		/// <summary>The device's app opened by an external intent, in front of the app (the app is stopped under it); null when none.</summary>
+		public Intent Opened => opened.intent;
+
+		(Intent intent, Activity caller, int requestCode) opened;
+
+		void OpenExternal(Intent intent, Activity caller, int requestCode)
+		{
+			opened = (intent, caller, requestCode);
+			Top?.MoveTo(LifeState.Created);
+		}
+
+		/// <summary>The back key in the opened app: it closes, the app comes back (a caller waiting for a result gets Canceled) and resumes.</summary>
+		void CloseExternal()
+		{
+			var (_, caller, requestCode) = opened;
+			opened = default;
+			var top = Top;
+			top?.MoveTo(LifeState.Started);
+			if (requestCode >= 0 && caller != null && !caller.IsDestroyed) caller.DispatchActivityResult(requestCode, Result.Canceled, null);
+			top?.MoveTo(LifeState.Resumed);
 		}
 
 		static Android.Content.PM.LaunchMode ModeOf(Type t)

@@ -27,6 +27,8 @@ namespace Android.StandIn
 		public static AndroidHost Start(Assembly app, string dataDir, int idleTimeoutMs = 20000)
 		{
 			HttpWatch.Enable();
+			// the phone the app is made for runs in Russian: dates, numbers and their parsing as there
+			System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = new System.Globalization.CultureInfo("ru-RU");
 			current?.Stop();
 			var host = new AndroidHost(app, dataDir);
 			current = host;
@@ -125,9 +127,10 @@ namespace Android.StandIn
 			return null;
 		}
 
-		/// <summary>Roots to search: shown dialogs (top first), then the top activity's window.</summary>
+		/// <summary>Roots to search: shown dialogs (top first), then the top activity's window; none while an opened app is in front.</summary>
 		IEnumerable<View> Roots()
 		{
+			if (Opened != null) yield break;
 			foreach (var d in Dialogs.Reverse()) yield return d.Window.DecorView;
 			var top = Top;
 			if (top != null) yield return top.Window.DecorView;
@@ -160,7 +163,7 @@ namespace Android.StandIn
 		View Need(string idName)
 		{
 			var v = FindOnUi(idName);
-			if (v == null) throw new InvalidOperationException($"No shown view '{idName}' on {CurrentActivity?.GetType().Name ?? "no activity"}");
+			if (v == null) throw new InvalidOperationException($"No shown view '{idName}' on {(Opened != null ? "the opened " + Opened.Action : CurrentActivity?.GetType().Name ?? "no activity")}");
 			return v;
 		}
 
@@ -248,7 +251,7 @@ namespace Android.StandIn
 		/// <summary>Taps the tab whose tag (e.g. "MenuActivityGroup"), indicator text or index is given.</summary>
 		public void Tab(string name, int idleTimeoutMs = 20000) => Act(() =>
 		{
-			var host = FindAll<TabHost>(Top?.Window.DecorView).FirstOrDefault() ?? throw new InvalidOperationException("No tabs on this screen");
+			var host = FindAll<TabHost>(Roots().LastOrDefault()).FirstOrDefault() ?? throw new InvalidOperationException("No tabs on this screen");
 			int index = host.Tabs.ToList().FindIndex(t => string.Equals(t.Tag, name, StringComparison.OrdinalIgnoreCase));
 			if (index < 0)
 				for (int i = 0; i < host.TabWidget.TabCount && index < 0; i++)
@@ -258,9 +261,14 @@ namespace Android.StandIn
 			TapView(indicator, false);
 		}, idleTimeoutMs);
 
-		/// <summary>The back key: cancels the top dialog if it can be cancelled, else goes to the shown activity (OnKeyDown/OnKeyUp → OnBackPressed).</summary>
+		/// <summary>The back key: closes the opened app, else cancels the top dialog if it can be cancelled, else goes to the shown activity (OnKeyDown/OnKeyUp → OnBackPressed).</summary>
 		public void Back(int idleTimeoutMs = 20000) => Act(() =>
 		{
+			if (Opened != null)
+			{
+				CloseExternal();
+				return;
+			}
 			var d = Dialogs.LastOrDefault();
 			if (d != null)
 			{
@@ -336,10 +344,11 @@ namespace Android.StandIn
 		{
 			var sb = new StringBuilder();
 			if (IsClosed) sb.AppendLine("App closed");
-			var top = Top;
+			var top = Opened == null ? Top : null;
 			var chain = new List<string>();
 			for (Activity a = top; a != null; a = (a as ActivityGroup)?.LocalActivityManager.CurrentActivity) chain.Add(a.GetType().Name);
-			sb.AppendLine("Activity: " + (chain.Count > 0 ? string.Join(" > ", chain) : "-"));
+			sb.AppendLine(Opened != null ? $"Opened: {Opened.Action} {Opened.DataString} (back returns to the app)"
+				: "Activity: " + (chain.Count > 0 ? string.Join(" > ", chain) : "-"));
 			if (top != null)
 			{
 				foreach (var tabs in FindAll<TabHost>(top.Window.DecorView))
