@@ -127,7 +127,7 @@ public class InfoTests
 
 	// Контакты города с сайта: вызов номера; без номера - только карта; точки самовывоза из "О нас"
 	[Fact]
-	public async Task Contacts_CallNumber_NoNumberMessage_TerminalList()
+	public async Task Contacts_CallNumber_NoNumberOnlyMap_TerminalList()
 	{
 		await using var server = await ServerApp.StartAsync();
 		var host = TestApp.Start(server);
@@ -148,6 +148,7 @@ public class InfoTests
 			Assert.Null(host.Find("btnPhone"));
 			host.Tap("btnMaps");
 			Assert.StartsWith("geo:0,0?q=", LastExternalUrl(host));
+			host.Back(); // из карты
 
 			host.Back();
 			host.Tap("lblTerminal");
