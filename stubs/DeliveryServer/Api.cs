@@ -134,20 +134,23 @@ public static partial class Api
 			new JsonObject { ["checkResult"] = ok });
 	}
 
+	const double HouseNearMeters = 300;
+
+	/// <summary>The seed's house nearest to the point (within HouseNearMeters): its city, street and number</summary>
 	static JsonObject GetAddressByLocation(Call c)
 	{
 		double lat = (double)D(c.Body, "latitude"), lon = (double)D(c.Body, "longitude");
-		var t = c.Store.TerminalList.OrderBy(x => Math.Pow((double)D(x["location"], "latitude") - lat, 2) + Math.Pow((double)D(x["location"], "longitude") - lon, 2)).First();
-		var dist = Math.Sqrt(Math.Pow((double)D(t["location"], "latitude") - lat, 2) + Math.Pow((double)D(t["location"], "longitude") - lon, 2));
-		if (dist > 0.3) return Fail("Адрес не найден");
-		var city = c.Store.CityList.First(x => A(t, "cityIdList").Any(i => Guid.Parse(i.ToString()) == G(x, "id")));
-		var street = c.Store.Cities["streetList"].AsArray().First(x => G(x, "cityId") == G(city, "id"))["streetList"][0];
+		double Meters(JsonNode h) => 111_200 * Math.Sqrt(Math.Pow((double)D(h, "latitude") - lat, 2) + Math.Pow(((double)D(h, "longitude") - lon) * Math.Cos(lat * Math.PI / 180), 2));
+		var (street, house) = c.Store.Cities["streetList"].AsArray().SelectMany(x => A(x, "streetList")).SelectMany(s => A(s, "houses").Select(h => (s, h)))
+			.MinBy(x => Meters(x.h));
+		if (house == null || Meters(house) > HouseNearMeters) return Envelope(ErrorError, "Адрес не найден");
+		var city = c.Store.CityList.First(x => G(x, "id") == G(street, "cityId"));
 		return Ok(new JsonObject
 		{
 			["address"] = new JsonObject
 			{
 				["city"] = S(city, "name"), ["cityId"] = S(city, "id"), ["street"] = S(street, "name"), ["streetId"] = S(street, "id"),
-				["home"] = "1", ["location"] = new JsonObject { ["latitude"] = lat, ["longitude"] = lon, ["accuracy"] = 0 }
+				["home"] = S(house, "home"), ["location"] = new JsonObject { ["latitude"] = lat, ["longitude"] = lon, ["accuracy"] = 0 }
 			}
 		});
 	}

@@ -128,10 +128,13 @@ public static partial class Api
 
 	static JsonObject OrderConfig => new() { ["timeoutOrderCreateFlow"] = 60, ["timeoutRequest"] = 40, ["delayGetOrderInfo"] = 2 };
 
-	static JsonObject OrderState(OrderRecord o) => new()
+	static JsonObject OrderState(OrderRecord o)
 	{
-		["state"] = o.State, ["status"] = ServerStore.StatusText(o.State), ["orderInfo"] = Copy(o.Info)
-	};
+		var info = (JsonObject)Copy(o.Info);
+		// где курьер, видно у заказа в пути (место сообщает ресторан)
+		if (o.State == "onway" && o.Courier != null) info["courierInfo"] = new JsonObject { ["location"] = Copy(o.Courier) };
+		return new() { ["state"] = o.State, ["status"] = ServerStore.StatusText(o.State), ["orderInfo"] = info };
+	}
 
 	static JsonObject OrderReply(OrderRecord o)
 	{

@@ -71,6 +71,9 @@ public static partial class Api
 		});
 	}
 
+	/// <summary>How long the bank page waits for an unpaid payment before declining it</summary>
+	const int BankPageMs = 60_000;
+
 	static JsonObject OnlinePayConfig => new() { ["timeoutOnlinePayFlow"] = 120, ["timeoutRequest"] = 40, ["delayGetPaymentInfo"] = 2 };
 
 	static JsonObject OnlinePayRegister(Call c)
@@ -88,8 +91,10 @@ public static partial class Api
 	{
 		var p = c.Store.FindPayment(c.Query.GetValueOrDefault("orderid"));
 		if (p == null) return Fail("Платёж не найден");
-		// страница банка показывается (WebView) один раз; неоплаченный платёж банк замены затем отклоняет
-		var state = p.Canceled ? (p.Paid ? "RefundSuccess" : "PaymentCanceled") : p.Paid ? "PaymentSuccess" : p.Shown ? "PaymentFail" : "WebView";
+		// страница банка (WebView) ждёт человека, пока он не отменит оплату; неоплаченный за минуту платёж банк замены отклоняет
+		// (Changed неоплаченного и неотменённого платежа - время его регистрации)
+		var waited = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - p.Changed > BankPageMs;
+		var state = p.Canceled ? (p.Paid ? "RefundSuccess" : "PaymentCanceled") : p.Paid ? "PaymentSuccess" : waited ? "PaymentFail" : "WebView";
 		p.Shown = true;
 		// оплаченный заказ сервер создаёт сам из заказа, переданного при регистрации платежа
 		if (state == "PaymentSuccess" && p.Request != null && FindOrder(c, p.ExternalId) == null)

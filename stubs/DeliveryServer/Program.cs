@@ -1,5 +1,6 @@
 // Stand-in of the delivery API written from the app's calls: start (command line or in-process for tests), request pipeline, SMTP end.
 using System.Buffers;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -44,12 +45,16 @@ public static class ServerApp
 			if (args[i] == "--config" && args[i + 1].Split('=', 2) is [var name, var value])
 				h.Store.Config["config"][name] = JsonNode.Parse(value);
 		Console.WriteLine($"Delivery API stand-in on {h.BaseUrl}, SMTP on 127.0.0.1:{h.SmtpPort}");
-		// the restaurant moves an order on, as the tests' SetOrderState does: type "state ORDER-ID new|cooking|onway|completed|canceled"
+		// the restaurant moves an order on, as the tests' SetOrderState does: type "state ORDER-ID new|cooking|onway|completed|canceled";
+		// and reports where its courier is: "courier ORDER-ID LAT LNG" (as SetCourierLocation)
 		_ = Task.Run(() =>
 		{
 			for (string l; (l = Console.ReadLine()) != null;)
 				if (l.Trim().Split(' ') is ["state", var id, var state] && Guid.TryParse(id, out var g))
 					Console.WriteLine(h.Store.SetOrderState(g, state) ? $"order {g}: {state}" : "no such order");
+				else if (l.Trim().Split(' ') is ["courier", var cid, var lat, var lng] && Guid.TryParse(cid, out var cg)
+					&& double.TryParse(lat, NumberStyles.Float, CultureInfo.InvariantCulture, out var la) && double.TryParse(lng, NumberStyles.Float, CultureInfo.InvariantCulture, out var ln))
+					Console.WriteLine(h.Store.SetCourierLocation(cg, la, ln) ? $"order {cg}: courier at {lat} {lng}" : "no such order");
 		});
 		await h.App.WaitForShutdownAsync();
 		h.SmtpStop.Cancel();

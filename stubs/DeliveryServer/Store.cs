@@ -20,6 +20,8 @@ public class OrderRecord
 	public Guid Id;
 	public string Number, State = "new", ShortCode, IdempotenceKey, Phone;
 	public JsonObject Request, Info, Opinion;
+	/// <summary>The courier's position the restaurant reported last (latitude, longitude, accuracy, date)</summary>
+	public JsonObject Courier;
 	public decimal Sum, Bonus;
 	public bool Accrued;
 }
@@ -202,6 +204,18 @@ public class ServerStore
 			o.Info["status"] = StatusText(state);
 			if (state == "completed") { o.Info["closeTime"] = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"); Accrue(o); }
 			if (state == "canceled") o.Info["cancelTime"] = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
+			return true;
+		}
+	}
+
+	/// <summary>Test (or "courier ORDER-ID LAT LNG" in the console): the restaurant reports where the order's courier is</summary>
+	public bool SetCourierLocation(Guid orderId, double latitude, double longitude)
+	{
+		lock (Lock)
+		{
+			var o = Orders.FirstOrDefault(x => x.Id == orderId);
+			if (o == null) return false;
+			o.Courier = new JsonObject { ["latitude"] = latitude, ["longitude"] = longitude, ["accuracy"] = 0, ["date"] = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") };
 			return true;
 		}
 	}
