@@ -129,7 +129,7 @@ public class AddressTests
 			host.Tap("btnOk");
 			Assert.Equal(Kitchen, AppSettings.DepartmentIdActive);
 			Assert.Equal(0, DatabaseHelper.GetBasketCount());
-			Assert.Equal(["Пицца", "Роллы"], GroupNames(host));
+			Assert.Equal(["Пицца", "Роллы", "Банкеты"], GroupNames(host));
 		}
 		finally
 		{
@@ -138,9 +138,10 @@ public class AddressTests
 	}
 
 	[Fact]
-	public async Task OrderType_DeliveryAddressCheckedPerRestaurant_ThenPickupPoint()
+	public async Task OrderType_DeliveryAddressCheckedPerRestaurant_ThenPickupPoint_ThenDineIn()
 	{
 		await using var server = await ServerWithOrderType();
+		server.Store.Config["config"]["selfServiceInsideAvailable"] = true;
 		var host = TestApp.Start(server);
 		try
 		{
@@ -160,6 +161,16 @@ public class AddressTests
 			Assert.Equal(OrderTypeEnum.SelfService, AppSettings.OrderTypeActive);
 			Assert.Equal("С собой", Text(host, "btnOrderType"));
 			Assert.Equal(DatabaseHelper.GetTerminalList().Single(t => t.Name == name).Id, AppSettings.TerminalIdActiveList.Single());
+
+			// в зале обслуживает только ресторан на Ленина
+			host.Tap("btnOrderType");
+			host.Tap("btnSelfInside");
+			host.Item("lvTerminal", 1);
+			Assert.Equal("Приносим свои извинения!\nКафе недоступно для выбранного типа заказа.", Text(host, "txtMessage"));
+			host.Tap("btnOk");
+			host.Item("lvTerminal", 0);
+			Assert.Equal("В зале", Text(host, "btnOrderType"));
+			Assert.Equal(Lenina, AppSettings.TerminalIdActiveList.Single());
 		}
 		finally
 		{
@@ -201,20 +212,20 @@ public class AddressTests
 			host.Tap("btnSave");
 			Assert.Equal("Необходимо ввести № дома", host.Toasts.Last());
 
-			// карта: место рядом с рестораном на Ленина -> адрес от сервера -> форма нового адреса
+			// карта: место у дома 5 на Садовой -> ближайший дом от сервера -> форма нового адреса
 			host.Tap("btnMaps");
-			host.Location(56.844, 60.646);
+			host.Location(56.8442, 60.6482);
 			host.Tap("btnSelect");
-			Assert.Equal("Заречный, Ленина, 1", Text(host, "txtMessage"));
+			Assert.Equal("Заречный, Садовая, 5", Text(host, "txtMessage"));
 			host.Tap("btnOk");
-			Assert.Equal("Ленина", Text(host, "lblStreet"));
+			Assert.Equal("Садовая", Text(host, "lblStreet"));
 			host.Tap("btnSave");
 			Assert.Equal("Доставка", Text(host, "btnOrderType"));
 			host.Stop();
 
 			host = TestApp.Start(server, dataDir);
 			host.Tap("btnDelivery");
-			Assert.Equal("Заречный, Ленина, 1", Text(host, "lblName"));
+			Assert.Equal("Заречный, Садовая, 5", Text(host, "lblName"));
 			host.LongItem("lvAddress", 0);
 			host.Tap("btnRemove");
 			Assert.Null(host.Find("lblName"));

@@ -102,6 +102,7 @@ public class CheckoutTests
 			Assert.Equal(2, (int)order["order"]["personsCount"]);
 			Assert.Equal("Домофон не работает", (string)order["order"]["comment"]);
 			Assert.Contains(server.Store.GetRequests(), r => r.PathAndQuery.Contains("checkAddress"));
+			Assert.Equal("Спасибо! Ваш заказ принят и будет доставлен к указанному времени.", host.Find<TextView>("lblFinishTitle").Text);
 		}
 		finally
 		{
@@ -238,7 +239,7 @@ public class CheckoutTests
 	}
 
 	[Fact]
-	public async Task OnlinePay_Declined_NoOrder()
+	public async Task OnlinePay_CanceledOnBankPage_Declined_NoOrder()
 	{
 		await using var server = await ServerApp.StartAsync();
 		var host = StartToPayment(server);
@@ -248,10 +249,13 @@ public class CheckoutTests
 			Assert.Null(host.Find("vGooglePay"));
 			host.Tap("vCard");
 			host.Tap("btnSendOrder");
+			// страница банка ждёт: человек нажимает "Отмена" (она видна через 5 с)
+			Assert.True(host.WaitFor(() => host.Find("btnCancel") != null, 10000));
+			host.Tap("btnCancel");
 			Assert.True(host.WaitFor(() => Message(host) != null));
 			Assert.Equal("Не удалось отправить заказ. Платеж отклонен", Message(host));
 			var payment = Assert.Single(server.Store.Payments);
-			Assert.True(payment.Shown);
+			Assert.True(payment.Canceled);
 			Assert.False(payment.Paid);
 			Assert.Empty(server.Store.Orders);
 			Assert.Equal(1, DatabaseHelper.GetBasketCount());

@@ -70,7 +70,7 @@ public class DatabaseTests
 		var host = TestApp.Start(server);
 		try
 		{
-			Assert.Equal(new[] { "Роллы" }, GroupNames(host));
+			Assert.Equal(new[] { "Роллы", "Банкеты" }, GroupNames(host));
 
 			// выбран самовывоз из первого ресторана (как его сохраняет OrderTypeForm)
 			host.Ui.Invoke(() =>
@@ -80,7 +80,7 @@ public class DatabaseTests
 				AppDelegate.Sender.RaiseEventChangeOrderType();
 			});
 			host.WaitIdle();
-			Assert.Empty(GroupNames(host));
+			Assert.Equal(new[] { "Банкеты" }, GroupNames(host));
 		}
 		finally
 		{

@@ -142,10 +142,9 @@ public class HistoryTests
 	}
 
 	[Fact]
-	public async Task OrderCard_StatusItems_CourierUnknown_Repeat()
+	public async Task OrderCard_StatusItems_CourierUnknownThenOnMap_Repeat()
 	{
 		await using var server = await ServerApp.StartAsync();
-		server.Store.Config["config"]["courierLocationButtonVisible"] = true;
 		var host = StartWithOrder(server, out var order, delivery: true);
 		try
 		{
@@ -160,6 +159,10 @@ public class HistoryTests
 
 			host.Tap("btnLocationCourier");
 			Assert.Contains("Не удается отследить курьера. Попробуйте повторить позднее", host.Toasts);
+			// ресторан сообщил, где курьер: карта открыта на его месте
+			server.Store.SetCourierLocation(order.Id, 56.845, 60.647);
+			host.Tap("btnLocationCourier");
+			Assert.Equal("geo:56.845,60.647?q=56.845,60.647", host.ExternalIntents.Last().DataString);
 
 			host.Tap("btnRepeat");
 			Assert.Equal("Пицца Пепперони", Assert.Single(DatabaseHelper.GetBasketList()).Product.Name);

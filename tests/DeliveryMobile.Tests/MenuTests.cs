@@ -44,7 +44,7 @@ public class MenuTests
 	}
 
 	[Fact]
-	public async Task BrowseMenu_GroupOpensItsProductsWithPrices()
+	public async Task BrowseMenu_GroupOpensItsProductsWithPrices_GroupWithLinkOpensIt()
 	{
 		await using var server = await ServerApp.StartAsync();
 		var host = TestApp.Start(server);
@@ -56,6 +56,12 @@ public class MenuTests
 			Assert.Equal("350 ₽", host.Find<Button>("btnPrice[1]").Text);
 			host.Item("lvProduct", 1);
 			Assert.IsType<ProductPageForm>(host.CurrentActivity);
+
+			// группа со ссылкой открывает страницу сайта
+			host.Back();
+			host.Back();
+			host.Tap("\"Банкеты\"");
+			Assert.Equal($"{server.BaseUrl}/site/banquet/", host.ExternalIntents.Last().DataString);
 		}
 		finally
 		{

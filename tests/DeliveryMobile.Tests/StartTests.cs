@@ -47,7 +47,7 @@ public class StartTests
 
 			Assert.IsType<TabHostForm>(host.Activities.Single());
 			Assert.Equal(new[] { "Меню", "Корзина", "Контакты" }, Tabs(host));
-			Assert.Equal(new[] { "Пицца", "Роллы" }, GroupNames(host));
+			Assert.Equal(new[] { "Пицца", "Роллы", "Банкеты" }, GroupNames(host));
 			Assert.Equal("Северная область", AppSettings.Region);
 			Assert.Equal(3, (await DatabaseHelper.GetCityListAsync()).Count);
 			Assert.NotEmpty(DatabaseHelper.GetTerminalList());
@@ -85,7 +85,7 @@ public class StartTests
 			host.Tap("btnAccept");
 
 			Assert.IsType<TabHostForm>(host.Activities.Single());
-			Assert.Equal(new[] { "Пицца", "Роллы" }, GroupNames(host));
+			Assert.Equal(new[] { "Пицца", "Роллы", "Банкеты" }, GroupNames(host));
 			Assert.Contains(server.Store.Requests, r => r.PathAndQuery.StartsWith("/api/1/getNomenclature"));
 		}
 		finally
