@@ -163,6 +163,7 @@ public class HistoryTests
 			server.Store.SetCourierLocation(order.Id, 56.845, 60.647);
 			host.Tap("btnLocationCourier");
 			Assert.Equal("geo:56.845,60.647?q=56.845,60.647", host.ExternalIntents.Last().DataString);
+			host.Back(); // из карты
 
 			host.Tap("btnRepeat");
 			Assert.Equal("Пицца Пепперони", Assert.Single(DatabaseHelper.GetBasketList()).Product.Name);

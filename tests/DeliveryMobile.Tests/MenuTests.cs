@@ -44,7 +44,7 @@ public class MenuTests
 	}
 
 	[Fact]
-	public async Task BrowseMenu_GroupOpensItsProductsWithPrices_GroupWithLinkOpensIt()
+	public async Task BrowseMenu_GroupOpensItsProductsWithPrices()
 	{
 		await using var server = await ServerApp.StartAsync();
 		var host = TestApp.Start(server);
@@ -56,12 +56,6 @@ public class MenuTests
 			Assert.Equal("350 ₽", host.Find<Button>("btnPrice[1]").Text);
 			host.Item("lvProduct", 1);
 			Assert.IsType<ProductPageForm>(host.CurrentActivity);
-
-			// группа со ссылкой открывает страницу сайта
-			host.Back();
-			host.Back();
-			host.Tap("\"Банкеты\"");
-			Assert.Equal($"{server.BaseUrl}/site/banquet/", host.ExternalIntents.Last().DataString);
 		}
 		finally
 		{
@@ -117,13 +111,11 @@ public class MenuTests
 	public async Task GroupWithLink_OpensBrowser_BackReturnsToMenuThatOpensGroups()
 	{
 		await using var server = await ServerApp.StartAsync();
-		var url = server.BaseUrl + "/site/about/";
-		server.Store.Nomenclature["groupList"][1]["linkList"] = new JsonArray(url);
 		var host = TestApp.Start(server);
 		try
 		{
-			host.Tap("vCard[2]");
-			Assert.StartsWith($"Opened: android.intent.action.VIEW {url} ", host.Screen());
+			host.Tap("\"Банкеты\"");
+			Assert.StartsWith($"Opened: android.intent.action.VIEW {server.BaseUrl}/site/banquet/ ", host.Screen());
 			Assert.Null(host.Find("vCard[1]"));
 			host.Back();
 			OpenGroup(host, 1);
