@@ -106,30 +106,38 @@ public static partial class Api
 		var discount = ActionDiscount(c, items);
 		var action = c.Store.Config["actionList"]?[0];
 		var programs = new JsonArray();
-		// подарки по промокоду: блюда, у которых этот код в promoCodeList
+		// подарки по промокоду: блюда, у которых этот код в promoCodeList; код, которого не знает ни одно блюдо, не возвращается
 		var promo = S(c.Body, "promoCode")?.Trim();
-		var promoDiscount = ActionDiscount(c, items, promo) - discount;
-		var gifts = c.Store.Products.Where(p => promo is { Length: > 0 } && A(p, "promoCodeList").Any(x => string.Equals((string)x, promo, StringComparison.OrdinalIgnoreCase))).ToList();
+		var discounts = ItemDiscounts(c, items, promo);
+		var promoDiscount = discounts.Sum() - discount;
+		var gifts = c.Store.Products.Where(p => HasPromo(p, promo)).ToList();
 		if (gifts.Count > 0)
 			programs.Add(new JsonObject
 			{
 				["programId"] = null, ["name"] = $"Подарок по промокоду {promo}", ["discounts"] = new JsonArray(), ["upsales"] = new JsonArray(),
 				["freeProducts"] = new JsonArray(new JsonObject { ["sourceActionId"] = null, ["descriptionForUser"] = $"Подарок по промокоду {promo}", ["productCodes"] = new JsonArray(gifts.Select(p => (JsonNode)S(p, "code")).ToArray()) })
 			});
-		if (discount > 0)
+		// рекомендации программы по правилам upsaleList: блюдо группы ifGroupId в корзине и ни одного из группы unlessGroupId
+		var groups = items.Select(i => G(c.Store.Product(G(i, "id")), "parentGroup")).ToHashSet();
+		var upsales = A(action, "upsaleList").Where(u => groups.Contains(G(u, "ifGroupId")) && !groups.Contains(G(u, "unlessGroupId")))
+			.Select(u => (JsonNode)new JsonObject { ["sourceActionId"] = S(action, "id"), ["suggestionText"] = S(u, "suggestionText"), ["productCodes"] = new JsonArray(S(u, "productCode")) }).ToArray();
+		if (discount > 0 || upsales.Length > 0)
 			programs.Add(new JsonObject
 			{
 				["programId"] = S(action, "id"), ["name"] = S(action, "name"),
-				["discounts"] = new JsonArray(new JsonObject { ["orderItemId"] = null, ["productCode"] = null, ["productName"] = S(action, "name"), ["discountSum"] = discount, ["comment"] = S(action, "description") }),
-				["upsales"] = new JsonArray(), ["freeProducts"] = new JsonArray()
+				["discounts"] = discount > 0 ? new JsonArray(new JsonObject { ["orderItemId"] = null, ["productCode"] = null, ["productName"] = S(action, "name"), ["discountSum"] = discount, ["comment"] = S(action, "description") }) : new JsonArray(),
+				["upsales"] = new JsonArray(upsales), ["freeProducts"] = new JsonArray()
 			});
+		// скидка стоит на позициях: из них приложение берёт скидку заказа
+		var list = (JsonArray)Copy(items);
+		for (var k = 0; k < list.Count; k++) list[k]["discount"] = discounts[k];
 		return Encrypted(new JsonObject
 		{
 			["availablePaymentList"] = customer == null ? new JsonArray() : Wallets(customer),
 			["loyatyResult"] = new JsonObject { ["programResults"] = programs },
 			["maxPaymentSum"] = customer == null ? 0 : Math.Min(customer.Balance, sum - discount - promoDiscount),
 			["discountSum"] = discount + promoDiscount, ["discountSumByPromoCode"] = promoDiscount,
-			["orderItemList"] = Copy(items), ["promoCode"] = S(c.Body, "promoCode"), ["hintList"] = new JsonArray()
+			["orderItemList"] = list, ["promoCode"] = gifts.Count > 0 ? promo : null, ["hintList"] = new JsonArray()
 		});
 	}
 

@@ -47,15 +47,26 @@ public static partial class Api
 		return (sum, null);
 	}
 
-	/// <summary>Promotion of the seed: from two units of its products the cheapest one is ActionPercent cheaper;
+	/// <summary>Promotion of the seed, per item (in the order of items): from two units of its products the cheapest one is ActionPercent cheaper;
 	/// one unit of a product whose promoCodeList holds the order's promo code is a gift</summary>
-	static decimal ActionDiscount(Call c, JsonArray items, string promo = null)
+	static decimal[] ItemDiscounts(Call c, JsonArray items, string promo = null)
 	{
 		var ids = A(c.Store.Config["actionList"]?[0], "productIdList").Select(x => Guid.Parse(x.ToString())).ToHashSet();
-		var units = items.Where(i => G(i, "id") is Guid g && ids.Contains(g)).SelectMany(i => Enumerable.Repeat(D(c.Store.Product(G(i, "id")), "price"), (int)D(i, "amount"))).ToList();
-		var gifts = items.Select(i => c.Store.Product(G(i, "id"))).Where(p => promo is { Length: > 0 } && A(p, "promoCodeList").Any(x => string.Equals((string)x, promo.Trim(), StringComparison.OrdinalIgnoreCase)));
-		return (units.Count >= 2 ? Math.Round(units.Min() * ActionPercent / 100, 2) : 0) + gifts.Sum(p => D(p, "price"));
+		var products = items.Select(i => c.Store.Product(G(i, "id"))).ToList();
+		var action = Enumerable.Range(0, items.Count).Where(k => G(items[k], "id") is Guid g && ids.Contains(g)).ToList();
+		var cheapest = action.Sum(k => (int)D(items[k], "amount")) >= 2 ? action.MinBy(k => D(products[k], "price")) : -1;
+		return products.Select((p, k) => (k == cheapest ? Math.Round(D(p, "price") * ActionPercent / 100, 2) : 0) + (HasPromo(p, promo) ? D(p, "price") : 0)).ToArray();
 	}
+
+	static decimal ActionDiscount(Call c, JsonArray items, string promo = null) => ItemDiscounts(c, items, promo).Sum();
+
+	/// <summary>The product's promoCodeList holds the promo code</summary>
+	static bool HasPromo(JsonNode product, string promo) =>
+		promo?.Trim() is { Length: > 0 } code && A(product, "promoCodeList").Any(x => string.Equals((string)x, code, StringComparison.OrdinalIgnoreCase));
+
+	/// <summary>Discount of an order request: what the loyalty calculation gave the app (the request's discount), no more than the promotion allows</summary>
+	static decimal RequestDiscount(Call c, JsonNode request) =>
+		Math.Min(D(request, "discount"), ActionDiscount(c, A(request?["order"], "items"), S(request, "promoCode")));
 
 	public static Check CheckOrder(Call c, JsonObject request, bool create = false)
 	{
@@ -93,7 +104,7 @@ public static partial class Api
 				if (id is Guid g && c.Store.IsStopped(g, G(terminal, "id").Value))
 					return Refuse(ResultStopList, $"«{S(c.Store.Product(g), "name")}» сейчас нет в наличии");
 
-		var discount = ActionDiscount(c, items, S(request, "promoCode"));
+		var discount = RequestDiscount(c, request);
 		var minSum = D(hours, "minSum");
 		if (!selfService && sum - discount < minSum)
 			return Refuse(ResultMinSum, $"Минимальная сумма заказа для доставки {minSum:0} ₽");
@@ -181,8 +192,8 @@ public static partial class Api
 		info["customer"] = customer != null ? CustomerJson(customer) : Copy(c.Body["customer"]);
 		info["address"] = B(order, "isSelfService") ? null : Copy(order["address"]);
 		info["organization"] = S(c.Store.Config["organizationInfo"], "id");
-		info["sum"] = o.Sum;
-		info["discount"] = check.Discount + bonus;
+		info["sum"] = check.Sum;   // сумма без скидки: приложение показывает sum - discount
+		info["discount"] = check.Discount;
 		info["number"] = o.Number;
 		info["status"] = ServerStore.StatusText(o.State);
 		info["createdTime"] = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");

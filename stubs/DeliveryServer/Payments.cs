@@ -32,7 +32,7 @@ public static partial class Api
 	static (string Id, string ExternalId, decimal Sum) PaymentOrder(Call c, JsonNode o)
 	{
 		var order = o?["order"];
-		var sum = order != null && ItemsSum(c, A(order, "items")) is { Problem: null } s ? s.Sum - ActionDiscount(c, A(order, "items"), S(o, "promoCode")) - D(o, "bonus") : D(o, "sum");
+		var sum = order != null && ItemsSum(c, A(order, "items")) is { Problem: null } s ? s.Sum - RequestDiscount(c, o) - D(o, "bonus") : D(o, "sum");
 		return (S(order, "id") ?? S(o, "orderId"), S(order, "externalId"), sum > 0 ? sum : D(c.Body, "sum"));
 	}
 
