@@ -12,12 +12,13 @@ public class CheckoutTests
 	const string Phone = "9990001122";
 	static readonly Guid Pepperoni = new("a0000000-0000-4000-8000-000000000002");
 
-	// Пицца Пепперони (520) в корзину из меню, корзина -> "Оформить заказ"
-	static void OpenCheckout(AndroidHost host)
+	// Пицца Пепперони (520; от двух - вторая на 20% дешевле) в корзину из меню, корзина -> "Оформить заказ"
+	static void OpenCheckout(AndroidHost host, int count = 1)
 	{
 		host.Tab("GroupListActivityGroup");
 		host.Tap("vCard[1]");
-		host.Tap("btnPrice[1]");
+		for (var i = 0; i < count; i++)
+			host.Tap("btnPrice[1]");
 		host.Tab("BasketForm");
 		host.Tap("btnOrder");
 		Assert.IsType<OrderCheckoutForm>(host.CurrentActivity);
@@ -49,6 +50,8 @@ public class CheckoutTests
 
 	static string Message(AndroidHost host) => host.Find<TextView>("txtMessage")?.Text;
 
+	static string Text(AndroidHost host, string id) => host.Find<TextView>(id)?.Text;
+
 	// страница оплаты (вызывать в потоке интерфейса)
 	static WebView PayPage(AndroidHost host) => host.CurrentActivity?.FindViewById<WebView>(Resource.Id.wvPay);
 
@@ -72,7 +75,7 @@ public class CheckoutTests
 		var host = TestApp.Start(server);
 		try
 		{
-			OpenCheckout(host);
+			OpenCheckout(host, 2);
 			FillRecipient(host);
 			Assert.Equal("Заречный, Ленина, 10", host.Find<TextView>("lblAddressName").Text);
 			// ко времени: завтра, 12:30
@@ -89,11 +92,14 @@ public class CheckoutTests
 			host.Tap("btnPlus");
 			host.Type("eComm", "Домофон не работает");
 			host.Tap("btnSendOrder");
-			Assert.Equal("520 ₽", host.Find<TextView>("lblSumPay").Text);
+			// гостю скидку никто не сообщал: сервер хранит ту сумму, что приложение показало и отправило
+			Assert.Equal("1 040 ₽", Text(host, "lblSumPay"));
 			host.Tap("btnSendOrder");
 
 			Assert.True(host.WaitFor(() => host.Find("lblNumber") != null));
-			var order = Assert.Single(server.Store.Orders).Request;
+			var kept = Assert.Single(server.Store.Orders);
+			Assert.Equal((1040m, 1040m, 0m), (kept.Sum, (decimal)kept.Info["sum"], (decimal)kept.Info["discount"]));
+			var order = kept.Request;
 			Assert.Equal("Анна", (string)order["customer"]["name"]);
 			Assert.Equal("+7" + Phone, (string)order["order"]["phone"]);
 			Assert.Equal("10", (string)order["order"]["address"]["home"]);
@@ -166,7 +172,7 @@ public class CheckoutTests
 		{
 			Login(server, host);
 			server.Store.CustomerByPhone("7" + Phone).Balance = 300;
-			OpenCheckout(host);
+			OpenCheckout(host, 2);
 			FillRecipient(host);
 			host.Tap("btnSendOrder");
 			Assert.Equal(new[] { "Наличными курьеру", "Картой курьеру", "Онлайн оплата картой" },
@@ -187,23 +193,31 @@ public class CheckoutTests
 			Assert.Equal("Максимально доступная сумма к списанию 300 ₽", host.Toasts.Last());
 			host.Type("control_bonus_change_sum_eSum", "120");
 			host.Tap("control_bonus_change_sum_btnOk");
-			Assert.Equal("400 ₽", host.Find<TextView>("lblSumPay").Text);
+			Assert.Equal("816 ₽", Text(host, "lblSumPay")); // 1040 - 104 (вторая пицца) - 120 бонусов
 			host.Tap("btnSendOrder");
 
 			Assert.True(host.WaitFor(() => host.Find("btnGoOrder") != null));
+			Assert.Equal(("936 ₽", "120 ₽", "816 ₽"), (Text(host, "lblSum"), Text(host, "lblSumBonus"), Text(host, "lblSumCash")));
 			var order = Assert.Single(server.Store.Orders);
 			Assert.Equal(120, order.Bonus);
+			Assert.Equal(104, (decimal)order.Request["discount"]);
 			Assert.Equal(180, server.Store.CustomerByPhone("7" + Phone).Balance);
 			var cash = Assert.Single(order.Request["order"]["paymentItems"].AsArray());
-			Assert.Equal(400, (decimal)cash["sum"]);
+			Assert.Equal(816, (decimal)cash["sum"]);
 			Assert.EndsWith("Подготовить сдачу с 1000 ₽", (string)order.Request["order"]["comment"]);
 			Assert.Contains(server.Store.GetRequests(), r => r.PathAndQuery.Contains("checkCreateOrder") && r.Body.Contains("\"bonus\":120"));
 			// заказ в истории, корзина пуста; "К заказу" открывает его
 			Assert.Single(DatabaseHelper.GetHistoryList());
 			Assert.Equal(0, DatabaseHelper.GetBasketCount());
+			server.Store.SetOrderState(order.Id, "cooking"); // дальше суммы берутся из сведений сервера о заказе
 			host.Tap("btnGoOrder");
 			Assert.IsType<HistoryForm>(host.CurrentActivity);
 			Assert.Equal("№ " + order.Number, host.Find<TextView>("lblNumber").Text);
+			Assert.True(host.WaitFor(() => Text(host, "lblStatus") == "Готовится"));
+			Assert.Equal(("1 040 ₽", "936 ₽"), (Text(host, "lblSumWithoutDiscount"), Text(host, "lblSum")));
+			host.Tab("MenuActivityGroup");
+			host.Tap("vHistory");
+			Assert.Equal("936 ₽", Text(host, "lblSum"));
 		}
 		finally
 		{

@@ -43,6 +43,16 @@ public class MenuTests
 		host.Tap("btnSave");
 	}
 
+	// Вход, блюдо группы (по номеру в списке) в корзину, вкладка "Корзина"
+	static void LoginWithDishInBasket(AndroidHost host, ServerHandle server, int card, int dish)
+	{
+		Login(host, server);
+		host.Tab("GroupListActivityGroup");
+		OpenGroup(host, card);
+		host.Tap($"btnPrice[{dish}]");
+		host.Tab("BasketForm");
+	}
+
 	[Fact]
 	public async Task BrowseMenu_GroupOpensItsProductsWithPrices()
 	{
@@ -279,7 +289,7 @@ public class MenuTests
 	}
 
 	[Fact]
-	public async Task Gifts_PromoCodeInLoyaltyCalculationGivesGiftShownInMyGifts()
+	public async Task Gifts_UnknownPromoCodeNotFound_KnownGivesGiftShownInMyGifts()
 	{
 		await using var server = await ServerApp.StartAsync();
 		server.Store.Config["config"]["promoCodeAvailable"] = true;
@@ -287,11 +297,17 @@ public class MenuTests
 		var host = TestApp.Start(server);
 		try
 		{
-			Login(host, server);
-			host.Tab("GroupListActivityGroup");
-			OpenGroup(host, 2);
-			host.Tap("btnPrice[0]");
-			host.Tab("BasketForm");
+			LoginWithDishInBasket(host, server, 2, 0);
+			host.Tap("btnPromoCode");
+			host.Type("ePromoCode", "НЕТТАКОГО");
+			host.Tap("btnOk");
+			host.Tap("btnOrder");
+			host.Tap("btnSelfService"); // расчёт лояльности на оформлении - для выбранного ресторана
+			host.Tap("btnTerminal");
+			host.Item("lvTerminal", 0);
+			Assert.Equal("промокод не найден", Text(host, "lblSumDiscountPromocodeTitle"));
+			Assert.Null(host.Find("lblSumDiscountPromocode"));
+			host.Tap("btnClose");
 			host.Tap("btnPromoCode");
 			host.Type("ePromoCode", "ПОДАРОК");
 			host.Tap("btnOk");
@@ -306,6 +322,26 @@ public class MenuTests
 			Assert.Same(gifts, ((ActivityGroup)gifts.Parent).LocalActivityManager.GetActivity(nameof(ProductListForm))); // под своим именем, не "HistoryListForm"
 			Assert.Equal("МОИ ПОДАРКИ", Text(host, "btnBack"));
 			Assert.Equal(new[] { "Морс клюквенный" }, Names(host, "lvProduct"));
+		}
+		finally
+		{
+			host.Stop();
+		}
+	}
+
+	[Fact]
+	public async Task Upsale_PizzaWithoutDrinkSuggestsMors_AddedToBasket()
+	{
+		await using var server = await ServerApp.StartAsync();
+		var host = TestApp.Start(server);
+		try
+		{
+			LoginWithDishInBasket(host, server, 1, 1);
+			Assert.Equal("Рекомендуем", Text(host, "lblCategory"));
+			Assert.Equal(new[] { "Пицца Пепперони", "Морс клюквенный" }, Names(host, "lvBasket"));
+			host.Tap("btnAddBasket");
+			Assert.Equal(new[] { "Пицца Пепперони", "Морс клюквенный" }, DatabaseHelper.GetBasketList().Select(b => b.Product.Name));
+			Assert.Null(host.Find("btnAddBasket")); // с напитком больше не предлагается
 		}
 		finally
 		{
