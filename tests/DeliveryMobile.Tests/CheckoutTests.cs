@@ -138,7 +138,8 @@ public class CheckoutTests
 			FillRecipient(host);
 
 			// раньше минимального времени доставки (60 мин): предложение поставить минимальное
-			var early = DateTime.Now.AddMinutes(10);
+			// (за 5 минут до него: часы выбираются в дате заказа, а к 23 часам это уже завтра)
+			var early = UtilShared.RoundTo5Minute(DateTime.Now.AddMinutes(60)).AddMinutes(-5);
 			host.Tap("btnTimeManual");
 			host.Tap("btnTime");
 			host.Type("TimePicker", early.ToString("HH:mm"));
