@@ -11,6 +11,8 @@ static class TestApp
 	{
 		Environment.SetEnvironmentVariable("DELIVERY_API_URL", server?.BaseUrl ?? "http://127.0.0.1:9");
 		var host = AndroidHost.Start(typeof(DatabaseHelper).Assembly, dataDir ?? Directory.CreateTempSubdirectory("dm-app-").FullName);
+		// загрузка данных на заставке: ждать её окна (регион, ошибка) или главного экрана
+		host.WaitFor(() => host.Dialogs.Count > 0 || host.CurrentActivity is not StartForm);
 		if (host.Find("\"Выберите регион\"") != null)
 			host.Tap($"\"{region}\"");
 		if (host.Find("btnAccept") != null)
