@@ -50,11 +50,14 @@ public static class ServerApp
 		_ = Task.Run(() =>
 		{
 			for (string l; (l = Console.ReadLine()) != null;)
-				if (l.Trim().Split(' ') is ["state", var id, var state] && Guid.TryParse(id, out var g))
+			{
+				var words = l.Trim().Split(' ');
+				if (words is ["state", var id, var state] && Guid.TryParse(id, out var g))
 					Console.WriteLine(h.Store.SetOrderState(g, state) ? $"order {g}: {state}" : "no such order");
-				else if (l.Trim().Split(' ') is ["courier", var cid, var lat, var lng] && Guid.TryParse(cid, out var cg)
+				else if (words is ["courier", var cid, var lat, var lng] && Guid.TryParse(cid, out var cg)
 					&& double.TryParse(lat, NumberStyles.Float, CultureInfo.InvariantCulture, out var la) && double.TryParse(lng, NumberStyles.Float, CultureInfo.InvariantCulture, out var ln))
 					Console.WriteLine(h.Store.SetCourierLocation(cg, la, ln) ? $"order {cg}: courier at {lat} {lng}" : "no such order");
+			}
 		});
 		await h.App.WaitForShutdownAsync();
 		h.SmtpStop.Cancel();
