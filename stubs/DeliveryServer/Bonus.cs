@@ -107,15 +107,17 @@ public static partial class Api
 		var action = c.Store.Config["actionList"]?[0];
 		var programs = new JsonArray();
 		// подарки по промокоду: блюда, у которых этот код в promoCodeList; код, которого не знает ни одно блюдо, не возвращается
+		// подарок предлагается, пока его нет в корзине (бесплатна одна штука)
 		var promo = S(c.Body, "promoCode")?.Trim();
 		var discounts = ItemDiscounts(c, items, promo);
 		var promoDiscount = discounts.Sum() - discount;
 		var gifts = c.Store.Products.Where(p => HasPromo(p, promo)).ToList();
-		if (gifts.Count > 0)
+		var offered = gifts.Where(p => !items.Any(i => G(i, "id") == G(p, "id"))).ToList();
+		if (offered.Count > 0)
 			programs.Add(new JsonObject
 			{
 				["programId"] = null, ["name"] = $"Подарок по промокоду {promo}", ["discounts"] = new JsonArray(), ["upsales"] = new JsonArray(),
-				["freeProducts"] = new JsonArray(new JsonObject { ["sourceActionId"] = null, ["descriptionForUser"] = $"Подарок по промокоду {promo}", ["productCodes"] = new JsonArray(gifts.Select(p => (JsonNode)S(p, "code")).ToArray()) })
+				["freeProducts"] = new JsonArray(new JsonObject { ["sourceActionId"] = null, ["descriptionForUser"] = $"Подарок по промокоду {promo}", ["productCodes"] = new JsonArray(offered.Select(p => (JsonNode)S(p, "code")).ToArray()) })
 			});
 		// рекомендации программы по правилам upsaleList: блюдо группы ifGroupId в корзине и ни одного из группы unlessGroupId
 		var groups = items.Select(i => G(c.Store.Product(G(i, "id")), "parentGroup")).ToHashSet();
@@ -136,7 +138,8 @@ public static partial class Api
 			["availablePaymentList"] = customer == null ? new JsonArray() : Wallets(customer),
 			["loyatyResult"] = new JsonObject { ["programResults"] = programs },
 			["maxPaymentSum"] = customer == null ? 0 : Math.Min(customer.Balance, sum - discount - promoDiscount),
-			["discountSum"] = discount + promoDiscount, ["discountSumByPromoCode"] = promoDiscount,
+			// discountSum - без скидки по промокоду: приложение вычитает обе суммы
+			["discountSum"] = discount, ["discountSumByPromoCode"] = promoDiscount,
 			["orderItemList"] = list, ["promoCode"] = gifts.Count > 0 ? promo : null, ["hintList"] = new JsonArray()
 		});
 	}

@@ -340,8 +340,6 @@ public class MenuTests
 			host.Tap("btnOk");
 			Assert.Contains(server.Store.Requests, r => r.PathAndQuery.Contains("bonus/calculateCheckinResult") && r.Body.Contains("\"promoCode\":\"ПОДАРОК\""));
 			Assert.Equal(new[] { "Ролл Филадельфия", "Морс клюквенный" }, Names(host, "lvBasket"));
-			host.Tap("btnAddBasket");
-			Assert.Equal("390 ₽", Text(host, "lblPayFooter")); // подарок по промокоду бесплатен
 
 			host.Tab("MenuActivityGroup");
 			host.Tap("vFreeProduct");
@@ -349,6 +347,23 @@ public class MenuTests
 			Assert.Same(gifts, ((ActivityGroup)gifts.Parent).LocalActivityManager.GetActivity(nameof(ProductListForm))); // под своим именем, не "HistoryListForm"
 			Assert.Equal("МОИ ПОДАРКИ", Text(host, "btnBack"));
 			Assert.Equal(new[] { "Морс клюквенный" }, Names(host, "lvProduct"));
+
+			// подарок по промокоду бесплатен; в корзине он больше не предлагается, к оплате везде 390
+			host.Tab("BasketForm");
+			host.Tap("btnAddBasket");
+			Assert.Equal("390 ₽", Text(host, "lblPayFooter"));
+			Assert.Null(host.Find("btnAddBasket"));
+			host.Tap("btnOrder");
+			host.Tap("btnSelfService");
+			host.Tap("btnTerminal");
+			host.Item("lvTerminal", 0);
+			Assert.Equal("390 ₽", Text(host, "lblSumPay"));
+			host.Tap("btnSendOrder");
+			Assert.Equal("390 ₽", Text(host, "lblSumPay"));
+			host.Tap("vCash");
+			host.Tap("btnSendOrder");
+			Assert.True(host.WaitFor(() => host.Find("btnGoOrder") != null));
+			Assert.Equal(390, Assert.Single(server.Store.Orders).Sum);
 		}
 		finally
 		{

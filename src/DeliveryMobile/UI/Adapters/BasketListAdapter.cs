@@ -305,7 +305,7 @@ namespace DeliveryMobile
             holder.vDeliveryFooter.SetVisible(item.DeliverySum > 0, true);
             holder.lblSumDeliveryFooter.SetText(UtilShared.ToCurrencyStr(item.DeliverySum, true));
 
-            var pay = item.Sum - item.Discount + item.DeliverySum;
+            var pay = item.Sum - item.Discount - (item.DiscountByPromoCode ?? 0) + item.DeliverySum;
             holder.lblPayFooter.SetText(UtilShared.ToCurrencyStr(pay < 0 ? 0 : pay, true));
 
             // бонусы, которыми можно оплатить заказ
