@@ -129,6 +129,7 @@ public class ProfileTests
 			host.Tap("ButtonOk");
 			host.Tap("btnSave");
 			Assert.Equal("Личные данные сохранены", host.Toasts.Last());
+			Assert.Equal("anna@mail.ru", AppSettings.BonusSystem.Email);
 
 			var customer = server.Store.CustomerByPhone("7" + Phone);
 			Assert.Equal(("Анна Петрова", "anna@mail.ru", 2, "1990-05-12"), (customer.Name, customer.Email, customer.Sex, customer.Birthday));

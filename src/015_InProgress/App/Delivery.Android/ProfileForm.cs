@@ -285,7 +285,7 @@ namespace DeliveryMobile
 					TabHostForm.SaveProfile(new GetCustomerResponse
 					{
 						Name = eName.Text,
-						Email = email,
+						Email = eEmail.Text.Trim(),
 						Birthday = dtmBirthday,
 						ShouldReceivePromoActionsInfo = isPush,
 						Card = !isCustomerByCard ? null : new GuestCardInfo()
