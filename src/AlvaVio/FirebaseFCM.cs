@@ -147,6 +147,19 @@ namespace DeliveryMobile
             return notificationBuilder;
         }
 
+        private static ApiDeliveryWorker.State GetOrderStateExtra(Bundle extras)
+        {
+            var value = extras.GetString("orderState");
+            if (string.IsNullOrEmpty(value))
+                return (ApiDeliveryWorker.State)extras.GetInt("orderState");
+
+            ApiDeliveryWorker.State state;
+            if (Enum.TryParse(value, true, out state))
+                return state;
+
+            return default(ApiDeliveryWorker.State);
+        }
+
         // Получить сообщение из extras
         public static Message GetMessageExtras(Bundle extras)
         {
@@ -159,7 +172,7 @@ namespace DeliveryMobile
                 Date = DateTime.Now,
                 Title = extras.GetString("title"),
                 Body = extras.GetString("body"),
-                OrderState = (ApiDeliveryWorker.State)extras.GetInt("orderState"),
+                OrderState = GetOrderStateExtra(extras),
                 OrderStatus = extras.GetString("orderStatus"),
                 Url = extras.GetString("url")
             };

@@ -246,6 +246,7 @@ public class HistoryTests
 			host.OpenNotification(0);
 			host.WaitFor(() => host.Find("lblNumber") != null);
 			Assert.Equal("№ " + order.Number, Text(host, "lblNumber"));
+			Assert.Equal(ApiDeliveryWorker.State.Cooking, Assert.Single(await DatabaseHelper.GetMessageListAsync()).OrderState);
 
 			host.Tab("MenuActivityGroup");
 			while (host.Find("vMessage") == null) host.Back();
