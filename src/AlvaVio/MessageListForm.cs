@@ -154,11 +154,11 @@ namespace DeliveryMobile
             {
                 try
                 {
-                    messageList = await DatabaseHelper.GetMessageListAsync();
+                    messageList = await DatabaseHelper.GetMessageListAsync() ?? new List<Message>();
                 }
                 catch
                 {
-                    messageList = null;
+                    messageList = new List<Message>();
                 }
                 if (btnNotification.Checked)
                     btnNotification_Click(btnNotification, null);
@@ -285,7 +285,7 @@ namespace DeliveryMobile
             Message promoMessage = null;
             try
             {
-                promoMessage = JsonConvert.DeserializeObject<Message>(Intent.GetStringExtra("paramMessage") ?? string.Empty);
+                promoMessage = JsonConvert.DeserializeObject<Message>(intent.GetStringExtra("paramMessage") ?? string.Empty);
             }
             catch
             {
