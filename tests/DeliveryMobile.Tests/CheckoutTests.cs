@@ -291,6 +291,8 @@ public class CheckoutTests
 		var host = StartToPayment(server);
 		try
 		{
+			host.Tap("chkDeposit");
+			host.Tap("btnDepositCustom"); // сдача с пустой "другой" суммы не мешает оплате картой
 			host.Tap("vCard");
 			host.Tap("btnSendOrder");
 			// страница банка открыта в приложении; платеж проходит

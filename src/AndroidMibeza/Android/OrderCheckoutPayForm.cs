@@ -558,7 +558,7 @@ public class OrderCheckoutPayForm : Activity
         {
             var itemCode = item.Code.ToUpper();
 
-            if (itemCode == mCardCode && isCardAvailable && configExternal.OnlinePayType != OnlinePayType.None || AppConfig.IsBankReviewBuild)
+            if (itemCode == mCardCode && isCardAvailable && (configExternal.OnlinePayType != OnlinePayType.None || AppConfig.IsBankReviewBuild))
             {
                 if (googlePayGateway.IsNotNull() && googlePayMerchantId.IsNotNull())
                 {
@@ -1724,7 +1724,7 @@ public class OrderCheckoutPayForm : Activity
 
     bool CheckForm()
     {
-        if (isDeposit && isDepositCustom && string.IsNullOrEmpty(eDepositCustom.GetText()))
+        if (isCash && isDeposit && isDepositCustom && string.IsNullOrEmpty(eDepositCustom.GetText()))
         {
             Util.ToastShow("Сумма сдачи указана некорректно", ToastLength.Short, this);
             eDepositCustom.SetFocus();
