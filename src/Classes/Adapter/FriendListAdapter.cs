@@ -143,6 +143,11 @@ namespace DeliveryMobile
                     vh.imgPhoto.SetImageResource(Resource.Drawable.no_photo);
                 }
             }
+            else
+            {
+                Picasso.Get().CancelRequest(vh.imgPhoto);
+                vh.imgPhoto.SetImageDrawable(null);
+            }
 
             var sDate = string.Empty;
 

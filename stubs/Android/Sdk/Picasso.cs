@@ -23,6 +23,9 @@ namespace Square.Picasso
 
 		public RequestCreator Load(Java.IO.File file) => new RequestCreator(file?.Path);
 
+		/// <summary>Loads end inside Into, so no request of the view is ever left pending: nothing to cancel.</summary>
+		public void CancelRequest(ImageView view) { }
+
 		/// <summary>The file last loaded into the view by Picasso (null when none): what the person would see in it.</summary>
 		public static string SourceOf(ImageView view) => view != null && shown.TryGetValue(view, out var path) ? path : null;
 
