@@ -112,8 +112,11 @@ public class InfoTests
 			host.Type("TimePicker", "19:30");
 			host.Tap("ButtonOk");
 			host.Tap("btnPlus");
+			host.Type("eName", "Ольга");
+			host.Type("ePhone", "9031112233");
 			host.Tap("btnBook");
 			var booked = Assert.Single(server.Store.BookedTables);
+			Assert.Equal(("Ольга", "+79031112233"), ((string)booked["name"], (string)booked["phone"]));
 			Assert.Equal(server.Store.TerminalList.ElementAt(1)["id"].ToString(), booked["terminalId"].ToString());
 			Assert.Equal(tomorrow.AddHours(19.5).ToString("yyyy-MM-dd HH:mm:ss"), (string)booked["date"]);
 			Assert.Equal(2, (int)booked["person"]);

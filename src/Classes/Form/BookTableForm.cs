@@ -356,7 +356,7 @@ namespace DeliveryMobile
                 ApiDeliveryWorker.DeliveryResponse response;
                 try
                 {
-                    response = await ApiDeliveryWorker.BookTableAsync(AppSettings.OwnerName, AppSettings.OwnerPhoneFull, terminal.Id, date.Date.AddHours(time.Hour).AddMinutes(time.Minute), person,
+                    response = await ApiDeliveryWorker.BookTableAsync(eName.Text, lblPhonePrefix.Text + ePhone.Text, terminal.Id, date.Date.AddHours(time.Hour).AddMinutes(time.Minute), person,
                     eTable.Text, eComment.Text, token.Token);
                 }
                 catch
