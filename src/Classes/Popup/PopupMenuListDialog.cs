@@ -27,13 +27,21 @@ namespace DeliveryMobile
         public delegate void eOnButtonClick(int index);
 
 
-        private readonly string title;
-        private readonly List<string> menuList;
-        private readonly int selectIndex;
+        private string title;
+        private List<string> menuList;
+        private int selectIndex;
 
         public bool ShowCancel { get; set; }
 
         //==========================================================================================================================
+        public PopupMenuListDialog()
+            : base()
+        {
+            this.menuList = new List<string>();
+            this.selectIndex = -1;
+            this.ShowCancel = true;
+        }
+        //----------------------------------------------------------------------------------------------------------------
         public PopupMenuListDialog(string title, string menu, int selectIndex = -1)
             : base()
         {
@@ -59,6 +67,28 @@ namespace DeliveryMobile
         public void Show(Android.App.Activity context)
         {
             Show(context.FragmentManager.BeginTransaction(), string.Empty);
+        }
+        //------------------------------------------------------------------------------------------------------------
+        public override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            if (savedInstanceState != null)
+            {
+                title = savedInstanceState.GetString("title");
+                var list = savedInstanceState.GetStringArrayList("menuList");
+                menuList = list != null ? new List<string>(list) : new List<string>();
+                selectIndex = savedInstanceState.GetInt("selectIndex", -1);
+                ShowCancel = savedInstanceState.GetBoolean("showCancel", true);
+            }
+        }
+        //------------------------------------------------------------------------------------------------------------
+        public override void OnSaveInstanceState(Bundle outState)
+        {
+            base.OnSaveInstanceState(outState);
+            outState.PutString("title", title);
+            outState.PutStringArrayList("menuList", menuList);
+            outState.PutInt("selectIndex", selectIndex);
+            outState.PutBoolean("showCancel", ShowCancel);
         }
         //------------------------------------------------------------------------------------------------------------
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)

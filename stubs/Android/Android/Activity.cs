@@ -559,6 +559,7 @@ namespace Android.App
 		public virtual void OnDetach() { }
 		public virtual void OnActivityResult(int requestCode, [GeneratedEnum] Result resultCode, Intent data) { }
 		public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Android.Content.PM.Permission[] grantResults) { }
+		public virtual void OnSaveInstanceState(Bundle outState) { }
 
 		public void StartActivity(Intent intent) => Activity.StartActivity(intent);
 		public void StartActivityForResult(Intent intent, int requestCode) => Activity.StartActivityForResult(intent, requestCode);

@@ -50,6 +50,7 @@ namespace Android.OS
 		public void PutDouble(string key, double value) => Put(key, value);
 		public void PutFloat(string key, float value) => Put(key, value);
 		public void PutStringArray(string key, string[] value) => Put(key, value);
+		public void PutStringArrayList(string key, IList<string> value) => Put(key, value?.ToList());
 		public void PutBundle(string key, Bundle value) => Put(key, value);
 
 		public string GetString(string key) => Get<string>(key, null);
@@ -65,6 +66,7 @@ namespace Android.OS
 		public float GetFloat(string key) => Get(key, 0f);
 		public float GetFloat(string key, float defaultValue) => Get(key, defaultValue);
 		public string[] GetStringArray(string key) => Get<string[]>(key, null);
+		public IList<string> GetStringArrayList(string key) => Get<List<string>>(key, null);
 		public Bundle GetBundle(string key) => Get<Bundle>(key, null);
 
 		public override string ToString() => "{" + string.Join(", ", map.Select(p => p.Key + "=" + p.Value)) + "}";
