@@ -978,8 +978,8 @@ namespace DeliveryMobile
 
         protected override async void OnDestroy()
         {
-            await OnlinePayFinished();
             base.OnDestroy();
+            await OnlinePayFinished();
         }
 
         private void OnCreateView()   //Создание View
