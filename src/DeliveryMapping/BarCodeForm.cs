@@ -241,7 +241,7 @@ namespace DeliveryMobile
 			var activity = (Activity)context;
 			if (ContextCompat.CheckSelfPermission(activity, Android.Manifest.Permission.Camera) != Permission.Granted)
 			{
-				if (!ActivityCompat.ShouldShowRequestPermissionRationale(activity, Android.Manifest.Permission.Camera))
+				if (ActivityCompat.ShouldShowRequestPermissionRationale(activity, Android.Manifest.Permission.Camera))
 				{
 					new PopupSimpleDialog("Открыть заказ", AppConfig.NsCameraUsageDescription, "OK", null).Show(activity);
 				}
