@@ -45,7 +45,8 @@ namespace DeliveryMobile
 			}
 			try
 			{
-				locationManager.RequestLocationUpdates(LocationManager.NetworkProvider, 10000, NetworkDistanceChange, this);
+				if (!locationOnlyGpsProvider)
+					locationManager.RequestLocationUpdates(LocationManager.NetworkProvider, 10000, NetworkDistanceChange, this);
 			}
 			catch
 			{
