@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Newtonsoft.Json;
 
 namespace DeliveryMobile
@@ -49,7 +50,7 @@ namespace DeliveryMobile
                 if (UtilShared.IsNull(BirthdayStr))
                     return null;
                 DateTime dt = DateTime.MinValue;
-                if (DateTime.TryParse(BirthdayStr, out dt))
+                if (DateTime.TryParseExact(BirthdayStr, new[] { "dd.MM.yyyy", "yyyy-MM-dd" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
                     return dt;
                 return null;
             }
