@@ -252,7 +252,7 @@ namespace DeliveryMobile
             if (day.AllDay)
                 return true;
 
-            double currentMinutes = (dateTime - DateTime.Now.Date).TotalMinutes;
+            double currentMinutes = (dateTime - dateTime.Date).TotalMinutes;
             double currentMinutes2 = currentMinutes + 1440;
             return (currentMinutes >= day.From && currentMinutes <= day.To)
                 || (currentMinutes2 >= day.From && currentMinutes2 <= day.To); //все равно попали в предыдущий интервал
@@ -280,6 +280,7 @@ namespace DeliveryMobile
             if (terminalList == null || terminalList.Count == 0)
                 return smallDayHours;
 
+            smallDayHours.Closed = true;
             foreach (DeliveryTerminal terminal in terminalList)
             {
                 OpeningHour day = terminal.OpeningHour(date);
@@ -380,7 +381,7 @@ namespace DeliveryMobile
                         return xAvilable.CompareTo(yAvilable);
 
                     //расстоянию
-                    return x.Distance.GetValueOrDefault(float.MaxValue) < y.Distance.GetValueOrDefault(float.MaxValue) ? -1 : 1;
+                    return x.Distance.GetValueOrDefault(float.MaxValue).CompareTo(y.Distance.GetValueOrDefault(float.MaxValue));
                 }
                 else
                 {
