@@ -294,7 +294,7 @@ public class Product
         int dayOfWeek = dateTime.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)dateTime.DayOfWeek; //0 - Sunday
 
         // Признак что недоступно
-        if ((OrderTimeAvailable != null) && (OrderTimeAvailable.Count > 0) && (!OrderTimeAvailable.Any(wt => (wt.DayOfWeek == dayOfWeek) && (minuteNow >= wt.From && minuteNow <= wt.To))))
+        if ((OrderTimeAvailable != null) && (OrderTimeAvailable.Count > 0) && (!OrderTimeAvailable.Any(wt => (wt.DayOfWeek == 0 || wt.DayOfWeek == dayOfWeek) && (minuteNow >= wt.From && minuteNow <= wt.To))))
             return false;
 
         return true;
@@ -313,7 +313,7 @@ public class Product
 
         if ((OrderTimeAvailable != null) && (OrderTimeAvailable.Any()))
         {
-            var wtList = OrderTimeAvailable.Where(wt => (wt.DayOfWeek == dayOfWeek))?.ToList();
+            var wtList = OrderTimeAvailable.Where(wt => (wt.DayOfWeek == 0 || wt.DayOfWeek == dayOfWeek))?.ToList();
             if (wtList != null && wtList.Any())
             {
                 foreach (var t in wtList)

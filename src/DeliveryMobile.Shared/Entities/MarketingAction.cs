@@ -142,7 +142,7 @@ namespace DeliveryMobile
             if (dateTime < (this.PeriodFrom ?? DateTime.MinValue) || dateTime > (this.PeriodTo ?? DateTime.MaxValue))
                 return false;
             if (WorkTimeList != null && WorkTimeList.Count > 0 &&
-                !WorkTimeList.Any(wt => wt.DayOfWeek == dayOfWeek && minuteNow >= wt.From && minuteNow <= wt.To))
+                !WorkTimeList.Any(wt => (wt.DayOfWeek == 0 || wt.DayOfWeek == dayOfWeek) && minuteNow >= wt.From && minuteNow <= wt.To))
                         return false;
             return true;
         }
