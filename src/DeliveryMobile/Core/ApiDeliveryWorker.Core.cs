@@ -899,7 +899,7 @@ namespace DeliveryMobile
                 return null;
 
             //2. Подготовка запроса
-            var url = string.Format("{0}/api/{1}/getOrderList?login={2}&customerId={3}&phone={4}", AppConfig.Delivery.ApiUrl, AppConfig.Delivery.ApiVersion, AppConfig.Delivery.Login, customerId, phone);
+            var url = string.Format("{0}/api/{1}/getOrderList?login={2}&customerId={3}&phone={4}", AppConfig.Delivery.ApiUrl, AppConfig.Delivery.ApiVersion, AppConfig.Delivery.Login, customerId, Uri.EscapeDataString(phone ?? ""));
 
             var headers = string.Format("{0}\n{1}\n{2}", "GET", url.Replace("http://", "").Replace("https://", ""), SignatureVersion);
             var signature = UtilShared.SignRequest(headers);

@@ -120,7 +120,7 @@ namespace DeliveryMobile
 				var token = await GetTokenAsync();
 				if (UtilShared.IsNull(token)) { return null; }
 
-				var url = string.Format("{0}/api/{1}/bonus/getBonusTransaction?login={2}&customerId={3}&phone={4}&dateFrom={5}&dateTo={6}", Host, VersionRequest, ProjectNumber, customerId.ToString(), phone, dateFrom.ToString("yyyy-MM-dd"), dateTo.ToString("yyyy-MM-dd"));
+				var url = string.Format("{0}/api/{1}/bonus/getBonusTransaction?login={2}&customerId={3}&phone={4}&dateFrom={5}&dateTo={6}", Host, VersionRequest, ProjectNumber, customerId.ToString(), Uri.EscapeDataString(phone ?? ""), dateFrom.ToString("yyyy-MM-dd"), dateTo.ToString("yyyy-MM-dd"));
 
 				var headersForSignature = string.Format("{0}\n{1}\n{2}", HttpMethod.Get, url.Replace("http://", "").Replace("https://", ""), VersionSignature);
 
