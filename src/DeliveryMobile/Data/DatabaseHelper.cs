@@ -173,6 +173,7 @@ namespace DeliveryMobile
 				var product = productList.Find(p => p.Id == item.Product.Id);
 				if (product != null)
 				{
+					product = JsonConvert.DeserializeObject<Product>(JsonConvert.SerializeObject(product, jsonSettings), jsonSettings);
 					product.ModifierExList = item.Product.ModifierExList;
 					item.Product = product;
 				}
