@@ -103,10 +103,10 @@ namespace DeliveryMobile
 
                     AppSettings.IsCityMulty = cityList != null && cityList.Count > 1;
 
-                    if (AppSettings.CityId != System.Guid.Empty && cityList.Any(x => x.Id == AppSettings.CityId))
+                    if (AppSettings.CityId != System.Guid.Empty && cityList != null && cityList.Any(x => x.Id == AppSettings.CityId))
                         AppSettings.UpdateCity(AppSettings.CityId, cityList.Where(x => x.Id == AppSettings.CityId).First()?.Name, cityList.Where(x => x.Id == AppSettings.CityId).First()?.Alias);
                     else
-                        AppSettings.UpdateCity(cityList?[0]?.Id ?? System.Guid.Empty, cityList?[0]?.Name, cityList?[0]?.Alias);
+                        AppSettings.UpdateCity(cityList?.FirstOrDefault()?.Id ?? System.Guid.Empty, cityList?.FirstOrDefault()?.Name, cityList?.FirstOrDefault()?.Alias);
                 }
 
                 AppSettings.OrderTypeActive = OrderTypeEnum.None;
@@ -760,7 +760,7 @@ namespace DeliveryMobile
                 return AesCrypt.DecryptString(Util.GetSharedString("onlinePayCardHashEncrypt", string.Empty)
                 );
             }
-            set { Util.SetSharedValue("onlinePayCardHashEncrypt", value); }
+            set { Util.SetSharedValue("onlinePayCardHashEncrypt", AesCrypt.EncryptString(value)); }
         }
 
         public static bool CardOnlineSave
@@ -1136,6 +1136,9 @@ namespace DeliveryMobile
                 Util.RemoveKey("cardOnlineSave");
                 Util.RemoveKey("cardOnlinePanHashLast");
                 Util.RemoveKey("cardOnlineRebillIdHashLast");
+                Util.RemoveKey("onlinePayCardHashEncrypt");
+                Util.RemoveKey("cardOnlinePanEncryptLast");
+                Util.RemoveKey("cardOnlineRebillIdEncryptLast");
                 Util.RemoveKey("cardOnlineBankLast");
 
                 await FirebaseShared.UpdatePushToken(null);
