@@ -73,7 +73,7 @@ namespace DeliveryMobile
 					AppDelegate.Sender.AccessTokenVersion = 0;
 					AppDelegate.Sender.AccessTokenExpired = System.DateTime.MinValue;
 				}
-				else
+				else if (AppDelegate.Sender != null)
 				{
 					AppDelegate.Sender.AccessToken = accessToken;
 					AppDelegate.Sender.AccessTokenVersion = AppSettings.VersionCode;
