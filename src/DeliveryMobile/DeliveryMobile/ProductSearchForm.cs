@@ -170,7 +170,7 @@ namespace DeliveryMobile
 			{
 				if (AppConfig.External.ProductInStopListVisible)
 				{
-					productExList.ForEach(productEx =>
+					productExList?.ForEach(productEx =>
 					{
 						if (productEx is { Product: not null } && stopList.Count(s => s == productEx.Product.Id) >= terminalIdList.Count())
 						{
@@ -185,7 +185,7 @@ namespace DeliveryMobile
 				}
 			}
 
-			productExList.ForEach(productEx =>
+			productExList?.ForEach(productEx =>
 			{
 				if (productEx is { Product: not null })
 				{
