@@ -529,7 +529,7 @@ namespace DeliveryMobile
           return;
         }
 
-        if (checkCodeResponse.ErrorCode == ErrorCode.Error)
+        if (checkCodeResponse.ErrorCode != ErrorCode.Success)
         {
           if (checkCodeResponse.IsAbort)
           {
