@@ -693,8 +693,8 @@ namespace DeliveryMobile
 			if (isFormVisible) { return; }
 			isFormVisible = true;
 
-			if (isAppInitStart) { AppInitStart(); }
-			if (isAppInitFinish) { AppInitFinish(); }
+			if (isAppInitStart) { isAppInitStart = false; AppInitStart(); }
+			if (isAppInitFinish) { isAppInitFinish = false; AppInitFinish(); }
 			if (isUpdateAuth) { UpdateAuthIfNeeded(); }
 			if (isUpdateBasketCount) { UpdateBasketCountIfNeeded(); }
 			if (isChangeOrderType) { ChangeOrderTypeIfNeeded(); }
