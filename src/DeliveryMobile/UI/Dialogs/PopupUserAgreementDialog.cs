@@ -21,11 +21,21 @@ namespace DeliveryMobile
         private readonly string text;
         private readonly string acceptText;
 
+        public PopupUserAgreementDialog()
+        {
+        }
+
         public PopupUserAgreementDialog(string title, string text, string acceptText)
         {
             this.title = title;
             this.text = text;
             this.acceptText = acceptText;
+
+            var args = new Bundle();
+            args.PutString("title", title);
+            args.PutString("text", text);
+            args.PutString("acceptText", acceptText);
+            Arguments = args;
         }
 
         public void Show(Activity context)
@@ -51,9 +61,9 @@ namespace DeliveryMobile
             Util.SetTextColor(AppColor.FormText, lblTitle, lblText);
             Util.SetTextColor(AppColor.Link, btnAccept);
 
-            lblTitle.SetText(title);
-            lblText.SetText(text);
-            btnAccept.SetText(acceptText);
+            lblTitle.SetText(Arguments?.GetString("title") ?? title);
+            lblText.SetText(Arguments?.GetString("text") ?? text);
+            btnAccept.SetText(Arguments?.GetString("acceptText") ?? acceptText);
 
             btnAccept.Click += (sender, e) =>
             {
