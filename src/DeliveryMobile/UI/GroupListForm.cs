@@ -94,6 +94,7 @@ namespace DeliveryMobile
         private bool isChangeOrderType;
         private bool isChangeDepartment;
         private bool isUpdateRegion;
+        private View groupHeaderView;
         #endregion
 
         #region DataSource        
@@ -1414,17 +1415,23 @@ namespace DeliveryMobile
 
                 while (this.lvProduct.HeaderViewsCount > 0)
                 {
-                    var header = this.lvProduct.FindViewWithTag("header");
+                    var header = this.lvProduct.FindViewWithTag("header") ?? this.groupHeaderView;
 
                     if (header != null)
                     {
                         this.lvProduct.RemoveHeaderView(header);
+                        this.groupHeaderView = null;
+                    }
+                    else
+                    {
+                        break;
                     }
                 }
 
                 groupHeader.Tag = "header";
 
                 this.lvProduct.AddHeaderView(groupHeader);
+                this.groupHeaderView = groupHeader;
 
                 this.lvProduct.Scroll -= lvProduct_Scroll;
                 this.lvProduct.Scroll += lvProduct_Scroll;
@@ -1826,6 +1833,11 @@ namespace DeliveryMobile
             if (this.isChangeDepartment)
             {
                 ChangeDepartmentIfNeeded(AppSettings.DepartmentIdActive);
+            }
+
+            if (this.isUpdateRegion)
+            {
+                ChangeRegionIfNeeded();
             }
         }
 
