@@ -368,7 +368,7 @@ public static class ApiOtherWorker
         {
             get
             {
-                var x = PreviewText.IndexOf(",", StringComparison.Ordinal);
+                var x = PreviewText?.IndexOf(",", StringComparison.Ordinal) ?? -1;
                 if (x < 0)
                     return null;
                 var s = PreviewText.Substring(0, x);
@@ -632,7 +632,7 @@ public class Message
 	
 	public Guid Id
 	{
-		get => IdSave ?? Guid.NewGuid();
+		get => IdSave ??= Guid.NewGuid();
 		set => IdSave = value;
 	}
 	public DateTime Date { get; set; }
