@@ -272,10 +272,6 @@ namespace DeliveryMobile
 			Intent intent = new Intent(context, typeof(OrderCheckoutForm));
 			intent.PutExtra("paramIsSelfServiceMarker", false);
 
-			double orderSum = Convert.ToDouble(DatabaseHelper.GetBasketSum());
-
-			intent.PutExtra("paramSum", orderSum);
-
 			if (changeBasketProductFirst != null)
 				intent.PutExtra("paramChangeBasketProductFirst",  JsonConvert.SerializeObject(changeBasketProductFirst));
 			if (changeBasketProductSecond != null)
@@ -285,6 +281,10 @@ namespace DeliveryMobile
 
 			if (changeBasketProductFirst != null)
 				await AddBasketAsync(changeBasketProductFirst);
+
+			double orderSum = Convert.ToDouble(DatabaseHelper.GetBasketSum());
+
+			intent.PutExtra("paramSum", orderSum);
 
 			StartActivityForResult(intent, 0);
 		}
@@ -674,12 +674,12 @@ namespace DeliveryMobile
 											 {
 												 Product product = DatabaseHelper.GetProduct(group.ChangeBasketProductCode);
 
-												 if (UtilShared.IsNotNull(product.ChangeBasketProductFirstCodeSecond))
+												 if (UtilShared.IsNotNull(product?.ChangeBasketProductFirstCodeSecond))
 												 {
 													 changeBasketProductFirst = product;
 													 changeBasketProductSecond = DatabaseHelper.GetProduct(product.ChangeBasketProductFirstCodeSecond);
 												 }
-												 else if (UtilShared.IsNotNull(product.ChangeBasketProductFirstCodeFirst))
+												 else if (UtilShared.IsNotNull(product?.ChangeBasketProductFirstCodeFirst))
 												 {
 													 changeBasketProductSecond = product;
 													 changeBasketProductFirst = DatabaseHelper.GetProduct(product.ChangeBasketProductFirstCodeFirst);
@@ -743,7 +743,7 @@ namespace DeliveryMobile
 													 fat += Math.Round(productExList[index].Product.FatFullAmount * productExList[index].Product.WeightScale,1);
 													 carbohydrate += Math.Round(productExList[index].Product.CarbohydrateFullAmount * productExList[index].Product.WeightScale,1);
 
-													 if (index == length - 1 || (index > 0 && productExList[index + 1].IsFirstInGroup))
+													 if (index == length - 1 || productExList[index + 1].IsFirstInGroup)
 													 {
 														 Product product = new Product
 														 {
