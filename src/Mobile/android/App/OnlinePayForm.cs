@@ -294,6 +294,7 @@ namespace DeliveryMobile
         string onlinePayMessage;
         string onlinePayId;
         double? onlinePayTstamp;
+        double? pendingOnlinePayTstamp;
         ApiOnlinePayWorker.InfoType onlinePayInfo;
         ApiOnlinePayWorker.ConfigType onlinePayConfig;
         void UpdateOnlinePayStatusIfNeeded(ApiOnlinePayWorker.State status, string message, string paymentId, double? tstamp, ApiOnlinePayWorker.InfoType info, ApiOnlinePayWorker.ConfigType config)
@@ -305,7 +306,7 @@ namespace DeliveryMobile
                 onlinePayStatus = status;
                 onlinePayMessage = message;
                 onlinePayId = paymentId;
-                onlinePayTstamp = tstamp;
+                pendingOnlinePayTstamp = tstamp;
                 onlinePayInfo = info;
                 onlinePayConfig = config;
             }
@@ -318,7 +319,7 @@ namespace DeliveryMobile
 
             isFormVisible = true;
             if (isUpdateOnlinePayStatus)
-                UpdateOnlinePayStatusIfNeeded(onlinePayStatus, onlinePayMessage, onlinePayId, onlinePayTstamp, onlinePayInfo, onlinePayConfig);
+                UpdateOnlinePayStatusIfNeeded(onlinePayStatus, onlinePayMessage, onlinePayId, pendingOnlinePayTstamp, onlinePayInfo, onlinePayConfig);
         }
         void OnStopForm()
         {
