@@ -872,6 +872,17 @@ namespace DeliveryMobile
 			int index = product.IsExcise ? -1 : FindIndexInBasket(basketList, product.Id, orderItemModifierList);
 
 			decimal sum = (product.GetPriceByTerminal() + (product.IsPriceModifier ? product.GetModifierDefaultSumByTerminal() : 0)) * product.WeightScale;
+
+			if (count > 0)
+			{
+				var maxCountInOrder = product.MaxCountInOrder;
+				if (maxCountInOrder > 0 &&
+					basketList?.Where(b => b.Product != null && b.Product.Id == product.Id)?.Sum(b => b.Count) + count > maxCountInOrder)
+				{
+					throw new Exception(null, new Exception(UtilShared.ToFormat("Максимальное количество {0} шт", maxCountInOrder.ToString() )));
+				}
+			}
+
 			if (index < 0)
 			{
 				var itemBasket = new Basket { 
@@ -896,16 +907,6 @@ namespace DeliveryMobile
 				if (isAutoAdd)
 				{
 					basketList[index].IsAutoAdd = true;
-				}
-			}
-
-			if (count > 0)
-			{
-				var maxCountInOrder = product.MaxCountInOrder;
-				if (maxCountInOrder > 0 &&
-					basketList?.Where(b => b.Product != null && b.Product.Id == product.Id)?.Sum(b => b.Count) > maxCountInOrder)
-				{
-					throw new Exception(null, new Exception(UtilShared.ToFormat("Максимальное количество {0} шт", maxCountInOrder.ToString() )));
 				}
 			}
 
