@@ -208,8 +208,8 @@ namespace DeliveryMobile
             Intent = new Intent(this, typeof(OrderCheckoutForm));
             Intent.PutExtra("paramIsSelfServiceMarker", false);
             Intent.PutExtra("paramSum", Convert.ToDouble(DatabaseHelper.GetBasketSum()));
-            Product changeBasketProductFirst = JsonConvert.DeserializeObject<Product>(Intent.GetStringExtra("paramChangeBasketProductFirst") ?? String.Empty);
-            Product changeBasketProductSecond = JsonConvert.DeserializeObject<Product>(Intent.GetStringExtra("paramChangeBasketProductSecond") ?? String.Empty);
+            Product changeBasketProductFirst = JsonConvert.DeserializeObject<Product>(this.Intent.GetStringExtra("paramChangeBasketProductFirst") ?? String.Empty);
+            Product changeBasketProductSecond = JsonConvert.DeserializeObject<Product>(this.Intent.GetStringExtra("paramChangeBasketProductSecond") ?? String.Empty);
             if (changeBasketProductFirst != null)
             {
                 Intent.PutExtra("paramChangeBasketProductFirst", JsonConvert.SerializeObject(changeBasketProductFirst));
