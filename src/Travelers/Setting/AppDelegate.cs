@@ -238,8 +238,8 @@ namespace DeliveryMobile
                         || inOrderInfo.Discount != history.Discount
                         || Newtonsoft.Json.JsonConvert.SerializeObject(inOrderInfo.Items) != Newtonsoft.Json.JsonConvert.SerializeObject(history.OrderItemList)
                         || Newtonsoft.Json.JsonConvert.SerializeObject(inOrderInfo.Payments) != Newtonsoft.Json.JsonConvert.SerializeObject(history.PaymentItemList)
-                        || ((inOrderInfo.CourierInfo != null && history.OrderInfo.CourierInfo == null)
-                            || (inOrderInfo.CourierInfo != null && history.OrderInfo.CourierInfo != null && inOrderInfo.CourierInfo.Location != history.OrderInfo.CourierInfo.Location)))
+                        || ((inOrderInfo.CourierInfo != null && history.OrderInfo?.CourierInfo == null)
+                            || (inOrderInfo.CourierInfo != null && history.OrderInfo?.CourierInfo != null && inOrderInfo.CourierInfo.Location != history.OrderInfo.CourierInfo.Location)))
                     {
                         LocationInfo locationPrior = null;
 
@@ -712,7 +712,7 @@ namespace DeliveryMobile
 
             RaiseEventChangeOrderLoyality(AppProcessStatusType.Processing);
 
-            tokenOrderLoyality = new System.Threading.CancellationTokenSource();
+            System.Threading.CancellationTokenSource currentTokenOrderLoyality = tokenOrderLoyality = new System.Threading.CancellationTokenSource();
 
             ApiDeliveryWorker.CheckinAndCheckCreateOrderResult checkinAndCheckCreateOrderResult;
             try
@@ -722,7 +722,12 @@ namespace DeliveryMobile
             }
             catch
             {
-                return;
+                if (currentTokenOrderLoyality.IsCancellationRequested)
+                {
+                    return;
+                }
+
+                checkinAndCheckCreateOrderResult = null;
             }
 
             AppProcessStatusType status = (checkinAndCheckCreateOrderResult != null
@@ -1109,6 +1114,8 @@ namespace DeliveryMobile
 
             private async void RunTimerPaymentFlow()
             {
+                CancelTimerPaymentFlow();
+
                 using (tokenOnlinePayFlow = new CancellationTokenSource())
                 {
                     try
