@@ -689,6 +689,7 @@ namespace DeliveryMobile
 			catch (Exception e)
 			{
 				Console.WriteLine(e.ToString());
+				return false;
 			}
 
 			AppSettings.IsRefreshImage = true;
