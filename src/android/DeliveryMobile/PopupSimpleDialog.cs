@@ -42,6 +42,33 @@ namespace DeliveryMobile
             this.otherText = otherText;
         }
 
+        public PopupSimpleDialog()
+        {
+        }
+
+        public override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            if (savedInstanceState != null)
+            {
+                title = savedInstanceState.GetString(nameof(title));
+                message = savedInstanceState.GetString(nameof(message));
+                okText = savedInstanceState.GetString(nameof(okText));
+                cancelText = savedInstanceState.GetString(nameof(cancelText));
+                otherText = savedInstanceState.GetString(nameof(otherText));
+            }
+        }
+
+        public override void OnSaveInstanceState(Bundle outState)
+        {
+            base.OnSaveInstanceState(outState);
+            outState.PutString(nameof(title), title);
+            outState.PutString(nameof(message), message);
+            outState.PutString(nameof(okText), okText);
+            outState.PutString(nameof(cancelText), cancelText);
+            outState.PutString(nameof(otherText), otherText);
+        }
+
         public void Show(object context)
         {
             if (((Activity)context)?.FragmentManager != null)
