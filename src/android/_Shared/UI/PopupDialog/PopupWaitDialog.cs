@@ -13,10 +13,18 @@ namespace DeliveryMobile
         string title;
         string message;
 
+        public PopupWaitDialog()
+        {
+        }
+
         public PopupWaitDialog(string title = null, string message = null)
         {
             this.title = title;
             this.message = message;
+            var args = new Bundle();
+            args.PutString("title", title);
+            args.PutString("message", message);
+            Arguments = args;
         }
 
         public void Show(object context)
@@ -35,6 +43,12 @@ namespace DeliveryMobile
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
             base.OnCreateView(inflater, container, savedInstanceState);
+
+            if (Arguments != null)
+            {
+                title = Arguments.GetString("title");
+                message = Arguments.GetString("message");
+            }
 
             var view = inflater.Inflate(Resource.Layout.PopupWaitDialog, container, false);
 
