@@ -859,6 +859,8 @@ namespace DeliveryMobile
 
         private void BtnToBasket_Click(object sender, EventArgs e)
         {
+            var count = this.count;
+            var sum = this.sum;
             if (!CheckForm(product))
             {
                 return;
