@@ -133,6 +133,7 @@ namespace DeliveryMobile
                     AppSettings.Update(AppSettings.RevisionClient, RevisionType.StreetList, response.Revision);
                 }
             }
+            streetList = await DatabaseHelper.GetStreetListByCityAsync(AppSettings.CityId);
         }
 
         protected async void listView_ItemClick(object sender, AdapterView.ItemClickEventArgs e)
