@@ -331,7 +331,7 @@ namespace DeliveryMobile
             {
                 List<Product> productList = new List<Product>();
                 productList.Add(product);
-                ShowProductForm(productList, position);
+                ShowProductForm(productList, 0);
 
             }
             // Если нет формы отображения, то сразу добавляем товар в корзину
