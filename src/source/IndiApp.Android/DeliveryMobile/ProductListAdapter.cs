@@ -292,6 +292,11 @@ namespace DeliveryMobile
                 {
                     LoadSticker(holder.imgSticker, fileNameSticker);
                 }
+                else
+                {
+                    Picasso.Get().CancelRequest(holder.imgSticker);
+                    holder.imgSticker.SetImageDrawable(null);
+                }
 
             }
 
