@@ -35,6 +35,35 @@ namespace DeliveryMobile
             this.phone = phone;
         }
 
+        public PopupOpenContactDialog()
+        {
+        }
+
+        public override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            if (savedInstanceState != null)
+            {
+                title = savedInstanceState.GetString(nameof(title));
+                textBtnMaps = savedInstanceState.GetString(nameof(textBtnMaps));
+                textBtnPhone = savedInstanceState.GetString(nameof(textBtnPhone));
+                textBtnCancel = savedInstanceState.GetString(nameof(textBtnCancel));
+                phone = savedInstanceState.GetString(nameof(phone));
+                mapSearch = savedInstanceState.GetString(nameof(mapSearch));
+            }
+        }
+
+        public override void OnSaveInstanceState(Bundle outState)
+        {
+            base.OnSaveInstanceState(outState);
+            outState.PutString(nameof(title), title);
+            outState.PutString(nameof(textBtnMaps), textBtnMaps);
+            outState.PutString(nameof(textBtnPhone), textBtnPhone);
+            outState.PutString(nameof(textBtnCancel), textBtnCancel);
+            outState.PutString(nameof(phone), phone);
+            outState.PutString(nameof(mapSearch), mapSearch);
+        }
+
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
             base.OnCreateView(inflater, container, savedInstanceState);

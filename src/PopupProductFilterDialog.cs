@@ -7,6 +7,7 @@ using Android.OS;
 using Android.Runtime;
 using Android.Views;
 using Android.Widget;
+using Newtonsoft.Json;
 
 namespace DeliveryMobile
 {
@@ -17,6 +18,25 @@ namespace DeliveryMobile
         public PopupProductFilterDialog(List<ProductFilter> filterList)
         {
             this.filterList = filterList;
+        }
+
+        public PopupProductFilterDialog()
+        {
+        }
+
+        public override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            if (savedInstanceState != null)
+            {
+                filterList = JsonConvert.DeserializeObject<List<ProductFilter>>(savedInstanceState.GetString(nameof(filterList)));
+            }
+        }
+
+        public override void OnSaveInstanceState(Bundle outState)
+        {
+            base.OnSaveInstanceState(outState);
+            outState.PutString(nameof(filterList), JsonConvert.SerializeObject(filterList));
         }
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)

@@ -14,8 +14,8 @@ namespace DeliveryMobile
 	/// </summary>
 	public class PopupPickerViewDialog : DialogFragment
 	{
-		readonly List<String> items;
-		readonly String title;
+		List<String> items;
+		String title;
 
 		public delegate void eOnSelect(int index);
 		public event eOnSelect OnSelect;
@@ -27,6 +27,27 @@ namespace DeliveryMobile
 		{
 			this.title = title;
 			this.items = items;
+		}
+
+		public PopupPickerViewDialog()
+		{
+		}
+
+		public override void OnCreate(Bundle savedInstanceState)
+		{
+			base.OnCreate(savedInstanceState);
+			if (savedInstanceState != null)
+			{
+				title = savedInstanceState.GetString(nameof(title));
+				items = new List<String>(savedInstanceState.GetStringArrayList(nameof(items)));
+			}
+		}
+
+		public override void OnSaveInstanceState(Bundle outState)
+		{
+			base.OnSaveInstanceState(outState);
+			outState.PutString(nameof(title), title);
+			outState.PutStringArrayList(nameof(items), items);
 		}
 
 		/// <summary>

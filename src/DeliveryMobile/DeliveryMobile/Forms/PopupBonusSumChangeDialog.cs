@@ -9,6 +9,7 @@ using Android.Views;
 using Android.Widget;
 using Android.Content.Res;
 using Android.Text;
+using Newtonsoft.Json;
 
 namespace DeliveryMobile
 {
@@ -17,11 +18,11 @@ namespace DeliveryMobile
         public delegate void eOnOk(decimal sum);
         public event eOnOk OkClick;
 
-        private readonly string wallet;
-        private readonly int programType;
-        private readonly decimal maxSum;
-        private readonly decimal sumOrder;
-        private readonly OrderCheckoutPayForm.BonusPayment bonusPayment;
+        private string wallet;
+        private int programType;
+        private decimal maxSum;
+        private decimal sumOrder;
+        private OrderCheckoutPayForm.BonusPayment bonusPayment;
         private decimal roundSum = 0;
         
         private EditText eSum;
@@ -48,6 +49,35 @@ namespace DeliveryMobile
                 // сумма округления, которую покажем и рассчитаем (округление остатка от деления на unit)
                 roundSum = sumOrder - (Math.Truncate(sumOrder / bonusRoundSumUnit) * bonusRoundSumUnit);
             }
+        }
+
+        public PopupBonusSumChangeDialog()
+        {
+        }
+
+        public override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            if (savedInstanceState != null)
+            {
+                wallet = savedInstanceState.GetString(nameof(wallet));
+                programType = savedInstanceState.GetInt(nameof(programType));
+                maxSum = decimal.Parse(savedInstanceState.GetString(nameof(maxSum)), CultureInfo.InvariantCulture);
+                sumOrder = decimal.Parse(savedInstanceState.GetString(nameof(sumOrder)), CultureInfo.InvariantCulture);
+                roundSum = decimal.Parse(savedInstanceState.GetString(nameof(roundSum)), CultureInfo.InvariantCulture);
+                bonusPayment = JsonConvert.DeserializeObject<OrderCheckoutPayForm.BonusPayment>(savedInstanceState.GetString(nameof(bonusPayment)));
+            }
+        }
+
+        public override void OnSaveInstanceState(Bundle outState)
+        {
+            base.OnSaveInstanceState(outState);
+            outState.PutString(nameof(wallet), wallet);
+            outState.PutInt(nameof(programType), programType);
+            outState.PutString(nameof(maxSum), maxSum.ToString(CultureInfo.InvariantCulture));
+            outState.PutString(nameof(sumOrder), sumOrder.ToString(CultureInfo.InvariantCulture));
+            outState.PutString(nameof(roundSum), roundSum.ToString(CultureInfo.InvariantCulture));
+            outState.PutString(nameof(bonusPayment), JsonConvert.SerializeObject(bonusPayment));
         }
 
         public void Show(object context)

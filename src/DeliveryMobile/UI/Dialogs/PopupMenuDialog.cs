@@ -20,13 +20,34 @@ namespace DeliveryMobile
         public delegate void eOnClear();
         public event eOnClear OnClear;
 
-        private readonly string title;
-        private readonly string clearText;
+        private string title;
+        private string clearText;
 
         public PopupMenuDialog(string title, string clearText)
         {
             this.title = title;
             this.clearText = clearText;
+        }
+
+        public PopupMenuDialog()
+        {
+        }
+
+        public override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            if (savedInstanceState != null)
+            {
+                title = savedInstanceState.GetString(nameof(title));
+                clearText = savedInstanceState.GetString(nameof(clearText));
+            }
+        }
+
+        public override void OnSaveInstanceState(Bundle outState)
+        {
+            base.OnSaveInstanceState(outState);
+            outState.PutString(nameof(title), title);
+            outState.PutString(nameof(clearText), clearText);
         }
 
         public void Show(Activity context)

@@ -17,15 +17,38 @@ namespace DeliveryMobile
         public delegate void eOnOk(string promoCode);
         public event eOnOk OnOk;
 
-        private readonly string title;
-        private readonly string promoCode;
-        private readonly string cancelText;
+        private string title;
+        private string promoCode;
+        private string cancelText;
 
         public PopupPromoCodeDialog(string title, string promoCode, string cancelText)
         {
             this.title = title;
             this.promoCode = promoCode;
             this.cancelText = cancelText;
+        }
+
+        public PopupPromoCodeDialog()
+        {
+        }
+
+        public override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            if (savedInstanceState != null)
+            {
+                title = savedInstanceState.GetString(nameof(title));
+                promoCode = savedInstanceState.GetString(nameof(promoCode));
+                cancelText = savedInstanceState.GetString(nameof(cancelText));
+            }
+        }
+
+        public override void OnSaveInstanceState(Bundle outState)
+        {
+            base.OnSaveInstanceState(outState);
+            outState.PutString(nameof(title), title);
+            outState.PutString(nameof(promoCode), promoCode);
+            outState.PutString(nameof(cancelText), cancelText);
         }
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)

@@ -44,6 +44,10 @@ namespace DeliveryMobile
 
 		}
 
+		public PopupOrderDateDialog()
+		{
+		}
+
 		//init 
 		public void Show(Activity context)
 		{
@@ -124,7 +128,25 @@ namespace DeliveryMobile
 		public override void OnCreate (Bundle savedInstanceState)
 		{
 			base.OnCreate (savedInstanceState);
+			if (savedInstanceState != null)
+			{
+				cancelText = savedInstanceState.GetString(nameof(cancelText));
+				clearText = savedInstanceState.GetString(nameof(clearText));
+				dateTime = DateTime.FromBinary(savedInstanceState.GetLong(nameof(dateTime)));
+				minDate = DateTime.FromBinary(savedInstanceState.GetLong(nameof(minDate)));
+				maxDate = DateTime.FromBinary(savedInstanceState.GetLong(nameof(maxDate)));
+			}
 			SetStyle(DialogFragmentStyle.NoTitle, AppConfig.AppThemeLight ? Resource.Style.DialogThemeLight : Resource.Style.DialogThemeDark);
+		}
+
+		public override void OnSaveInstanceState(Bundle outState)
+		{
+			base.OnSaveInstanceState(outState);
+			outState.PutString(nameof(cancelText), cancelText);
+			outState.PutString(nameof(clearText), clearText);
+			outState.PutLong(nameof(dateTime), dateTime.ToBinary());
+			outState.PutLong(nameof(minDate), minDate.ToBinary());
+			outState.PutLong(nameof(maxDate), maxDate.ToBinary());
 		}
 	}
 }

@@ -24,6 +24,10 @@ namespace DeliveryMobile
 			this.dateTime = dateTime;
 		}
 
+		public PopupOrderTimeDialog()
+		{
+		}
+
 		//init 
 		public void Show(Activity context)
 		{
@@ -96,7 +100,21 @@ namespace DeliveryMobile
 		public override void OnCreate (Bundle savedInstanceState)
 		{
 			base.OnCreate (savedInstanceState);
+			if (savedInstanceState != null)
+			{
+				cancelText = savedInstanceState.GetString(nameof(cancelText));
+				clearText = savedInstanceState.GetString(nameof(clearText));
+				dateTime = DateTime.FromBinary(savedInstanceState.GetLong(nameof(dateTime)));
+			}
 			SetStyle(DialogFragmentStyle.NoTitle, AppConfig.AppThemeLight ? Resource.Style.DialogThemeLight : Resource.Style.DialogThemeDark);
+		}
+
+		public override void OnSaveInstanceState(Bundle outState)
+		{
+			base.OnSaveInstanceState(outState);
+			outState.PutString(nameof(cancelText), cancelText);
+			outState.PutString(nameof(clearText), clearText);
+			outState.PutLong(nameof(dateTime), dateTime.ToBinary());
 		}
 	}
 
