@@ -360,21 +360,21 @@ namespace DeliveryMobile
                         RaiseEventChangeOrder(historyList[i], AppProcessStatusType.Processing);
                         try
                         {
-                            ApiDeliveryWorker.GetOrderInfoResponse asppProType = await ApiDeliveryWorker.GetOrderInfoAsync((Guid)historyList[i].OrderId);
+                            ApiDeliveryWorker.GetOrderInfoResponse orderInfoResponse = await ApiDeliveryWorker.GetOrderInfoAsync((Guid)historyList[i].OrderId);
 
-                            if (asppProType != null)
+                            if (orderInfoResponse != null)
                             {
-                                if (asppProType.State != historyList[i].State || asppProType.Status != historyList[i].Status)
+                                if (orderInfoResponse.State != historyList[i].State || orderInfoResponse.Status != historyList[i].Status)
                                 {
-                                    historyList[i].State = asppProType.State;
-                                    historyList[i].Status = asppProType.Status;
+                                    historyList[i].State = orderInfoResponse.State;
+                                    historyList[i].Status = orderInfoResponse.Status;
 
                                     isChange = true;
                                 }
 
-                                if (asppProType.OrderInfo != null)
+                                if (orderInfoResponse.OrderInfo != null)
                                 {
-                                    OrderInfo inOrderInfo = asppProType.OrderInfo;
+                                    OrderInfo inOrderInfo = orderInfoResponse.OrderInfo;
 
                                     if (inOrderInfo.Number != historyList[i].Number
                                         || inOrderInfo.Sum != historyList[i].Sum

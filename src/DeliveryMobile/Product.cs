@@ -592,9 +592,9 @@ public class Product
 		if ((DifferentPricesOn != null) && (DifferentPricesOn.Count > 0) && (AppSettings.TerminalIdActiveList != null) && (AppSettings.TerminalIdActiveList.Count > 0))
 		{
 			var terminalIdList = DifferentPricesOn.Select(x => x.TerminalId);
-			var ares = terminalIdList.Intersect(AppSettings.TerminalIdActiveList);
-			if (ares.Any())
-				return DifferentPricesOn.Find(x => x.TerminalId == ares.First()).Price;
+			var activeTerminalIdList = terminalIdList.Intersect(AppSettings.TerminalIdActiveList);
+			if (activeTerminalIdList.Any())
+				return DifferentPricesOn.Find(x => x.TerminalId == activeTerminalIdList.First()).Price;
 		}
 
 		return Price;
@@ -661,9 +661,9 @@ public class Product
 			if ((DifferentPricesOn != null) && (DifferentPricesOn.Count > 0) && (AppSettings.TerminalIdActiveList != null) && (AppSettings.TerminalIdActiveList.Count > 0))
 			{
 				var terminalIdList = DifferentPricesOn.Select(x => x.TerminalId);
-				var ares = terminalIdList.Intersect(AppSettings.TerminalIdActiveList);
-				if (ares.Any())
-					return DifferentPricesOn.Find(x => x.TerminalId == ares.First()).Price * Count;
+				var activeTerminalIdList = terminalIdList.Intersect(AppSettings.TerminalIdActiveList);
+				if (activeTerminalIdList.Any())
+					return DifferentPricesOn.Find(x => x.TerminalId == activeTerminalIdList.First()).Price * Count;
 			}
 
 			return Price * Count;
