@@ -52,7 +52,7 @@ namespace DeliveryMobile
         [JsonProperty("facebookPageUrl")]
         public string FacebookPageUrl { get; set; }
         [JsonProperty("instagramPageUrl")]
-        public string InstagramPageUr { get; set; }
+        public string InstagramPageUrl { get; set; }
         [JsonProperty("telegramPageUrl")]
         public string TelegramPageUrl { get; set; }
         [JsonProperty("tiktokPageUrl")]
