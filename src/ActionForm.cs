@@ -104,7 +104,7 @@ namespace DeliveryMobile
             ImageButton btnBack = rootView.FindViewById<ImageButton>(Resource.Id.btnBack);
 
             // Заполняем заголовок "Акции" 
-            ViewGroup viewHeader = (ViewGroup)LayoutInflater.From(context).Inflate(Resource.Layout.action_form_frame, (ViewGroup)holder.listView, false);
+            ViewGroup viewHeader = (ViewGroup)LayoutInflater.From(context).Inflate(Resource.Layout.action_form_frame, holder.listView, false);
 
             // Установка полной ширины и пересчет высоты элементов "Акции"
             LinearLayout vInfo = (LinearLayout)viewHeader.FindViewById(Resource.Id.vInfo);
@@ -137,7 +137,7 @@ namespace DeliveryMobile
 
             // ProductForm 
             if (!Util.IsTransparent(AppColor.BackButtonProductText))
-                ((ImageView)btnBack).SetColor(AppColor.BackButtonProductText);
+                btnBack.SetColor(AppColor.BackButtonProductText);
 
             // Товар
             holder.listView.Adapter = new ProductListAdapter(context, new List<ProductEx>(), false, false, false, -1, -1);
@@ -159,7 +159,7 @@ namespace DeliveryMobile
 
             rootView.Tag = holder;          // Будем использовать для определения текущего View при перелистывании
 
-            ((ViewPager)container.JavaCast<ViewPager>()).AddView(rootView);
+            container.JavaCast<ViewPager>().AddView(rootView);
 
             return rootView;
         }
@@ -504,7 +504,7 @@ namespace DeliveryMobile
 
         public override void DestroyItem(ViewGroup container, int position, Object @object)
         {
-            ((ViewPager)container.JavaCast<ViewPager>()).RemoveView(@object as View);
+            container.JavaCast<ViewPager>().RemoveView(@object as View);
         }
 
         public override bool IsViewFromObject(View view, Object @object)

@@ -604,9 +604,9 @@ public class OrderCheckoutPayForm : Activity
 
             float density = Resources.DisplayMetrics.Density;
 
-            int buttonSize = (int)((float)40 * density);
-            int buttonPadding = (int)((float)5 * density);
-            int sizeSum = (int)((float)90 * density);
+            int buttonSize = (int)(40 * density);
+            int buttonPadding = (int)(5 * density);
+            int sizeSum = (int)(90 * density);
 
             List<WalletCodeInfo> walletBalanceList;
             try
@@ -754,7 +754,7 @@ public class OrderCheckoutPayForm : Activity
             }
 
             var count = sum - bonusPaymentList.Where(b => b.Checked).Sum(b => b.Sum) + bonusPaymentList[index].Sum;
-            var dialog = new PopupBonusSumChangeDialog(bonusAvailableList[index].Name, bonusAvailableList[index].ProgramType, bonusAvailableList[index].Sum, count, bonusPaymentList[index], (decimal)configExternal.BonusRoundSumUnit);
+            var dialog = new PopupBonusSumChangeDialog(bonusAvailableList[index].Name, bonusAvailableList[index].ProgramType, bonusAvailableList[index].Sum, count, bonusPaymentList[index], configExternal.BonusRoundSumUnit);
             dialog.OkClick += (sum) =>
             {
                 bonusPaymentList[index].Sum = sum;
@@ -915,7 +915,7 @@ public class OrderCheckoutPayForm : Activity
                                     else
                                     {
                                         walletInfo.Sum = sum;
-                                        sum = (decimal)0;
+                                        sum = 0;
                                     }
                                     wallet.WalletList.Add(walletInfo);
                                     if (sum <= 0)
@@ -1273,7 +1273,7 @@ public class OrderCheckoutPayForm : Activity
         {
             imageView.SetBackgroundColor(AppColor.ProductPhotoEmptyBG);
 
-            imageView.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, (int)heightMax);
+            imageView.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, heightMax);
             imageView.RequestLayout();
         }
     }
@@ -1872,7 +1872,7 @@ public class OrderCheckoutPayForm : Activity
                                     else
                                     {
                                         walletInfo.Sum = sum;
-                                        sum = (decimal)0;
+                                        sum = 0;
                                     }
                                     wallet.WalletList.Add(walletInfo);
                                     if (sum <= 0)

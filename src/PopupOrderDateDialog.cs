@@ -57,9 +57,9 @@ namespace DeliveryMobile
 
 			//Коннектимся к контролам
 			Android.Widget.DatePicker datePicker = view.FindViewById<Android.Widget.DatePicker> (Resource.Id.DatePicker);
-			Android.Widget.Button buttonCancel = view.FindViewById<Android.Widget.Button>(Resource.Id.ButtonCancel) as Android.Widget.Button;
-			Android.Widget.Button buttonOk = view.FindViewById<Android.Widget.Button>(Resource.Id.ButtonOk) as Android.Widget.Button;
-			Android.Widget.Button buttonClear = view.FindViewById<Android.Widget.Button>(Resource.Id.ButtonClear) as Android.Widget.Button;
+			Android.Widget.Button buttonCancel = view.FindViewById<Android.Widget.Button>(Resource.Id.ButtonCancel);
+			Android.Widget.Button buttonOk = view.FindViewById<Android.Widget.Button>(Resource.Id.ButtonOk);
+			Android.Widget.Button buttonClear = view.FindViewById<Android.Widget.Button>(Resource.Id.ButtonClear);
 
 			buttonClear.SetVisible(UtilShared.IsNotNull(clearText) && OnClear != null);
 

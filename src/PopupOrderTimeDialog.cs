@@ -38,9 +38,9 @@ namespace DeliveryMobile
 
 			//Коннектимся к контролам
 			Android.Widget.TimePicker timePicker = view.FindViewById<Android.Widget.TimePicker>(Resource.Id.TimePicker);
-			Android.Widget.Button buttonCancel = view.FindViewById<Android.Widget.Button>(Resource.Id.ButtonCancel) as Android.Widget.Button;
-			Android.Widget.Button buttonOk = view.FindViewById<Android.Widget.Button>(Resource.Id.ButtonOk) as Android.Widget.Button;
-			Android.Widget.Button buttonClear = view.FindViewById<Android.Widget.Button>(Resource.Id.ButtonClear) as Android.Widget.Button;
+			Android.Widget.Button buttonCancel = view.FindViewById<Android.Widget.Button>(Resource.Id.ButtonCancel);
+			Android.Widget.Button buttonOk = view.FindViewById<Android.Widget.Button>(Resource.Id.ButtonOk);
+			Android.Widget.Button buttonClear = view.FindViewById<Android.Widget.Button>(Resource.Id.ButtonClear);
 
 			buttonClear.SetVisible(UtilShared.IsNotNull(clearText) && OnClear != null);
 			timePicker.SetIs24HourView(Java.Lang.Boolean.True);

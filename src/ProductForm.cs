@@ -225,7 +225,7 @@ namespace DeliveryMobile
 
             if (!Util.IsTransparent(AppColor.BackButtonProductText))
             {
-                ((ImageView)btnClose).SetColor(AppColor.BackButtonProductText);
+                btnClose.SetColor(AppColor.BackButtonProductText);
             }
 
             holder.btnFoodInfo.Click -= BtnFoodInfo_Click;
@@ -271,7 +271,7 @@ namespace DeliveryMobile
             }
 
             lblProductDescription.Text = holder.product.Description;
-            lblProductDescription.SetVisible(((string)holder.product.Description).IsNotNull());
+            lblProductDescription.SetVisible(holder.product.Description.IsNotNull());
 
             lblProductName.Text = (holder.product.Name ?? string.Empty).Trim().ToUpper(AppConfig.ProductTextUpper);
             lblShopOnly.SetVisible(holder.product.IsSelfServiceOnly);

@@ -403,13 +403,13 @@ namespace DeliveryMobile
 				{
 					SetBarcodeImage(imageView, image);
 					imageView.SetVisible(true, true);
-					((View)imageView).SetIdentity(track);
+					imageView.SetIdentity(track);
 					return true;
 				}
 				else
 				{
 					imageView.SetHidden(false);
-					((View)imageView).SetIdentity(null);
+					imageView.SetIdentity(null);
 					return false;
 				}
 			}

@@ -12,7 +12,7 @@ namespace DeliveryMobile
             var returnId = -1;
             for (var i = 0; i < host.TabWidget.TabCount; i++)
             {
-                if (((Android.Views.ViewGroup)host.TabWidget).GetChildAt(i).GetIdentity() == tag)
+                if (host.TabWidget.GetChildAt(i).GetIdentity() == tag)
                 {
                     returnId = i;
                     break;

@@ -207,7 +207,7 @@ namespace DeliveryMobile
 		{
 			for (int i = 0; i < host.TabWidget.TabCount; i++)
 			{
-				TabIndicatorSelect(((ViewGroup)host.TabWidget).GetChildAt(i), i == host.CurrentTab);
+				TabIndicatorSelect(host.TabWidget.GetChildAt(i), i == host.CurrentTab);
 			}
 		}
 
@@ -430,9 +430,9 @@ namespace DeliveryMobile
 			View tabView = null;
 			for (int i = 0; i < host.TabWidget.TabCount; i++)
 			{
-				if (((ViewGroup)host.TabWidget).GetChildAt(i).GetIdentity() == typeof(BasketForm).Name)
+				if (host.TabWidget.GetChildAt(i).GetIdentity() == typeof(BasketForm).Name)
 				{
-					tabView = ((ViewGroup)host.TabWidget).GetChildAt(i);
+					tabView = host.TabWidget.GetChildAt(i);
 				}
 			}
 

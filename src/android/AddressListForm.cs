@@ -740,7 +740,7 @@ namespace DeliveryMobile
                 locationManager.LocationChanged += new CustomLocationManager.EventOnLocationChanged(LocationChanged);
             }
 
-            streetList = await DatabaseHelper.GetStreetListByCityAsync((Guid)AppSettings.CityId);
+            streetList = await DatabaseHelper.GetStreetListByCityAsync(AppSettings.CityId);
             if (streetList != null && streetList.Count == 1)
             {
                 if (AppConfig.AddressStreetHidden) vStreet.SetHidden(true);

@@ -97,7 +97,7 @@ namespace DeliveryMobile
             base.OnCreate(savedInstanceState);
 
             className = GetType().Name;
-            context = ((Activity)(Parent as MenuActivityGroup)).Parent;
+            context = (Parent as MenuActivityGroup).Parent;
             Util.UtilContext = this;
 
 			SetContentView(Resource.Layout.HistoryForm);

@@ -184,7 +184,7 @@ namespace DeliveryMobile
             btnSelect.Click += new System.EventHandler(btnSelect_Click);
             btnSelect.SetHidden(true);
 
-            context = isFromAboutForm ? ((Parent as AboutActivityGroup) as Activity).Parent : this;
+            context = isFromAboutForm ? (Parent as AboutActivityGroup).Parent : this;
 
             if (ContextCompat.CheckSelfPermission(context, Android.Manifest.Permission.AccessFineLocation) == Permission.Denied ||
                 ContextCompat.CheckSelfPermission(context, Android.Manifest.Permission.AccessCoarseLocation) == Permission.Denied)
@@ -669,7 +669,7 @@ namespace DeliveryMobile
                             ?.Where(b => b.Product != null &&
                                          ((b.Product.ProhibitedToSaleOn != null && b.Product.ProhibitedToSaleOn.Any(p => p.TerminalId == terminal.Id)) ||
                                           (productStopList != null && productStopList.Any(s => s.TerminalId == terminal.Id && s.ProductId == b.Product.Id)) ||
-                                          (productStopList != null && b.ModifierList != null && b.ModifierList.Any(m => m.Amount > (decimal)0 && productStopList.Any(sm => sm.TerminalId == terminal.Id && sm.ProductId == m.Id))))
+                                          (productStopList != null && b.ModifierList != null && b.ModifierList.Any(m => m.Amount > 0 && productStopList.Any(sm => sm.TerminalId == terminal.Id && sm.ProductId == m.Id))))
                                    ).ToList()?.ForEach(b =>
                                    {
                                        terminal.NotAvailableDescription += $"\n{b.Product?.Name ?? string.Empty} ({b.ModifierList?.Find(m => m.Amount > 0 && productStopList != null && productStopList.Any(sm => sm.TerminalId == terminal.Id && sm.ProductId == m.Id))?.Name ?? string.Empty})".Replace(" ()", "");

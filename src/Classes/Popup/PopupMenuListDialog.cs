@@ -103,7 +103,7 @@ namespace DeliveryMobile
                 lineLayoutParams.RightMargin = linearLayoutParams.RightMargin;
                 line.LayoutParameters = lineLayoutParams;
                 line.RequestLayout();
-                ((ViewGroup)vMenuList).AddView(line);
+                vMenuList.AddView(line);
 
                 // элемент списка
                 var btnNew = new Button(view.Context);
@@ -129,7 +129,7 @@ namespace DeliveryMobile
                 btnNew.Click += btnNew_Click;
 
                 // элемент списка
-                ((ViewGroup)vMenuList).AddView(btnNew);
+                vMenuList.AddView(btnNew);
             }
 
             return view;

@@ -125,7 +125,7 @@ namespace DeliveryMobile
         /// </summary>
         public static double GetUnixTimeStamp()
         {
-            return (double)DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         }
 
         /// <summary>

@@ -220,7 +220,7 @@ namespace DeliveryMobile
             
             // Image LayoutParams
             float scale = Resources.DisplayMetrics.Density;
-            float deviceWidth = ((Context)ApplicationContext).Resources.DisplayMetrics.WidthPixels;
+            float deviceWidth = ApplicationContext.Resources.DisplayMetrics.WidthPixels;
             var actionCellPadding = 30.0f * scale;
             var widthScreenWithoutPadding = deviceWidth - actionCellPadding;
             imageWidth = (int)widthScreenWithoutPadding;
