@@ -766,11 +766,11 @@ namespace DeliveryMobile
 
             if (this.Parent != null)
             {
-                this.Parent.StartActivityForResult(intent, 1, bndlanimation);
+                this.Parent.StartActivityForResult(intent, GroupListActivityGroup.REQUEST_CODE_PRODUCT_FORM, bndlanimation);
             }
             else
             {
-                this.context.StartActivityForResult(intent, 1, bndlanimation);
+                this.context.StartActivityForResult(intent, GroupListActivityGroup.REQUEST_CODE_PRODUCT_FORM, bndlanimation);
             }
         }
         #endregion

@@ -217,7 +217,7 @@ namespace DeliveryMobile
 				bundle = Android.App.ActivityOptions.MakeCustomAnimation(context, Resource.Animation.grow_fade_in_center, Resource.Animation.shrink_fade_out_center).ToBundle();
 			}
 
-			context.StartActivityForResult(intent, 1, bundle);
+			context.StartActivityForResult(intent, GroupListActivityGroup.REQUEST_CODE_PRODUCT_FORM, bundle);
 		}
 
 
