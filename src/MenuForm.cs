@@ -485,7 +485,7 @@ namespace DeliveryMobile
                             vBonus.AddView(vSeparator);
                         }
                         LinearLayout vBonusPart = new LinearLayout(this) { Orientation = Orientation.Vertical };
-                        var param = new LinearLayout.LayoutParams(-2, -2);
+                        var param = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
                         param.SetMargins(vSeparatorHMargin, 0, vSeparatorHMargin, 0);
                         param.Gravity = GravityFlags.CenterHorizontal;
                         vBonusPart.LayoutParameters = param;
@@ -498,7 +498,7 @@ namespace DeliveryMobile
                         else
                             lblValue.SetText(UtilShared.ToCurrencyStr(item.Sum, false));
                         lblValue.SetIdentity(item.Code);
-                        param = new LinearLayout.LayoutParams(-2, -2);
+                        param = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
                         param.Gravity = GravityFlags.CenterHorizontal;
                         lblValue.LayoutParameters = param;
                         lblValue.RequestLayout();
@@ -532,7 +532,7 @@ namespace DeliveryMobile
                         TextView lblText = new TextView(this) { Text = name, Gravity = GravityFlags.CenterHorizontal };
                         lblText.SetMaxLines(2);
                         lblText.SetMaxWidth(vNameMaxWidth);
-                        param = new LinearLayout.LayoutParams(-2, -2);
+                        param = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
                         param.SetMargins(0, vNameTopMargin, 0, 0);
                         param.Gravity = GravityFlags.CenterHorizontal;
                         lblText.LayoutParameters = param;

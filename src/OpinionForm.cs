@@ -219,7 +219,7 @@ namespace DeliveryMobile
 				}
 				//
 				var vType = new LinearLayout(this);
-				vType.LayoutParameters = new LinearLayout.LayoutParams(-1, -2);
+				vType.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
 				vType.Orientation = Orientation.Horizontal;
 				vType.SetGravity(GravityFlags.CenterVertical);
 				vType.AddView(imgType);
@@ -238,10 +238,10 @@ namespace DeliveryMobile
 			var vItems = new LinearLayout(this);
 			vItems.SetPadding(0, 5, 0, 15);
 			vItems.Orientation = Orientation.Horizontal;
-			vItems.LayoutParameters = new LinearLayout.LayoutParams(-1, -2);
+			vItems.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
 			vItems.Tag = index;
 			//
-			var vItemParams = new LinearLayout.LayoutParams(-1, -2);
+			var vItemParams = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
 			vItemParams.Weight = 1;
 			var vPositive = new LinearLayout(this);
 			vPositive.Orientation = Orientation.Horizontal;

@@ -548,7 +548,7 @@ namespace DeliveryMobile
                         // заполняем ToggleButton
                         var btnSwitch = new ToggleButton(context);
 
-                        layoutParams = new LinearLayout.LayoutParams(-1, heightToggleButton);
+                        layoutParams = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, heightToggleButton);
                         layoutParams.Weight = 1;
                         if (llSwitch.ChildCount > 0)
                         {
@@ -723,11 +723,11 @@ namespace DeliveryMobile
                     imageView.SetBackgroundColor(AppColor.ProductPhotoEmptyBG);
                     if (imageView.Parent is LinearLayout)
                     {
-                        imageView.LayoutParameters = new LinearLayout.LayoutParams(-1, (int)heightMax);
+                        imageView.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, (int)heightMax);
                     }
                     else
                     {
-                        imageView.LayoutParameters = new RelativeLayout.LayoutParams(-1, (int)heightMax);
+                        imageView.LayoutParameters = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, (int)heightMax);
                     }
 
                     imageView.RequestLayout();
@@ -765,7 +765,7 @@ namespace DeliveryMobile
                         else
                         {
                             var imgPhoto = vPager.GetChildAt(i).FindViewById<ImageView>(Resource.Id.product_image);
-                            imgPhoto.LayoutParameters = new RelativeLayout.LayoutParams(-1, -2);
+                            imgPhoto.LayoutParameters = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
                             imgPhoto.RequestLayout();
 
                             LoadImage(imgPhoto, fileName);

@@ -845,7 +845,7 @@ namespace DeliveryMobile
                 //Создание контенера со скроллингом списока заведений если он не создан
                 if (svDepartment == null)
                 {
-                    this.svDepartment = new CustomHorizontalScrollView(this.context) { LayoutParameters = new LinearLayout.LayoutParams(-1, -2) };
+                    this.svDepartment = new CustomHorizontalScrollView(this.context) { LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent) };
                     this.svDepartment.RequestLayout();
                     this.svDepartment.HorizontalScrollBarEnabled = false;
                     this.svDepartment.VerticalScrollBarEnabled = false;
@@ -901,7 +901,7 @@ namespace DeliveryMobile
                 AddDepartmentItemView(this.svDepartmentContent, i == 0, i == this.departmentList.Count - 1, this.departmentList[i]);
             }
 
-            this.vDepartment.LayoutParameters = new LinearLayout.LayoutParams(-1, (int)this.vDepartmentViewHeight);
+            this.vDepartment.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, (int)this.vDepartmentViewHeight);
             this.vDepartment.RequestLayout();
         }
 
@@ -916,7 +916,7 @@ namespace DeliveryMobile
 
         private View AddDepartmentItemView(ViewGroup parent, bool isFirst, bool isLast, Group department)
         {
-            RelativeLayout cv = new RelativeLayout(parent.Context) { LayoutParameters = new LinearLayout.LayoutParams(-2, -2) };
+            RelativeLayout cv = new RelativeLayout(parent.Context) { LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent) };
 
             parent.AddView(cv);
 
@@ -1248,7 +1248,7 @@ namespace DeliveryMobile
             this.actionViewHeight = this.actionPhotoHeight + textHeight;
             this.actionViewIndicatorHeight = (int)(AppConfig.ActionIndicatorViewHeight * this.density);
 
-            this.vpAction.LayoutParameters = new LinearLayout.LayoutParams(-1, this.actionViewHeight);
+            this.vpAction.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, this.actionViewHeight);
             this.vpAction.RequestLayout();
 
             this.vpAction.PageMargin = Convert.ToInt16(AppConfig.ActionCellMarginLeft * this.density);
@@ -1294,7 +1294,7 @@ namespace DeliveryMobile
                         ActionIndicatorSelect(0);
 
                     this.vActionViewHeight += this.actionViewIndicatorHeight;
-                    this.vActionIndicator.LayoutParameters = new LinearLayout.LayoutParams(-1, actionViewIndicatorHeight);
+                    this.vActionIndicator.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, actionViewIndicatorHeight);
                     this.vpAction.SetPagingEnabled(true);
                 }
                 else
@@ -1302,7 +1302,7 @@ namespace DeliveryMobile
                     this.vpAction.PageScrolled -= vAction_PageScrolled;
 
                     this.vActionViewHeight += (int)(AppConfig.ActionCellMarginRight * this.density);
-                    this.vActionIndicator.LayoutParameters = new LinearLayout.LayoutParams(-1, LinearLayout.LayoutParams.WrapContent);
+                    this.vActionIndicator.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, LinearLayout.LayoutParams.WrapContent);
                     this.vpAction.SetPagingEnabled(false);
                 }
 
@@ -1318,7 +1318,7 @@ namespace DeliveryMobile
                 this.vActionView.Parent.RequestLayout();
             }
 
-            this.vActionView.LayoutParameters = new LinearLayout.LayoutParams(-1, this.vActionViewHeight);
+            this.vActionView.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, this.vActionViewHeight);
             this.vActionView.RequestLayout();
 
             var groupHeader = this.lvProduct?.FindViewWithTag("header");
@@ -1326,7 +1326,7 @@ namespace DeliveryMobile
             if (groupHeader != null && this.configExternal.GroupListHidden)
             {
                 var space = groupHeader.FindViewById<Space>(Resource.Id.vHiddenGroup);
-                space.LayoutParameters = new LinearLayout.LayoutParams(-1, (int)this.vDepartmentViewHeight + this.vActionViewHeight);
+                space.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, (int)this.vDepartmentViewHeight + this.vActionViewHeight);
                 space.RequestLayout();
             }
 
@@ -1381,7 +1381,7 @@ namespace DeliveryMobile
                     {
                         vContent = new LinearLayout(this) { Orientation = Orientation.Horizontal };
 
-                        LinearLayout.LayoutParams lp = new LinearLayout.LayoutParams(-1, -2);
+                        LinearLayout.LayoutParams lp = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
                         lp.SetMargins(0, 0, 0, viewMarginBottom);
                         vContent.LayoutParameters = lp;
                         vContent.RequestLayout();
@@ -1409,7 +1409,7 @@ namespace DeliveryMobile
                 var groupHeader = this.LayoutInflater.Inflate(Resource.Layout.group_list_cell_empty, this.lvProduct, false) as ViewGroup;
                 var viewSpace = groupHeader.FindViewById<Space>(Resource.Id.vHiddenGroup);
                 var stickyViewSpace = groupHeader.FindViewById<Space>(Resource.Id.vSticky);
-                viewSpace.LayoutParameters = new LinearLayout.LayoutParams(-1, (int)this.vDepartmentViewHeight + this.vActionViewHeight);
+                viewSpace.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, (int)this.vDepartmentViewHeight + this.vActionViewHeight);
                 viewSpace.RequestLayout();
 
                 while (this.lvProduct.HeaderViewsCount > 0)
