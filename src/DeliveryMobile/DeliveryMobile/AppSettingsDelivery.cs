@@ -15,7 +15,7 @@ namespace DeliveryMobile
 				get {
 					string result1c = Util.GetSharedStringDecrypt("RequestTimeout", null);
 					if (UtilShared.IsNull(result1c) || result1c == "0")
-						result1c = (60 * 1000).ToString(); // По умолчанию 1 минуты
+						result1c = AppConstant.Delivery.RequestTimeoutDefault.ToString(); // По умолчанию 1 минуты
 
 					return System.Convert.ToInt32(result1c);
 				}
@@ -29,7 +29,7 @@ namespace DeliveryMobile
 				get {
 					string result1c = Util.GetSharedString("RequestTimeout", null);
 					if (UtilShared.IsNull(result1c) || result1c == "0")
-						result1c = (60 * 1000).ToString(); // По умолчанию 1 минуты
+						result1c = AppConstant.Delivery.RequestTimeoutDefault.ToString(); // По умолчанию 1 минуты
 
 					return System.Convert.ToInt32(result1c);
 				}
