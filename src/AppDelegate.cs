@@ -998,9 +998,9 @@ namespace DeliveryMobile
                 {
                     config = new ApiOnlinePayWorker.ConfigType()
                     {
-                        TimeoutOnlinePayFlow = 600,
-                        TimeoutRequest = 40,
-                        DelayGetPaymentInfo = 5
+                        TimeoutOnlinePayFlow = AppConstant.OnlinePay.TimeoutOnlinePayFlow,
+                        TimeoutRequest = AppConstant.OnlinePay.TimeoutRequest,
+                        DelayGetPaymentInfo = AppConstant.OnlinePay.DelayGetPaymentInfo
                     };
                 }
 
@@ -1215,9 +1215,9 @@ namespace DeliveryMobile
                 {
                     config = new ApiDeliveryWorker.ConfigType()
                     {
-                        TimeoutOrderCreateFlow = 600,
-                        TimeoutRequest = 40,
-                        DelayGetOrderInfo = 5
+                        TimeoutOrderCreateFlow = AppConstant.OrderCreate.TimeoutOrderCreateFlow,
+                        TimeoutRequest = AppConstant.OrderCreate.TimeoutRequest,
+                        DelayGetOrderInfo = AppConstant.OrderCreate.DelayGetOrderInfo
                     };
                 }
 
