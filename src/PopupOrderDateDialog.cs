@@ -5,11 +5,13 @@ using Android.Views;
 
 namespace DeliveryMobile
 {	
-	public class PopupOrderTimeDialog: DialogFragment
+	public class PopupOrderDateDialog: DialogFragment
 	{
 		string cancelText;
 		string clearText;
 		DateTime dateTime;
+		DateTime minDate = DateTime.MinValue;
+		DateTime maxDate = DateTime.MaxValue;
 
 		public delegate void eOnClear();
 		public event eOnClear OnClear;
@@ -17,51 +19,77 @@ namespace DeliveryMobile
 		public delegate void eOnOk(DateTime dateTime);
 		public event eOnOk OnOk;
 
-		public PopupOrderTimeDialog(string cancelText, string clearText, DateTime dateTime): base()
+		public DateTime MinDate {
+			get { return minDate; }
+			set
+			{
+				minDate = value;
+			}
+		}
+
+		public DateTime MaxDate
+		{
+			get { return maxDate; }
+			set
+			{
+				maxDate = value;
+			}
+		}
+
+		public PopupOrderDateDialog(string cancelText, string clearText, DateTime dateTime): base()
 		{
 			this.cancelText = cancelText;
 			this.clearText = clearText;
 			this.dateTime = dateTime;
+
 		}
 
-		public PopupOrderTimeDialog()
+		public PopupOrderDateDialog()
 		{
 		}
 
 		//init 
 		public void Show(Activity context)
 		{
-			FragmentTransaction transaction = context?.FragmentManager?.BeginTransaction();
-			Show(transaction, string.Empty);
+			this.Show(context.FragmentManager.BeginTransaction(), string.Empty);
 		}
 
 		public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
 		{
 			base.OnCreateView (inflater, container, savedInstanceState);
-			View view = inflater.Inflate(Resource.Layout.DialogTimePicker, container, false);
+			View view = inflater.Inflate(Resource.Layout.DialogDatePicker, container, false);
 
 			//Коннектимся к контролам
-			Android.Widget.TimePicker timePicker = view.FindViewById<Android.Widget.TimePicker>(Resource.Id.TimePicker);
-			Android.Widget.Button buttonCancel = view.FindViewById<Android.Widget.Button>(Resource.Id.ButtonCancel) as Android.Widget.Button;
-			Android.Widget.Button buttonOk = view.FindViewById<Android.Widget.Button>(Resource.Id.ButtonOk) as Android.Widget.Button;
-			Android.Widget.Button buttonClear = view.FindViewById<Android.Widget.Button>(Resource.Id.ButtonClear) as Android.Widget.Button;
+			Android.Widget.DatePicker datePicker = view.FindViewById<Android.Widget.DatePicker> (Resource.Id.DatePicker);
+			Android.Widget.Button buttonCancel = view.FindViewById<Android.Widget.Button>(Resource.Id.ButtonCancel);
+			Android.Widget.Button buttonOk = view.FindViewById<Android.Widget.Button>(Resource.Id.ButtonOk);
+			Android.Widget.Button buttonClear = view.FindViewById<Android.Widget.Button>(Resource.Id.ButtonClear);
 
 			buttonClear.SetVisible(UtilShared.IsNotNull(clearText) && OnClear != null);
-			timePicker.SetIs24HourView(Java.Lang.Boolean.True);
 
 			Util.SetTextFont(buttonOk, buttonCancel, buttonClear); 
 
 			buttonCancel.Text = cancelText.ToUpper();
-			buttonClear.Text = clearText.ToUpper();
+			buttonClear.Text = clearText.ToUpper(); 
 
-			DateTime d = dateTime.RoundTo5Minute();
-			timePicker.CurrentHour = Java.Lang.Integer.ValueOf(d.Hour);
-			timePicker.CurrentMinute = Java.Lang.Integer.ValueOf(d.Minute);
+			datePicker.DateTime = dateTime;
+			DateTime dt = new DateTime(1970, 1, 1);
+
+			if (minDate > DateTime.MinValue)
+			{
+				long m = Convert.ToInt64((minDate - dt).TotalMilliseconds);
+				datePicker.MinDate = m;
+			}
+
+			if (maxDate < DateTime.MaxValue)
+			{
+				long m = Convert.ToInt64((maxDate - dt).TotalMilliseconds);
+				datePicker.MaxDate = m;
+			}
 
 			buttonOk.Click += (sender, e) => 
 			{
-				DateTime date = dateTime.Date.AddHours((int)timePicker.CurrentHour).AddMinutes((int)timePicker.CurrentMinute);
-				OnOk?.Invoke(date);
+				OnOk?.Invoke(datePicker.DateTime.Date.AddHours(dateTime.Hour).AddMinutes(dateTime.Minute));
 
 				this.Dismiss();
 			};
@@ -82,9 +110,9 @@ namespace DeliveryMobile
 		public override void OnActivityCreated(Bundle savedInstanceState)
 		{
 			//Это нужно для того чтобы был вот такой стиль всплывающей формы
-			Dialog?.Window?.RequestFeature(WindowFeatures.NoTitle);
-			Dialog?.SetCanceledOnTouchOutside(true);
-			Dialog?.Window?.SetBackgroundDrawable(new Android.Graphics.Drawables.ColorDrawable(Android.Graphics.Color.Transparent));
+			Dialog.Window.RequestFeature(WindowFeatures.NoTitle);
+			Dialog.SetCanceledOnTouchOutside(true);
+			Dialog.Window.SetBackgroundDrawable(new Android.Graphics.Drawables.ColorDrawable(Android.Graphics.Color.Transparent));
 
 			base.OnActivityCreated (savedInstanceState);
 		}
@@ -94,7 +122,7 @@ namespace DeliveryMobile
 			base.OnStart ();
 
 			//Это нужно для того чтобы был вот такой стиль всплывающей формы
-			Dialog?.Window?.SetLayout(Android.Views.ViewGroup.LayoutParams.WrapContent, Android.Views.ViewGroup.LayoutParams.WrapContent);
+			Dialog.Window.SetLayout(Android.Views.ViewGroup.LayoutParams.WrapContent, Android.Views.ViewGroup.LayoutParams.WrapContent);
 		}
 
 		public override void OnCreate (Bundle savedInstanceState)
@@ -105,6 +133,8 @@ namespace DeliveryMobile
 				cancelText = savedInstanceState.GetString(nameof(cancelText));
 				clearText = savedInstanceState.GetString(nameof(clearText));
 				dateTime = DateTime.FromBinary(savedInstanceState.GetLong(nameof(dateTime)));
+				minDate = DateTime.FromBinary(savedInstanceState.GetLong(nameof(minDate)));
+				maxDate = DateTime.FromBinary(savedInstanceState.GetLong(nameof(maxDate)));
 			}
 			SetStyle(DialogFragmentStyle.NoTitle, AppConfig.AppThemeLight ? Resource.Style.DialogThemeLight : Resource.Style.DialogThemeDark);
 		}
@@ -115,22 +145,8 @@ namespace DeliveryMobile
 			outState.PutString(nameof(cancelText), cancelText);
 			outState.PutString(nameof(clearText), clearText);
 			outState.PutLong(nameof(dateTime), dateTime.ToBinary());
+			outState.PutLong(nameof(minDate), minDate.ToBinary());
+			outState.PutLong(nameof(maxDate), maxDate.ToBinary());
 		}
 	}
-
-	#region TimeChangedListener 
-
-	public class TimeChangedListener: Java.Lang.Object, Android.Widget.TimePicker.IOnTimeChangedListener
-	{
-		public delegate void eTimeChanged(Android.Widget.TimePicker arg1, int arg2, int arg3);
-		public event eTimeChanged TimeChanged;
-
-		public void OnTimeChanged(Android.Widget.TimePicker arg1, int arg2, int arg3)
-		{
-			if (TimeChanged != null)
-				TimeChanged?.Invoke(arg1, arg2, arg3);			
-		}
-	}
-
-	#endregion TimeChangedListener 
 }
