@@ -120,7 +120,7 @@ namespace DeliveryMobile
         private bool isStateComleate;
         private ConfigExternal configExternal;
 
-        //Формат хранения: Номер_карты[separator]Месяц[separator]Год[separator]Владелец_карты[separator]CVC
+        //Формат хранения: Номер_карты[separator]Месяц[separator]Год[separator]Владелец_карты[separator]Маска_CVC
         private const string CardMaskSeparator = "[separator]";
 
         //Class report to server - start
@@ -1216,7 +1216,8 @@ namespace DeliveryMobile
                 ShowError("Платеж банковской картой невозможен");
                 return;
             }
-            AppSettings.OnlinePayCardHash = paymentHash;
+            if (Convert.ToInt16(chkCardSave.Tag.ToString()) == 1)     //Данные карты сохраняются по выбору пользователя, без CVC
+                AppSettings.OnlinePayCardHash = $"{card}{CardMaskSeparator}{month}{CardMaskSeparator}{year}{CardMaskSeparator}{holder}{CardMaskSeparator}{new string('*', cvc.Length)}";
             payHelper.Register(paymentHash);
         }
 
