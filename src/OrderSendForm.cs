@@ -1251,8 +1251,11 @@ namespace DeliveryMobile
                 if (UtilShared.IsNotNull(result.OwnerMessage))
                     orderRequest.RestoException = result.OwnerMessage;
                 isSendResult = result.ErrorCode == ApiDeliveryWorker.ErrorCode.Success;
-                state = result.State;
-                status = result.Status;
+                if (isSendResult)
+                {
+                    state = result.State;
+                    status = result.Status;
+                }
             }
 
             if (orderRequest.OnlinePayOrderId != null && !isSendResult)
