@@ -1279,7 +1279,7 @@ namespace DeliveryMobile
                 return;
             }
 
-            if (!isSendResult)
+            if (!isSendResult || AppConfig.External.SendEmailAllOrderRequired)
             {
                 //Отправка письма - начало
                 EmailHelper emailHelper = new EmailHelper();

@@ -243,6 +243,8 @@ public class CheckoutTests
 			Assert.IsType<OrderSendForm>(host.CurrentActivity);
 			Assert.True(host.WaitFor(() => host.Find("btnMain") != null));
 			Assert.Equal("ЗАКАЗ ОТПРАВЛЕН", host.Find<TextView>("lblCaption").Text);
+			// заказ ушёл только по почте: не подтверждён
+			Assert.Equal("Заказ не подтверждён. Позвоните нам, пожалуйста: +70000000001", Text(host, "lblFinishTitle"));
 			Assert.Empty(server.Store.Orders);
 			Assert.Contains(server.Store.GetRequests(), r => r.PathAndQuery.Contains("/createOrder?"));
 			var mail = Assert.Single(server.Store.GetMails());
@@ -327,6 +329,7 @@ public class CheckoutTests
 		await using var server = await ServerApp.StartAsync();
 		server.Store.Config["config"]["sendOrderAsync"] = false;
 		server.Store.Config["config"]["onlinePayType"] = gateway;
+		server.Store.Config["config"]["sendEmailAllOrderRequired"] = true;
 		var host = StartToPayment(server);
 		try
 		{
@@ -340,6 +343,8 @@ public class CheckoutTests
 			var order = Assert.Single(server.Store.Orders).Request;
 			Assert.True((bool)order["isOnlinePayConfirmed"]);
 			Assert.Equal(520, (decimal)order["order"]["paymentItems"][0]["sum"]);
+			// принятый заказ обязательно уходит и по почте
+			Assert.Contains("Пицца Пепперони x 1 = 520 ₽", Assert.Single(server.Store.GetMails()));
 		}
 		finally
 		{
